@@ -1,0 +1,28 @@
+using MediaInstaller.Engine.UI;
+using MediaInstaller.Model;
+using SU3;
+
+namespace MediaInstaller.FakeData
+{
+    public class FakeDataSource
+    {
+        /// <summary>
+        /// Created on first access and cached, so later reads return the same instance.
+        /// </summary>
+        public static FakeDataSource Instance
+        {
+            get
+            {
+                FakeDataSource result = _instance ?? new FakeDataSource();
+                _instance = result;
+                return result;
+            }
+        }
+        static FakeDataSource _instance = null;
+
+        private FakeDataSource()
+        {
+
+        }
+    }
+}
