@@ -42,7 +42,7 @@ namespace Quavilor.Support.IO
 
             // Only spaces are trimmed; other whitespace stays and is validated as part of the
             // path.
-            path = path.Trim(new char[] { ' ' });
+            path = path?.Trim(new char[] { ' ' });
 
             if (!IsValidFilePath(path))
             {
@@ -135,7 +135,7 @@ namespace Quavilor.Support.IO
         public EnhancedFileInfo CopyTo(string path,
                                        bool overwrite)
         {
-            path = path.Trim(new char[] { ' ' });
+            path = path?.Trim(new char[] { ' ' });
 
             if (path == null)
             {
@@ -211,7 +211,7 @@ namespace Quavilor.Support.IO
         public EnhancedFileInfo CopyToEx(string path,
                                          bool overwrite)
         {
-            path = path.Trim(new char[] { ' ' });
+            path = path?.Trim(new char[] { ' ' });
 
             if (path == null)
             {
@@ -438,7 +438,7 @@ namespace Quavilor.Support.IO
         /// </summary>
         public void MoveTo(string path)
         {
-            path = path.Trim(new char[] { ' ' });
+            path = path?.Trim(new char[] { ' ' });
 
             if (path == null)
             {
@@ -483,6 +483,7 @@ namespace Quavilor.Support.IO
                         throw new SecurityException("Access denied");
 
                     case WinError.ERROR_ALREADY_EXISTS:
+                    case WinError.ERROR_FILE_EXISTS:
                         throw new IOException("File already exists");
 
                     case WinError.ERROR_FILE_CORRUPT:

@@ -60,9 +60,9 @@ namespace Quavilor.Support.WIMImageManagement
             // throwing, so the constructor does not leave it open.
             if (WimgapiWrapper.WimRegisterMessageCallback(_wimHandle, _messageCallback, _callbackData) == uint.MaxValue)
             {
+                var errorCode = (WinError)Marshal.GetLastWin32Error();
                 WimgapiWrapper.WimCloseHandle(_wimHandle);
 
-                var errorCode = (WinError)Marshal.GetLastWin32Error();
                 throw new IOException("Failed to register callback function with error code " + errorCode, (int)errorCode);
             }
 

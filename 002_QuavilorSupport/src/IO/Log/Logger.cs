@@ -73,9 +73,11 @@ namespace Quavilor.Support.IO.Log
 
         public void Info(String message)
         {
-            // Frame 1 is the caller of this method, so the record is tagged with the caller's
-            // module and method, for example "Tool.exe:Run:".
-            StackFrame frame = new StackTrace().GetFrame(1);
+            // Frame 1 is the caller of this method, or of ALogWriter.Info when that passed the
+            // message on, so the record is tagged with the caller's module and method, for
+            // example "Tool.exe:Run:".
+            StackTrace trace = new StackTrace();
+            StackFrame frame = trace.GetFrame(trace.GetFrame(1).GetMethod().DeclaringType == typeof(ALogWriter) ? 2 : 1);
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
@@ -199,9 +201,13 @@ namespace Quavilor.Support.IO.Log
         /// </summary>
         private void DoWork(object obj)
         {
+            bool end;
             do
             {
                 _eventWaitHandle.WaitOne();
+                // Read before the drain: records queued before Dispose raised the flag are written
+                // now, and a later flag comes with a Set that wakes the worker once more.
+                end = _threadEnd;
                 LogRecord record = DequeueRecord();
                 while (record != null)
                 {
@@ -218,11 +224,7 @@ namespace Quavilor.Support.IO.Log
                     }
                     record = DequeueRecord();
                 }
-
-                // A Set arriving between the last empty dequeue and this Reset is lost, leaving
-                // that record queued until the next signal.
-                _eventWaitHandle.Reset();
-            } while (_threadEnd == false);
+            } while (end == false);
         }
 
         public void Dispose()
