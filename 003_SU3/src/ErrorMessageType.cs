@@ -8,6 +8,8 @@ namespace SU3
     {
         Success = 0,
         Cancel = 1,
+        /// <summary>The item is already at the current version; nothing was done.</summary>
+        Item_AlreadyCurrent = 2,
 
         Error = 100,
         Error_NeedRetry = 101,

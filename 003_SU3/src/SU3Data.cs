@@ -61,7 +61,9 @@ namespace SU3
         Verify,
         History,
         End,
-        BulkWorkFinished
+        BulkWorkFinished,
+        /// <summary>A marker queued behind resumed items; it is not an item and is never reported.</summary>
+        Emergency
     };
 
     /// <summary>
@@ -72,6 +74,8 @@ namespace SU3
         Download,
         Packaging,
         None,
+        /// <summary>The item's archive is unpacked and removed.</summary>
+        Clean,
     }
 
     /// <summary>
@@ -88,7 +92,11 @@ namespace SU3
         Shutdown,
         Done,
         Error,
-        Retry
+        Retry,
+        /// <summary>Installed; a reboot must come before it is verified.</summary>
+        BulkInstalled,
+        /// <summary>An older version was installed; a reboot must come before it is verified.</summary>
+        Downgraded
     }
 
     /// <summary>
@@ -114,7 +122,10 @@ namespace SU3
     {
         Driver,
         App,
-        UWA
+        UWA,
+        APPLICATION,
+        RE_INSTALL,
+        Unknown
     };
 
     [Serializable]

@@ -361,7 +361,7 @@ namespace SU3.Data
                     // PATCH-sourced item infos.
                     List<InstallItem> list = installItemList.FindAll(i => 
                         i.CR == ConditionResult.CONDITION_AVAILABLE &&
-                        i.Category == SWCate.MAIN_PACKAGE &&
+                        i.Category == SWCate.Driver &&
                         itemInfoList.Any(j => j.DataSourceType == DataSourceType.PATCH && i.Guid == j.Guid)
                     );
                     if (list.Count > 0)
@@ -394,7 +394,7 @@ namespace SU3.Data
                     // BIOS-revision entries are left out. Only main packages with an UNKNOWN
                     // condition that are missing or older than required count as required
                     // installs.
-                    List<InstallItem> list = installItemList.FindAll(i => i.Category == SWCate.MAIN_PACKAGE && i.ModelRev != "BIOS" && i.CR == ConditionResult.UNKNOWN && (i.VR == VerifyResult.NOT_INSTALLED || i.VR == VerifyResult.LOWER_VERSION_INSTALLED));
+                    List<InstallItem> list = installItemList.FindAll(i => i.Category == SWCate.Driver && i.ModelRev != "BIOS" && i.CR == ConditionResult.UNKNOWN && (i.VR == VerifyResult.NOT_INSTALLED || i.VR == VerifyResult.LOWER_VERSION_INSTALLED));
                     if (list.Count > 0)
                     {
                         Log.Information("HasREQItemToInstall => ");
@@ -470,7 +470,7 @@ namespace SU3.Data
                 {
                     return false;
                 }
-                if(ServerInterface.Instance.CheckIsMobileNetwork == MobileNetworkType.NONE)
+                if(ServerInterface.Instance.CheckIsMobileNetwork == AllowMobileNetwork.Allow)
                 {
                     if (string.IsNullOrEmpty(ConfigManager.Instance.AutoUpdate) || ConfigManager.Instance.AutoUpdate.ToUpper() == "Y")
                     {
@@ -706,11 +706,11 @@ namespace SU3.Data
 
                 // Install and update counts come from the display lists, so they reflect what the
                 // user sees after policy filtering, not the full install list.
-                int installCount = driverItemList.FindAll(i => i.SWCate == SWCate.MAIN_PACKAGE && i.ResultStatus == InstallResultType.NewVersion).Count;
-                installCount += appItemList.FindAll(i => i.Status == InstallResultType.NewVersion).Count;
+                int installCount = driverItemList.FindAll(i => i.SWCate == SWCate.Driver && i.ResultStatus == InstallResultType.INSTALL_AVAILABLE).Count;
+                installCount += appItemList.FindAll(i => i.Status == InstallResultType.INSTALL_AVAILABLE).Count;
 
-                int updateCount = driverItemList.FindAll(i => i.SWCate == SWCate.MAIN_PACKAGE && i.ResultStatus == InstallResultType.CanUpdate).Count;
-                updateCount += appItemList.FindAll(i => i.Status == InstallResultType.CanUpdate).Count;
+                int updateCount = driverItemList.FindAll(i => i.SWCate == SWCate.Driver && i.ResultStatus == InstallResultType.UPDATE_AVAILABLE).Count;
+                updateCount += appItemList.FindAll(i => i.Status == InstallResultType.UPDATE_AVAILABLE).Count;
 
                 // All four DB files are written under the shared lock. The writes are not atomic
                 // as a group, so a failure partway through can leave them out of step.
@@ -859,7 +859,7 @@ namespace SU3.Data
                 // Every item that is not an app package goes into the driver list, and every item
                 // that is not a main package goes into the app list. An item in another category
                 // therefore appears in both.
-                if (item.SWCate2 != SWCate.APP_PACKIGE)
+                if (item.SWCate2 != SWCate.App)
                 {
                     if (driverItemList == null)
                     {
@@ -927,11 +927,11 @@ namespace SU3.Data
                         }
                         // If a higher REV of the same CIS is already listed as new or updatable,
                         // the current item is dropped instead.
-                        if (driverItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && (i.ResultStatus == InstallResultType.NewVersion || i.ResultStatus == InstallResultType.CanUpdate)))
+                        if (driverItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && (i.ResultStatus == InstallResultType.INSTALL_AVAILABLE || i.ResultStatus == InstallResultType.UPDATE_AVAILABLE)))
                         {
                             driverItemList.RemoveAll(i => i.CIS == item.CIS && i.REV == item.REV);
                         }
-                        else if (driverItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && i.ResultStatus == InstallResultType.InstalledRecent &&
+                        else if (driverItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && i.ResultStatus == InstallResultType.INSTALLED &&
                         (item.status.VerifyResult != VerifyResult.NOT_INSTALLED && item.status.VerifyResult != VerifyResult.NOT_SUPPORTED)))
                         {
                             driverItemList.RemoveAll(i => i.CIS == item.CIS && i.REV == item.REV);
@@ -944,7 +944,7 @@ namespace SU3.Data
                         }
                     }
                 }
-                if (item.SWCate2 != SWCate.MAIN_PACKAGE)
+                if (item.SWCate2 != SWCate.Driver)
                 {
                     if (appItemList == null)
                     {
@@ -1000,7 +1000,7 @@ namespace SU3.Data
                             {
                                 CIS = item.CIS,
                                 REV = item.REV,
-                                SWCate = item.MediaType == "SM2" ? SWCate.APP_PACKIGE : SWCate.QUAVILOR_CAREAPP,
+                                SWCate = item.MediaType == "SM2" ? SWCate.App : SWCate.APPLICATION,
                                 Thumbnail = item.Thumbnail,
                                 Guid = item.Guid,
                                 Name = string.IsNullOrEmpty(item.MultiLangTitle) ? item.DisplayName : item.MultiLangTitle,
@@ -1030,11 +1030,11 @@ namespace SU3.Data
                         {
                             appItemList.RemoveAll(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) < 0);
                         }
-                        if (appItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && (i.Status == InstallResultType.NewVersion || i.Status == InstallResultType.CanUpdate)))
+                        if (appItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && (i.Status == InstallResultType.INSTALL_AVAILABLE || i.Status == InstallResultType.UPDATE_AVAILABLE)))
                         {
                             appItemList.RemoveAll(i => i.CIS == item.CIS && i.REV == item.REV);
                         }
-                        else if (appItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && i.Status == InstallResultType.InstalledRecent &&
+                        else if (appItemList.Exists(i => i.CIS == item.CIS && String.Compare(i.REV, item.REV) > 0 && i.Status == InstallResultType.INSTALLED &&
                         (item.status.VerifyResult != VerifyResult.NOT_INSTALLED && item.status.VerifyResult != VerifyResult.NOT_SUPPORTED)))
                         {
                             appItemList.RemoveAll(i => i.CIS == item.CIS && i.REV == item.REV);
@@ -1251,7 +1251,7 @@ namespace SU3.Data
             Log.Verbose("Enter DataSourceManager::checkFileSize");
             foreach (var item in list)
             {
-                if (item.ItemType.ToUpper() == "INFORMATION" || item.ItemType.ToUpper() == "HARDWARE" || item.SWCate2 == SWCate.APP_PACKIGE)
+                if (item.ItemType.ToUpper() == "INFORMATION" || item.ItemType.ToUpper() == "HARDWARE" || item.SWCate2 == SWCate.App)
                 {
                     continue;
                 }
@@ -1654,7 +1654,7 @@ namespace SU3.Data
             makeInstallItemList();
             SaveItemDB();
             // Throws if an install item's GUID is not found in itemInfoList.
-            List<InstallItem> tmpItems = installItemList.FindAll(i => itemInfoList.Find(l => l.Guid == i.Guid).SWCate2 != SWCate.MAIN_PACKAGE &&
+            List<InstallItem> tmpItems = installItemList.FindAll(i => itemInfoList.Find(l => l.Guid == i.Guid).SWCate2 != SWCate.Driver &&
                                                                       itemInfoList.Find(l => l.Guid == i.Guid).MediaType == "SM2");
 
             foreach (InstallItem item in tmpItems)
@@ -1706,7 +1706,7 @@ namespace SU3.Data
         public List<AppDisplayName> getAppDisplayNameList()
         {
             Log.Verbose("Enter DataSourceManager::getAppDisplayNameList");
-            List<ItemInfo> list = itemInfoList.FindAll(i => installItemList.Exists(l => l.Guid == i.Guid) && i.SWCate2 != SWCate.MAIN_PACKAGE);
+            List<ItemInfo> list = itemInfoList.FindAll(i => installItemList.Exists(l => l.Guid == i.Guid) && i.SWCate2 != SWCate.Driver);
             checkVerifyResult(list);
             checkCondition(list);
             foreach (ItemInfo item in list)
@@ -1715,7 +1715,7 @@ namespace SU3.Data
             }
             makeInstallItemList();
             SaveItemDB();
-            List<InstallItem> tmpItems = installItemList.FindAll(i => itemInfoList.Find(l => l.Guid == i.Guid).SWCate2 != SWCate.MAIN_PACKAGE &&
+            List<InstallItem> tmpItems = installItemList.FindAll(i => itemInfoList.Find(l => l.Guid == i.Guid).SWCate2 != SWCate.Driver &&
                                                                       itemInfoList.Find(l => l.Guid == i.Guid).MediaType == "SM2");
 
             foreach (InstallItem item in tmpItems)
@@ -1745,7 +1745,7 @@ namespace SU3.Data
         {
             Log.Verbose("Enter DataSourceManager::getDriverDownloadList");
             
-            List<ItemInfo> list = itemInfoList.FindAll(i => i.DataSourceType == DataSourceType.HDM && i.SWCate2 != SWCate.APP_PACKIGE && i.ItemType.ToUpper() != "INFORMATION" && i.ItemType.ToUpper() != "HARDWARE");
+            List<ItemInfo> list = itemInfoList.FindAll(i => i.DataSourceType == DataSourceType.HDM && i.SWCate2 != SWCate.App && i.ItemType.ToUpper() != "INFORMATION" && i.ItemType.ToUpper() != "HARDWARE");
             List<DriverDisplayName> dList = new List<DriverDisplayName>();
 
             foreach (ItemInfo item in list)
@@ -1776,7 +1776,7 @@ namespace SU3.Data
         public List<DriverDisplayName> getDriverDisplayNameList()
         {
             Log.Verbose("Enter DataSourceManager::getDriverDisplayNameList");
-            List<ItemInfo> list = itemInfoList.FindAll(e => e.SWCate2 == SWCate.MAIN_PACKAGE);
+            List<ItemInfo> list = itemInfoList.FindAll(e => e.SWCate2 == SWCate.Driver);
             checkVerifyResult(list);
             checkCondition(list);
             foreach (ItemInfo item in list)
@@ -1827,30 +1827,30 @@ namespace SU3.Data
             {
                 if (vr == SU3.Utils.VerifyResult.NOT_INSTALLED)
                 {                    
-                    return InstallResultType.NewVersion;                   
+                    return InstallResultType.INSTALL_AVAILABLE;                   
                 }
                 else
                 {
-                    return InstallResultType.CanUpdate;
+                    return InstallResultType.UPDATE_AVAILABLE;
                 }
             }
             else if (cr == ConditionResult.CONDITION_ALREADY_DONE)
             {
-                return InstallResultType.InstalledRecent;
+                return InstallResultType.INSTALLED;
             }
             else if(cr == ConditionResult.UNKNOWN)
             {
                 if (vr == VerifyResult.NOT_SUPPORTED)
                 {
-                    return InstallResultType.UnableToCheck;
+                    return InstallResultType.NOT_SUPPORTED;
                 }
-                else if (vr == VerifyResult.NOT_INSTALLED || (category == SWCate.MAIN_PACKAGE && vr == VerifyResult.LOWER_VERSION_INSTALLED))
+                else if (vr == VerifyResult.NOT_INSTALLED || (category == SWCate.Driver && vr == VerifyResult.LOWER_VERSION_INSTALLED))
                 {
-                    return InstallResultType.NewVersion;
+                    return InstallResultType.INSTALL_AVAILABLE;
                 }
                 else
                 {
-                    return InstallResultType.InstalledRecent;
+                    return InstallResultType.INSTALLED;
                 }
             }
             else if(cr == ConditionResult.CONDITION_NOT_AVAILABLE)
@@ -1861,26 +1861,26 @@ namespace SU3.Data
                 {
                     if (vr == VerifyResult.CURRENT_VERSION_INSTALLED || vr == VerifyResult.UPPER_VERSION_INSTALLED)
                     {
-                        return InstallResultType.InstalledRecent;
+                        return InstallResultType.INSTALLED;
                     }
                     else if (vr == VerifyResult.LOWER_VERSION_INSTALLED)
                     {
-                        if (category != SWCate.MAIN_PACKAGE)
+                        if (category != SWCate.Driver)
                         {
-                            return InstallResultType.InstalledRecent;
+                            return InstallResultType.INSTALLED;
                         }
                         else
                         {
-                            return InstallResultType.NewVersion;
+                            return InstallResultType.INSTALL_AVAILABLE;
                         }
                     }
                 }
 
-                return InstallResultType.UnableToCheck;
+                return InstallResultType.NOT_SUPPORTED;
             }
             else
             {
-                return InstallResultType.UnableToCheck;
+                return InstallResultType.NOT_SUPPORTED;
             }
         }
 
@@ -1952,7 +1952,7 @@ namespace SU3.Data
                 {
                     return i.VerifyAttribute;
                 }
-                else if (i.status.VerifyResult == VerifyResult.LOWER_VERSION_INSTALLED && i.SWCate2 == SWCate.MAIN_PACKAGE)
+                else if (i.status.VerifyResult == VerifyResult.LOWER_VERSION_INSTALLED && i.SWCate2 == SWCate.Driver)
                 {
                     return i.VerifyAttribute;
                 }
@@ -1996,7 +1996,7 @@ namespace SU3.Data
 
         public List<InstallItem> makeInstallItemList(List<ItemInfo> list)
         {
-            List<InstallItem> dList = list.Select(i => new InstallItem(InstallStage.None, InstallStatus.UNKNOWN, i.Guid, i.status.VerifyResult, i.status.ConditionResult, i.CISCode, i.AutoInstall) 
+            List<InstallItem> dList = list.Select(i => new InstallItem(InstallStage.Start, InstallStatus.Ready, i.Guid, i.status.VerifyResult, i.status.ConditionResult, i.CISCode, i.AutoInstall) 
             { 
                 Category = i.SWCate2
             }).ToList();
@@ -2008,8 +2008,8 @@ namespace SU3.Data
         {
             InstallItem dList = new InstallItem()
             {
-                Stage = InstallStage.None,
-                Status = InstallStatus.UNKNOWN,
+                Stage = InstallStage.Start,
+                Status = InstallStatus.Ready,
                 Guid = itemInfo.Guid,
                 VR = itemInfo.status.VerifyResult,
                 CR = itemInfo.status.ConditionResult,
@@ -2210,7 +2210,7 @@ namespace SU3.Data
                 {
                     ItemInfo item = itemInfoList.Find(i => i.Guid == info.Guid);
                     // Retry is turned off for items that are already up to date.
-                    if (getStatusName(item, item.getVerifyResult(), item.getUpdateResult()) == InstallResultType.InstalledRecent)
+                    if (getStatusName(item, item.getVerifyResult(), item.getUpdateResult()) == InstallResultType.INSTALLED)
                     {
                         info.Retry = false;
                     }

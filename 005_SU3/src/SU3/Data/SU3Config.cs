@@ -659,7 +659,7 @@ namespace SU3.Data
                 {
                     // A deserializer that returns null leaves _config null, and the null check
                     // below then throws and falls into the default path.
-                    _config = JsonConverter<SU3Config>.Instance.Deserialize(str);
+                    _config = SU3.CommonInterface.JsonConverter<SU3Config>.Instance.Deserialize(str);
                     if (_config.LogConfig != null)
                     {
                         _loadLogConfig = true;
@@ -777,7 +777,7 @@ namespace SU3.Data
 
                 if (str.Length > 0)
                 {
-                    _serviceConfig = JsonConverter<SU3Service>.Instance.Deserialize(str);
+                    _serviceConfig = SU3.CommonInterface.JsonConverter<SU3Service>.Instance.Deserialize(str);
                     if (_serviceConfig == null)
                     {
                         return false;

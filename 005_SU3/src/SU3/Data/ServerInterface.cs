@@ -16,7 +16,6 @@ using EngineLib.Data;
 using EngineLib.DownloadCenter;
 using CommonInterface;
 using SU3.CommonInterface;
-using SharmIpc;
 using Windows.Networking.Connectivity;
 using System.Text;
 using SU3.Utils;
@@ -733,8 +732,8 @@ namespace SU3.Data
             {
                 Log.Warning("Cannot get download SW list from server.(modelCode: " + modelCode + ", OS: " + os + ")");
                 Log.Verbose("Leave ServerInterface::GetDownloadSWListByModel");
-                retMessage.content = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.SERVER_CONNECTION_FAIL);
-                retMessage.status = IPCStatus.Failure;
+                retMessage.content = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.Network_Error);
+                retMessage.status = IPCStatus.Error;
                 return retMessage;
             }
 
@@ -759,14 +758,14 @@ namespace SU3.Data
                     DataSourceInformation dataSource = new DataSourceInformation(DataSourceType.HDM, resp.HDM.REV, false, xmlInfo);
 
                     downloadList = XMLManager.Instance.getItemInfo(dataSource, false).FindAll(i => !i.InstallType.Contains("SYSEXT"));
-                    DataSourceManager.Instance.checkFileSize(downloadList.FindAll(i => i.InstallFileSize == 0 && i.SWCate2 != SWCate.UPDATE));   // check ins_size == 0 to retreive size from server
+                    DataSourceManager.Instance.checkFileSize(downloadList.FindAll(i => i.InstallFileSize == 0 && i.SWCate2 != SWCate.UWA));   // check ins_size == 0 to retreive size from server
                 }
 
             }
 
             Log.Verbose("Leave ServerInterface::GetDownloadSWListByModel");
             retMessage.content = JsonConverter<List<ItemInfo>>.Instance.Serialize(downloadList);
-            retMessage.status = IPCStatus.Complete;
+            retMessage.status = IPCStatus.End;
             return retMessage;
         }
 
@@ -888,7 +887,7 @@ namespace SU3.Data
                             MultiLangDesc = DataSourceManager.Instance.AllItems.Find(i => i.VerifyPara1 == res.AppID).MultiLangDesc,
                             Thumbnail = DataSourceManager.Instance.AllItems.Find(i => i.VerifyPara1 == res.AppID).Thumbnail,
 
-                            SWCate2 = SWCate.UPDATE,
+                            SWCate2 = SWCate.UWA,
                             ItemType = "SOFTWARE",
                             MediaType = "SM2",
                             MediaSequence = 20000,

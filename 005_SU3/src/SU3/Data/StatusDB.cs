@@ -177,22 +177,22 @@ namespace SU3.Data
         /// </summary>
         public InstallStage GetItemInstallStage(string id)
         {
-            InstallStage stage;
+            InstallStage stage = default(InstallStage);
             var found = _db.Data.Any(d => d.Id == id) && Enum.TryParse(_db.Data.First(i => i.Id == id).Stage, out stage);
             if (found)
                 return stage;
             else
-                return InstallStage.Completed;
+                return InstallStage.End;
         }
 
         public InstallStatus GetItemInstallStatus(string id)
         {
-            InstallStatus status;
+            InstallStatus status = default(InstallStatus);
             var found = _db.Data.Any(d => d.Id == id) && Enum.TryParse(_db.Data.First(i => i.Id == id).Status, out status);
             if (found)
                 return status;
             else
-                return InstallStatus.Completed;
+                return InstallStatus.Done;
         }
 
         /// <summary>
@@ -219,11 +219,11 @@ namespace SU3.Data
             List<InstInfo> toRemoveList = new List<InstInfo>();
             // The candidates are copied first because RemoveItem changes _db.Data, and removing
             // while enumerating it would throw.
-            toRemoveList.AddRange(_db.Data.Where(i => ((i.Stage == InstallStage.Completed.ToString()) ||
-            (i.Stage == InstallStage.Failed.ToString())) && (
-            (i.Status == InstallStatus.Completed.ToString())
-            || (i.Status == InstallStatus.Failed.ToString())
-            || (i.Status == InstallStatus.DetectFailed.ToString()))));
+            toRemoveList.AddRange(_db.Data.Where(i => ((i.Stage == InstallStage.End.ToString()) ||
+            (i.Stage == InstallStage.End.ToString())) && (
+            (i.Status == InstallStatus.Done.ToString())
+            || (i.Status == InstallStatus.Error.ToString())
+            || (i.Status == InstallStatus.Error.ToString()))));
 
             foreach (var item in toRemoveList)
             {

@@ -145,7 +145,7 @@ namespace SU3.Download
                 }
                 else
                 {//DownloadFail
-                    item.Status = InstallStatus.Failed;
+                    item.Status = InstallStatus.Error;
                     // Any single failed download ends the whole bulk run. Both worker loops stop
                     // once this flag is cleared.
                     _isRunning = false;
@@ -166,7 +166,7 @@ namespace SU3.Download
             // PackageManager Setup
             _pkgMgr.Progress += new WorkerProgressEventHandler(delegate (InstallItemInfo item, int progress)
             {
-                DownloadItemStatusChanged?.Invoke(this, DownloadStage.Package, (item as DownloadItem));
+                DownloadItemStatusChanged?.Invoke(this, DownloadStage.Packaging, (item as DownloadItem));
             });
             // Raised once per item that reached the package stage, whether it succeeded or failed,
             // so the pending count drops here in either case.
@@ -176,7 +176,7 @@ namespace SU3.Download
                 _totalItemCount--;
                 if (result >= ErrorMessageType.Error)
                 {//PackageError
-                    item.Status = InstallStatus.Failed;
+                    item.Status = InstallStatus.Error;
                     DownloadCompleted?.Invoke(this, result);
                     lock (_lock)
                     {
@@ -345,7 +345,7 @@ namespace SU3.Download
                 var mtdNm = MethodBase.GetCurrentMethod().Name;
                 Log.Warning($"{classNm}>{mtdNm} : {ex.Message}");
                 Log.Verbose(ex.StackTrace);
-                return ErrorMessageType.CreateMaxlistFail;
+                return ErrorMessageType.Process_MakeXMLFail;
             }
 
             try
@@ -369,7 +369,7 @@ namespace SU3.Download
                 var mtdNm = MethodBase.GetCurrentMethod().Name;
                 Log.Warning($"{classNm}>{mtdNm} : {ex.Message}");
                 Log.Verbose(ex.StackTrace);
-                return ErrorMessageType.CreateThumbnail;
+                return ErrorMessageType.Process_MakePackageFail;
             }
 
             // WRITE Setup.exe
@@ -377,11 +377,11 @@ namespace SU3.Download
             {
                 // The installer folder is copied without overwrite, because DirectoryCopy passes
                 // false to CopyTo. The single files that follow are copied with overwrite.
-                DirectoryCopy(Path.Combine(SU3AssemblyInfo.AssemblyDirectory, "MediaInstaller"), Path.Combine(_targetPath, "MediaInstaller"), true);
-                File.Copy(Path.Combine(SU3AssemblyInfo.AssemblyDirectory, "SystemSoftware.exe"), Path.Combine(_targetPath, "SystemSoftware.exe"), true);
-                File.Copy(Path.Combine(SU3AssemblyInfo.AssemblyDirectory, "SystemSoftware.exe.config"), Path.Combine(_targetPath, "SystemSoftware.exe.config"), true);
-                File.Copy(Path.Combine(SU3AssemblyInfo.AssemblyDirectory, "Serilog.dll"), Path.Combine(_targetPath, "Serilog.dll"), true);
-                File.Copy(Path.Combine(SU3AssemblyInfo.AssemblyDirectory, "Serilog.Sinks.PersistentFile.dll"), Path.Combine(_targetPath, "Serilog.Sinks.PersistentFile.dll"), true);
+                DirectoryCopy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "MediaInstaller"), Path.Combine(_targetPath, "MediaInstaller"), true);
+                File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "SystemSoftware.exe"), Path.Combine(_targetPath, "SystemSoftware.exe"), true);
+                File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "SystemSoftware.exe.config"), Path.Combine(_targetPath, "SystemSoftware.exe.config"), true);
+                File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "Serilog.dll"), Path.Combine(_targetPath, "Serilog.dll"), true);
+                File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "Serilog.Sinks.PersistentFile.dll"), Path.Combine(_targetPath, "Serilog.Sinks.PersistentFile.dll"), true);
 
                 // Show the files in a Windows Explorer window.
                 string argument = "/select, " + string.Format("{0}", "\"" + Path.Combine(_targetPath, "SystemSoftware.exe") + "\"");
@@ -393,7 +393,7 @@ namespace SU3.Download
                 var mtdNm = MethodBase.GetCurrentMethod().Name;
                 Log.Warning($"{classNm}>{mtdNm} : {ex.Message}");
                 Log.Verbose(ex.StackTrace);
-                return ErrorMessageType.CopyExecutableFail;
+                return ErrorMessageType.Process_MakePackageFail;
             }
             return ErrorMessageType.Success;
         }

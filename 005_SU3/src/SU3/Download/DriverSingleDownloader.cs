@@ -94,7 +94,7 @@ namespace SU3.Download
                 var dlItem = item as DownloadItem;
                 if (result >= ErrorMessageType.Error)//DownloadError
                 {
-                    item.Status = InstallStatus.Failed;
+                    item.Status = InstallStatus.Error;
                     _downloader.CancelAsync();
                     _isRunning = false;
                     DownloadCompleted?.Invoke(_id, result);
@@ -103,7 +103,7 @@ namespace SU3.Download
                 {//DownloadSuccess
                     // A cancelled item counts as below Error. Its partial archive is deleted and
                     // the cancel result is reported.
-                    if (result == ErrorMessageType.ItemCancel)
+                    if (result == ErrorMessageType.Cancel)
                     {
                         try
                         {

@@ -59,7 +59,7 @@ namespace SU3.Download
                 var mtdNm = MethodBase.GetCurrentMethod().Name;
                 Log.Error($"{classNm}>{mtdNm} : {ex.Message}");
                 Log.Verbose(ex.StackTrace);
-                return ErrorMessageType.DeleteResourceFail;
+                return ErrorMessageType.Process_PackagingFail;
             }
         }
 
@@ -117,7 +117,7 @@ namespace SU3.Download
             }
             catch (Exception ex)
             {
-                WorkEnd?.Invoke(item, ErrorMessageType.CopyExecutableFail);
+                WorkEnd?.Invoke(item, ErrorMessageType.Process_MakePackageFail);
                 Log.Error($"Error RunAsync of PackageManager. (Msg : {ex.Message})");
             }
         }

@@ -7,6 +7,7 @@ namespace SU3.Information
         PATCH,
         SELFUPDATE,
         POLICY,
+        OEM,
     }
 
     public enum CheckType

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Windows.Storage;
 using Newtonsoft.Json;
 using SU3.Utils;
 

@@ -1,4 +1,3 @@
-using SU3.Core;
 using SU3.Data;
 using SU3.Install.Workers;
 using SU3.Information;
@@ -27,10 +26,6 @@ namespace SU3.Install
         {
         }
 
-        /// <summary>
-        /// The autoUpdate argument is never stored; AutoUpdate keeps its default until it is set
-        /// through the property.
-        /// </summary>
         public InstallItem(InstallStage stage, InstallStatus status, Guid guid, VerifyResult vr, ConditionResult cr, string cisCode, bool autoUpdate)
         {
             this.Stage = stage;
@@ -39,6 +34,7 @@ namespace SU3.Install
             this.VR = vr;
             this.CR = cr;
             this.CISCode = cisCode;
+            this.AutoUpdate = autoUpdate;
         }
 
         /// <summary>
@@ -53,7 +49,7 @@ namespace SU3.Install
         {
             // The code is rebuilt as CIS followed by REV, so CIS and REV above split it back at
             // index 11.
-            return new InstallItem(InstallStage.Inqueue, InstallStatus.Inqueue, dn.Guid, dn.CIS + dn.REV);
+            return new InstallItem(InstallStage.Start, InstallStatus.Ready, dn.Guid, dn.CIS + dn.REV);
         }
     }
 
@@ -159,12 +155,12 @@ namespace SU3.Install
             {
                 // Emergency items are internal markers and are never reported to the interface.
                 if (w.Stage != InstallStage.Emergency) BulkItemStatusChangedHandler(w);
-                if (f == ErrorMessageType.NoError)
+                if (f == ErrorMessageType.Success)
                 {
                     // A successful download moves the item to the unpack stage and wakes the
                     // install loop.
-                    w.Stage = InstallStage.EAIUnpack;
-                    w.Status = InstallStatus.Install;
+                    w.Stage = InstallStage.Process;
+                    w.Status = InstallStatus.InProgress;
 
                     instQ.Append(w as InstallItem);
                     waitInst.Set();
@@ -173,29 +169,29 @@ namespace SU3.Install
                 }
                 else if (f == ErrorMessageType.Item_AlreadyCurrent)
                 {
-                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                    InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.AlreadyCurrent);
+                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                    InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Done);
 
                     completeQ.Append(w as InstallItem);
                 }
                 else
                 {
-                    w.Status = InstallStatus.Failed;
+                    w.Status = InstallStatus.Error;
                     w.Percentage = (int)f;
 
                     // A connection timeout keeps the item at the download stage marked
                     // DelayToExecute so it can run again later, and drops every queued download,
                     // because the rest would hit the same network.
-                    if (f == ErrorMessageType.URLConnectTimeoutError)
+                    if (f == ErrorMessageType.Network_Error)
                     {
                         InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Download);
-                        InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.DelayToExecute);
+                        InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Retry);
                         downQ.Clear();
                     }
                     else
                     {
-                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                        InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Failed);
+                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                        InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Error);
                     }
                     completeQ.Append(w as InstallItem);
                 }
@@ -207,13 +203,13 @@ namespace SU3.Install
             install.WorkEnd += (w, f) => // Install Item
             {
                 if (w.Stage != InstallStage.Emergency) BulkItemStatusChangedHandler(w);
-                if (f == ErrorMessageType.NoError)
+                if (f == ErrorMessageType.Success)
                 {
                     InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), w.Status);
 
                     if (w.Status == InstallStatus.BulkInstalled || w.Status == InstallStatus.Downgraded)
                     {
-                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.EAIUnpack);
+                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Process);
                         completeQ.Append(w as InstallItem);
                         BulkItemStatusChangedHandler(w);
                     }
@@ -222,15 +218,15 @@ namespace SU3.Install
                         // Pauses three seconds before the item moves on to verification.
                         Thread.Sleep(3000);
 
-                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.EAIVerify);
+                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Verify);
                         verifyQ.Append(w as InstallItem);
                         waitVerify.Set();
                     }
                     else // Install Failed
                     {
-                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                        InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Failed);
-                        w.Status = InstallStatus.Failed;
+                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                        InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Error);
+                        w.Status = InstallStatus.Error;
                         w.Percentage = (int)f;
                         completeQ.Append(w as InstallItem);
                     }
@@ -244,9 +240,9 @@ namespace SU3.Install
                 }
                 else
                 {
-                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                    InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Failed);
-                    w.Status = InstallStatus.Failed;
+                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                    InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Error);
+                    w.Status = InstallStatus.Error;
                     w.Percentage = (int)f;
                     completeQ.Append(w as InstallItem);
                 }
@@ -260,14 +256,14 @@ namespace SU3.Install
                 // are stored as the item's Percentage.
                 if ((int)f < 100)
                 {
-                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.EAIHistory);
+                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.History);
                     historyQ.Append(w as InstallItem);
                     waitHistory.Set();
                     return;
                 }
-                InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Failed);
-                w.Status = InstallStatus.Failed;
+                InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), InstallStatus.Error);
+                w.Status = InstallStatus.Error;
                 w.Percentage = (int)f;
                 historyQ.Append(w as InstallItem);
                 waitHistory.Set();
@@ -281,7 +277,7 @@ namespace SU3.Install
                     completeQ.Append(w as InstallItem);
                     return;
                 }
-                w.Status = InstallStatus.Failed;
+                w.Status = InstallStatus.Error;
                 w.Percentage = (int)f;
                 completeQ.Append(w as InstallItem);
             };
@@ -310,8 +306,8 @@ namespace SU3.Install
                 }
                 else if (isResume == false)
                 {
-                    item.Stage = InstallStage.Inqueue;
-                    item.Status = InstallStatus.Install;
+                    item.Stage = InstallStage.Start;
+                    item.Status = InstallStatus.InProgress;
                 }
                 downQ.Append(item);
                 bulkWork.Add(item);
@@ -362,7 +358,7 @@ namespace SU3.Install
                 }
                 else
                 {
-                    w.Status = InstallStatus.Failed;
+                    w.Status = InstallStatus.Error;
                     w.Percentage = (int)f;
                     completeQ.Append(w as InstallItem);
                 }
@@ -387,14 +383,14 @@ namespace SU3.Install
                     }
                     else if (w.Status == InstallStatus.Reboot)
                     {
-                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.EAIVerify);
+                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Verify);
                         verifyQ.Append(w as InstallItem);
                         waitVerify.Set();
                     }
                     else
                     {
-                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                        w.Status = InstallStatus.Failed;
+                        InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                        w.Status = InstallStatus.Error;
                         w.Percentage = (int)f;
                         // A failed install is still sent to verification, keeping its Failed
                         // status through that loop.
@@ -404,8 +400,8 @@ namespace SU3.Install
                 }
                 else
                 {
-                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                    w.Status = InstallStatus.Failed;
+                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                    w.Status = InstallStatus.Error;
                     completeQ.Append(w as InstallItem);
                 }
                 waitHistory.Set();
@@ -417,13 +413,13 @@ namespace SU3.Install
                 InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), w.Status);
                 if ((int)f < 100)
                 {
-                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.EAIHistory);
+                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.History);
                     historyQ.Append(w as InstallItem);
                     waitHistory.Set();
                     return;
                 }
-                InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
-                w.Status = InstallStatus.Failed;
+                InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                w.Status = InstallStatus.Error;
                 w.Percentage = (int)f;
                 completeQ.Append(w as InstallItem);
             };
@@ -431,13 +427,13 @@ namespace SU3.Install
             history.WorkEnd += (w, f) => // Resume Write Log
             {
                 if (w.Stage != InstallStage.Emergency) BulkItemStatusChangedHandler(w);
-                InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.Complete);
+                InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
                 if ((int)f < 100)
                 {
                     completeQ.Append(w as InstallItem);
                     return;
                 }
-                w.Status = InstallStatus.Failed;
+                w.Status = InstallStatus.Error;
                 w.Percentage = (int)f;
                 completeQ.Append(w as InstallItem);
             };
@@ -499,7 +495,7 @@ namespace SU3.Install
             // just removed from the queue.
             if ((down as DownloadWorker).currentItemID == item.Guid)
             {
-                ((down as DownloadWorker).CancelAsync());
+                (down as DownloadWorker).CancelAsync();
             }
             else
             {
@@ -540,8 +536,8 @@ namespace SU3.Install
                     _workingDownload = true;
                     // Items resumed at a later stage keep that stage; the download worker only
                     // downloads items in the Download stage.
-                    item.Stage = item.Stage == InstallStage.Inqueue ? InstallStage.Download : item.Stage;
-                    item.Status = item.Stage == InstallStage.Inqueue ? InstallStatus.Inqueue : item.Status;
+                    item.Status = item.Stage == InstallStage.Start ? InstallStatus.Ready : item.Status;
+                    item.Stage = item.Stage == InstallStage.Start ? InstallStage.Download : item.Stage;
 
                     await down.RunAsync(item);
 
@@ -563,9 +559,9 @@ namespace SU3.Install
                     if (DataSourceManager.Instance.NeedReboot) break;
 
                     _workingInstall = true;
-                    item.Stage = InstallStage.EAIUnpack;
-                    item.Status = InstallStatus.Inqueue;
-                    InstallStatusDB.Instance.SetInstallStage(item.Guid.ToString(), InstallStage.EAIUnpack);
+                    item.Stage = InstallStage.Process;
+                    item.Status = InstallStatus.Ready;
+                    InstallStatusDB.Instance.SetInstallStage(item.Guid.ToString(), InstallStage.Process);
 
                     await install.RunAsync(item);
 
@@ -587,8 +583,8 @@ namespace SU3.Install
                     if (DataSourceManager.Instance.NeedReboot) break;
 
                     _workingVerify = true;
-                    item.Stage = InstallStage.EAIVerify;
-                    item.Status = item.Status == InstallStatus.Failed ? InstallStatus.Failed : InstallStatus.Inqueue;
+                    item.Stage = InstallStage.Verify;
+                    item.Status = item.Status == InstallStatus.Error ? InstallStatus.Error : InstallStatus.Ready;
 
                     await verify.RunAsync(item);
 
@@ -610,8 +606,8 @@ namespace SU3.Install
                     if (DataSourceManager.Instance.NeedReboot) break;
 
                     _workingHistory = true;
-                    item.Stage = InstallStage.EAIHistory;
-                    item.Status = item.Status == InstallStatus.Failed || item.Status == InstallStatus.AlreadyCurrent ? item.Status : InstallStatus.Inqueue;
+                    item.Stage = InstallStage.History;
+                    item.Status = item.Status == InstallStatus.Error || item.Status == InstallStatus.Done ? item.Status : InstallStatus.Ready;
 
                     await history.RunAsync(item);
 

@@ -55,7 +55,7 @@ namespace SU3.Managers
                     ret = true;
                 };
 
-                Task.Run(async () =>
+                System.Threading.Tasks.Task.Run(async () =>
                 {
                     await downloader.DownloadFileAsync(url, targetPath);
                 }).GetAwaiter().GetResult();
@@ -81,14 +81,14 @@ namespace SU3.Managers
 
                     ErrorMessageType md5Result = Task<ErrorMessageType>.Factory.StartNew(() => SU3FileUtils.CheckFileIntegrity(svrFileName, targetPath)).Result;
 
-                    if (md5Result != ErrorMessageType.OK)
+                    if (md5Result != ErrorMessageType.Success)
                     {
                         return false;
                     }
 
                     ErrorMessageType unzipResult = SU3FileUtils.Unzip(targetPath, Path.Combine(System.IO.Path.GetDirectoryName(targetPath), "SelfUpdate"));
                     
-                    if (unzipResult != ErrorMessageType.OK)
+                    if (unzipResult != ErrorMessageType.Success)
                     {
                         return false;
                     }

@@ -325,7 +325,7 @@ namespace SU3.Managers
                         CurrentVersion = n.Element("VerifyAttribute").Value,
                         MultiLangTitle = getCurrentLangValue(systemInfo.Language, n.Element("MultiLangDisplayName")),
                         MultiLangDesc = getCurrentLangValue(systemInfo.Language, n.Element("DDesc")),
-                        SWCate2 = n.Element("SWCate2") == null ? SWCate.APPLICATION : n.Element("SWCate2").Value == "Driver" ? SWCate.DRIVER : n.Element("MediaType").Value == "SM2" ? SWCate.SM : SWCate.APPLICATION,
+                        SWCate2 = n.Element("SWCate2") == null ? SWCate.APPLICATION : n.Element("SWCate2").Value == "Driver" ? SWCate.Driver : n.Element("MediaType").Value == "SM2" ? SWCate.App : SWCate.APPLICATION,
                         Keyword = (n.Element("SWCate2") != null && n.Element("SWCate2").Value == "Driver") ? n.Element("Keyword2") != null ? n.Element("Keyword2").Value : "Driver" : "App",
                         Thumbnail = n.Element("Thumbnail") == null ? "" : n.Element("Thumbnail").Value,
                         Screenshot1 = n.Element("Screenshot1") == null ? "" : n.Element("Screenshot1").Value,

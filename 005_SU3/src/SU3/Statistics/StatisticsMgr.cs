@@ -26,7 +26,7 @@ namespace SU3.Statistics
         
         private static int TimerInterval = 1000 * 60 * 30; // 30m
 
-        private EngineStatus _engineStatus = EngineStatus.Stopped;
+        private EngineStatus _engineStatus = EngineStatus.IDLE;
 
         private StatisticsMgr()
         {
@@ -94,7 +94,7 @@ namespace SU3.Statistics
 
             if ((DateTime.Now.Subtract(ConfigManager.Instance.LastStatGatherTime)).TotalSeconds >= (24 * 60 * 60)) {
                 GetTimeServerInfo();
-                if (_engineStatus != EngineStatus.Started && ConfigManager.Instance.MediaInfo == null && _ntpTimeSpan.HasValue) {
+                if (_engineStatus != EngineStatus.BUSY && ConfigManager.Instance.MediaInfo == null && _ntpTimeSpan.HasValue) {
                     stat = BuildStatistics().GetAwaiter().GetResult();
                
                     if (stat == null) return;
@@ -240,7 +240,7 @@ namespace SU3.Statistics
 
                 bool install = false;
 
-                if (inf.status.ConditionResult != ConditionResult.CONDITION_ITEM_CHECK_PASS) {
+                if (inf.status.ConditionResult != ConditionResult.UNKNOWN) {
                     if (inf.status.ConditionResult == ConditionResult.CONDITION_ALREADY_DONE) {
                         install = true;
                     } else {

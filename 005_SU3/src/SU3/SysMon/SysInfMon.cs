@@ -88,8 +88,15 @@ namespace SU3.SysMon
             }
 
             // The watcher is set up even if the first scan failed, so later changes are still
-            // seen.
-            _watcher.Path = MonPath;
+            // seen. Without the INF folder there is nothing to watch.
+            try
+            {
+                _watcher.Path = MonPath;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
             _watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
 
             _watcher.Changed += new FileSystemEventHandler(OnChanged);

@@ -254,7 +254,7 @@ namespace SU3.Utils
             httpReq.AllowAutoRedirect = true;
             dinf.Cancelled = false;
             dinf.Finished = false;
-            dinf.ErrorCode = ErrorMessageType.ERROR_SUCCESS;
+            dinf.ErrorCode = ErrorMessageType.Success;
             dinf.Result = false;
 
             if (File.Exists(_targetPath) == true)
@@ -274,11 +274,11 @@ namespace SU3.Utils
             try
             {
                 HttpWebResponse resp = (HttpWebResponse)httpReq.GetResponse();
-                dinf.ErrorCode = ErrorMessageType.ERROR_SUCCESS;
+                dinf.ErrorCode = ErrorMessageType.Success;
                 if (resp.StatusCode != HttpStatusCode.OK && resp.StatusCode != HttpStatusCode.PartialContent)
                 {
                     dinf.Result = false;
-                    dinf.ErrorCode = ErrorMessageType.ERROR_NETWORK_DOWNLOAD_HTTP_RESPONSE_CODE_ERROR;
+                    dinf.ErrorCode = ErrorMessageType.Network_DownloadFail;
                     Log.Warning("HTTP Response Code: " + string.Format("{0}", dinf.ErrorCode) +  "(" + _url + ")");
                     Log.Verbose("Leave FileDownloader::DownloadFileAsync");
                     return dinf;
@@ -314,7 +314,7 @@ namespace SU3.Utils
                         if (_ct != default(CancellationToken) && _ct.IsCancellationRequested == true)    // User cancelled
                         {
                             dinf.Cancelled = true;
-                            dinf.ErrorCode = ErrorMessageType.ERROR_NETWORK_DOWNLOAD_CANCELLED;
+                            dinf.ErrorCode = ErrorMessageType.Cancel;
                             break;
                         }
 
@@ -343,13 +343,13 @@ namespace SU3.Utils
                             dpi.Ratio = 100;
                             dinf.Finished = true;
                             dinf.Result = true;
-                            dinf.ErrorCode = ErrorMessageType.ERROR_SUCCESS;
+                            dinf.ErrorCode = ErrorMessageType.Success;
                         }
                         else
                         {
                             dinf.Finished = false;
                             dinf.Result = false;
-                            dinf.ErrorCode = ErrorMessageType.ERROR_NETWORK_DOWNLOAD_PARIAL_COMPLETED;
+                            dinf.ErrorCode = ErrorMessageType.Network_DownloadFileSizeWrong;
                             Log.Warning(string.Format("Not enough data: Received({0})/Total({1}),({2})", dpi.Processed, _contentLength, _url));
                         }
                     }
@@ -366,7 +366,7 @@ namespace SU3.Utils
                 // loop treats it as a retryable failure.
                 dinf.Finished = false;
                 dinf.Result = false;
-                dinf.ErrorCode = ErrorMessageType.ERROR_NETWORK_UNABLE_CONNECT;
+                dinf.ErrorCode = ErrorMessageType.Network_Error;
                 var className = System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name;
                 var methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
 

@@ -10,7 +10,6 @@ using System.Threading;
 using EngineLib.Utils;
 using SU3.Data;
 using SU3.Information;
-using SU3.Action.Downloader;
 
 namespace SU3.Utils
 {
@@ -32,7 +31,7 @@ namespace SU3.Utils
         public static ErrorMessageType CheckFileIntegrity(string svrFileName, string targetFile, CancellationToken ct = new CancellationToken())
         {
             FileInfo fileInfo = new FileInfo(targetFile);
-            ErrorMessageType retVal = ErrorMessageType.SU_SUCCESS;
+            ErrorMessageType retVal = ErrorMessageType.Success;
 
             Log.Verbose("Enter SU3FileUtiles::CheckFileIntegrity");
             
@@ -40,7 +39,7 @@ namespace SU3.Utils
             {
                 Log.Warning("File not found: " + targetFile);
                 Log.Verbose("Leave SU3FileUtiles::CheckFileIntegrity");
-                return ErrorMessageType.SU_NO_WORK_FILE_NOT_FOUND;
+                return ErrorMessageType.Process_NoInstallFile;
             }
 
             Log.Information("CheckFileIntegrity : {0}", targetFile);
@@ -59,23 +58,23 @@ namespace SU3.Utils
                 if(string.IsNullOrEmpty(fileCRC))
                 {
                     Log.Warning("File hash is null: {0}", targetFile);
-                    retVal = ErrorMessageType.SU_NO_WORK_FILE_NOT_FOUND;
+                    retVal = ErrorMessageType.Process_NoInstallFile;
                 }
                 else if (string.IsNullOrEmpty(serverCRC))
                 {
                     Log.Warning("Server hash is null: {0}", targetFile);
-                    retVal = ErrorMessageType.SU_SERVER_FILE_INVALID_FILE_CRC;
+                    retVal = ErrorMessageType.Network_ServerCRCEmpty;
                 }
                 else if(fileCRC.Trim() != serverCRC.Trim())
                 {
                     Log.Warning("File hash does not match with server hash.: {0}", targetFile);
-                    retVal = ErrorMessageType.SU_INTEGRITY_MISMATCH;
+                    retVal = ErrorMessageType.Network_CRCNotMatch;
                 }
                 stream.Close();
             }
             #endregion
 
-            if (retVal != ErrorMessageType.SU_SUCCESS)
+            if (retVal != ErrorMessageType.Success)
             {
                 Log.Warning("Invalid file CRC: " + svrFileName + ", Local: " + targetFile);
             }
@@ -134,12 +133,12 @@ namespace SU3.Utils
         /// </summary>
         public static ErrorMessageType Unzip(string zipFilePath, string destDir, CancellationToken ct = new CancellationToken())
         {
-            ErrorMessageType retVal = ErrorMessageType.SU_SUCCESS;
+            ErrorMessageType retVal = ErrorMessageType.Success;
             ZipArchive archive = null;
 
             if (false == File.Exists(zipFilePath))
             {
-                return ErrorMessageType.SU_NO_WORK_FILE_NOT_FOUND;
+                return ErrorMessageType.Process_NoInstallFile;
             }
 
             try
@@ -160,7 +159,7 @@ namespace SU3.Utils
                 if (!Path.GetExtension(zipFilePath).ToUpper().EndsWith("ZIP"))
                 {
                     File.Move(zipFilePath, Path.Combine(destDir, Path.GetFileName(zipFilePath)));
-                    return ErrorMessageType.SU_SUCCESS;
+                    return ErrorMessageType.Success;
                 }
 
                 using (archive = ZipFile.OpenRead(zipFilePath))
@@ -174,7 +173,7 @@ namespace SU3.Utils
                         // cancel stay on disk.
                         if (ct.IsCancellationRequested)
                         {
-                            retVal = ErrorMessageType.SU_WORK_INSTALL_CANCELED;
+                            retVal = ErrorMessageType.Cancel;
                             break;
                         }
 
@@ -195,7 +194,7 @@ namespace SU3.Utils
                         }
                         // This resets the result after every entry, so only a cancel that breaks
                         // the loop leaves SU_WORK_INSTALL_CANCELED.
-                        retVal = ErrorMessageType.SU_SUCCESS;
+                        retVal = ErrorMessageType.Success;
                     }
 
                     archive.Dispose();
@@ -210,7 +209,7 @@ namespace SU3.Utils
                 var className = MethodBase.GetCurrentMethod().ReflectedType.Name;
                 var methodName = MethodBase.GetCurrentMethod().Name;
                 Log.Warning(className + ">" + methodName + " : " + ex.Message);
-                retVal = ErrorMessageType.SU_WORK_UNZIP_FAILED;
+                retVal = ErrorMessageType.Process_CompressedFail;
             }
             finally
             {

@@ -1,4 +1,5 @@
 using System;
+using SU3.Data;
 
 namespace SU3.Utils
 {

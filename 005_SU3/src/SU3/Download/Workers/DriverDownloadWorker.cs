@@ -64,7 +64,7 @@ namespace SU3.Download.Workers
                 ii = SU3.Data.DataSourceManager.Instance.getItemInfo(item.Guid);
                 if (ii == null)
                 {
-                    WorkEnd?.Invoke(item, ErrorMessageType.DDRV_FILE_NOT_FOUND);
+                    WorkEnd?.Invoke(item, ErrorMessageType.Process_NoInstallFile);
                     return;
                 }
             }
@@ -74,7 +74,7 @@ namespace SU3.Download.Workers
                 // folder is created or download started.
                 if (_targetDB.Any(e => e.CIS == item.CIS && e.REV == item.Rev) == false)
                 {
-                    WorkEnd?.Invoke(item, ErrorMessageType.DDRV_FILE_NOT_FOUND);
+                    WorkEnd?.Invoke(item, ErrorMessageType.Process_NoInstallFile);
                     return;
                 }
                 ii = _targetDB.First(e => e.CIS == item.CIS && e.REV == item.Rev);
@@ -99,7 +99,7 @@ namespace SU3.Download.Workers
             downloader.ProgressChanged += (FileDownloader d, WebDownloadProgress p) =>
             {
                 DownloadItem di = d.Content as DownloadItem;
-                di.Status = InstallStatus.STATUS_DOWNLOADING;
+                di.Status = InstallStatus.InProgress;
 
                 if (di.Percentage != p.Ratio)
                 {
@@ -114,7 +114,7 @@ namespace SU3.Download.Workers
             {
                 DownloadItem di = d.Content as DownloadItem;
                 di.Status = r.Cancelled == true ?
-                            InstallStatus.STATUS_STOP : (r.Result == false ? InstallStatus.STATUS_ERROR : InstallStatus.STATUS_DONE);
+                            InstallStatus.Cancel : (r.Result == false ? InstallStatus.Error : InstallStatus.Done);
 
                 // The progress bar is set to 100 for every outcome, including error and stop,
                 // before WorkEnd is raised.
@@ -122,8 +122,8 @@ namespace SU3.Download.Workers
                 WorkEnd?.Invoke(di, r.ErrorCode);
             };
 
-            item.Stage = InstallStage.STAGE_DOWNLOAD;
-            item.Status = InstallStatus.STATUS_DOWNLOADING;
+            item.Stage = InstallStage.Process;
+            item.Status = InstallStatus.InProgress;
             await downloader.DownloadFileAsync(item.FURL, item.LocalCompressFileInfo.FullName);
         }
 

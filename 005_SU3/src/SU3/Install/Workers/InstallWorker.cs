@@ -40,7 +40,7 @@ namespace SU3.Install.Workers
 
             if (processItem == null)
             {
-                SendWorkEnd(item, ErrorMessageType.ERROR_PROCESS_CREATE_FAIL);
+                SendWorkEnd(item, ErrorMessageType.Process_Error);
                 return;
             }
             // The step recorded on the item is copied onto the process item, so AddCmd and Install
@@ -66,8 +66,8 @@ namespace SU3.Install.Workers
 
             var unzipDir = Path.Combine(dataDir, item.Guid.ToString());
 
-            item.Stage = InstallStage.STAGE_DOWNLOAD;
-            item.Status = InstallStatus.PROCESS_NOW;
+            item.Stage = InstallStage.Process;
+            item.Status = InstallStatus.InProgress;
             Progress?.Invoke(item, 0);
 
             ErrorMessageType ret;
@@ -94,52 +94,52 @@ namespace SU3.Install.Workers
                 // Integrity is checked before unzipping, so a damaged download fails here with the
                 // check's own error code instead of part-way through the install.
                 ret = SU3FileUtils.CheckFileIntegrity(fileInfo.Name, zipInfo.FullName, default(CancellationToken));
-                if (ret != ErrorMessageType.ERROR_SUCCESS)
+                if (ret != ErrorMessageType.Success)
                 {
-                    item.Status = InstallStatus.PROCESS_FAIL;
+                    item.Status = InstallStatus.Error;
                     SendWorkEnd(item, ret);
                     return;
                 }
 
                 ret = SU3FileUtils.Unzip(zipInfo.FullName, unzipDir, default(CancellationToken));
-                if (ret != ErrorMessageType.ERROR_SUCCESS)
+                if (ret != ErrorMessageType.Success)
                 {
-                    item.Status = InstallStatus.PROCESS_FAIL;
+                    item.Status = InstallStatus.Error;
                     SendWorkEnd(item, ret);
                     return;
                 }
             }
 
             ret = handler.AddCmd(processItem);
-            if (ret == ErrorMessageType.ERROR_SUCCESS)
+            if (ret == ErrorMessageType.Success)
             {
                 // The last argument tells Install whether the package came as a ZIP, judged the
                 // same way as the stored package name above.
                 ret = handler.Install(processItem, unzipDir, fileInfo.Extension.ToUpper().EndsWith("ZIP"));
-                if (ret == ErrorMessageType.ERROR_SUCCESS)
+                if (ret == ErrorMessageType.Success)
                 {
                     // A successful install still ends in REBOOT_NEEDED when the handler reports
                     // that a restart is required.
                     if (handler.NeedToReboot == false)
                     {
-                        item.Status = InstallStatus.PROCESS_SUCCESS;
+                        item.Status = InstallStatus.Reboot;
                     }
                     else
                     {
-                        item.Status = InstallStatus.REBOOT_NEEDED;
+                        item.Status = InstallStatus.BulkInstalled;
                     }
                 }
-                else if (ret == ErrorMessageType.ERROR_CANCELED)
+                else if (ret == ErrorMessageType.Cancel)
                 {
                     // A cancelled install resets the status to NONE rather than PROCESS_FAIL.
-                    item.Status = InstallStatus.NONE;
+                    item.Status = InstallStatus.Cancel;
                     SendWorkEnd(item, ret);
                     return;
                 }
                 else
                 {
                     Log.Information("Error : Run - Install()");
-                    item.Status = InstallStatus.PROCESS_FAIL;
+                    item.Status = InstallStatus.Error;
                     SendWorkEnd(item, ret);
                     return;
                 }
@@ -147,7 +147,7 @@ namespace SU3.Install.Workers
             else
             {
                 Log.Information("Error : Run - AddCmd()");
-                item.Status = InstallStatus.PROCESS_FAIL;
+                item.Status = InstallStatus.Error;
                 SendWorkEnd(item, ret);
                 return;
             }
@@ -166,9 +166,9 @@ namespace SU3.Install.Workers
             {
                 InstallItem item = installItem as InstallItem;
 
-                if (item.Stage != InstallStage.STAGE_DOWNLOAD)
+                if (item.Stage != InstallStage.Process)
                 {
-                    WorkEnd?.Invoke(item, ErrorMessageType.ERROR_SUCCESS);
+                    WorkEnd?.Invoke(item, ErrorMessageType.Success);
                     return;
                 }
 
@@ -178,41 +178,41 @@ namespace SU3.Install.Workers
 
                 if (processItem == null)
                 {
-                    WorkEnd?.Invoke(item, ErrorMessageType.ERROR_PROCESS_CREATE_FAIL);
+                    WorkEnd?.Invoke(item, ErrorMessageType.Process_Error);
                     return;
                 }
                 processItem.ProcessStep = item.ProcessStep;
 
                 var dataDir = ConfigManager.Instance.DataDir;
-                item.Stage = InstallStage.STAGE_DOWNLOAD;
-                item.Status = InstallStatus.PROCESS_NOW;
+                item.Stage = InstallStage.Process;
+                item.Status = InstallStatus.InProgress;
                 Progress?.Invoke(item, 0);
 
                 // Status is set to fail in advance, so every path that leaves without success
                 // reports a failure.
-                item.Status = InstallStatus.PROCESS_FAIL;
+                item.Status = InstallStatus.Error;
 
                 ErrorMessageType ret = handler.AddCmd(processItem);
-                if (ret == ErrorMessageType.ERROR_SUCCESS)
+                if (ret == ErrorMessageType.Success)
                 {
                     // Media content is always passed as unpacked (true), whatever the package
                     // type.
                     ret = handler.Install(processItem, processItem.installPath, true);
-                    if (ret == ErrorMessageType.ERROR_SUCCESS)
+                    if (ret == ErrorMessageType.Success)
                     {
                         if (handler.NeedToReboot == false)
                         {
-                            item.Status = InstallStatus.PROCESS_SUCCESS;
+                            item.Status = InstallStatus.Reboot;
                         }
                         else
                         {
-                            item.Status = InstallStatus.REBOOT_NEEDED;
+                            item.Status = InstallStatus.BulkInstalled;
                         }
                     }
                     else
                     {
                         Log.Information("Error : Run - Install()");
-                        item.Status = InstallStatus.PROCESS_FAIL;
+                        item.Status = InstallStatus.Error;
                         WorkEnd?.Invoke(item, ret);
                         return;
                     }
@@ -220,12 +220,12 @@ namespace SU3.Install.Workers
                 else
                 {
                     Log.Information("Error : Run - AddCmd()");
-                    item.Status = InstallStatus.PROCESS_FAIL;
+                    item.Status = InstallStatus.Error;
                     WorkEnd?.Invoke(item, ret);
                     return;
                 }
 
-                WorkEnd?.Invoke(item, ErrorMessageType.ERROR_SUCCESS);
+                WorkEnd?.Invoke(item, ErrorMessageType.Success);
             }
             catch (Exception ex)
             {
@@ -241,9 +241,9 @@ namespace SU3.Install.Workers
         {
             InstallItem item = itemInfo as InstallItem;
 
-            if (item.Stage != InstallStage.STAGE_DOWNLOAD)
+            if (item.Stage != InstallStage.Process)
             {
-                WorkEnd?.Invoke(item, ErrorMessageType.ERROR_SUCCESS);
+                WorkEnd?.Invoke(item, ErrorMessageType.Success);
                 return;
             }
 

@@ -26,9 +26,9 @@ namespace SU3.Install.Workers
             InstallItem item = itemInfo as InstallItem;
 
             // Items at STAGE_PROCESS skip verification and are reported as success.
-            if (item.Stage == InstallStage.STAGE_PROCESS)
+            if (item.Stage == InstallStage.Process)
             {
-                WorkEnd?.Invoke(item, ErrorMessageType.ERROR_SUCCESS);
+                WorkEnd?.Invoke(item, ErrorMessageType.Success);
                 return;
             }
             var vrItempath = Path.Combine(ConfigManager.Instance.DataDir, item.Guid.ToString());
@@ -36,7 +36,7 @@ namespace SU3.Install.Workers
             // A failed install is passed on without verifying. The error code is read back from
             // Percentage, which therefore holds an ErrorMessageType value when the status is
             // PROCESS_FAIL.
-            if (itemInfo.Status == InstallStatus.PROCESS_FAIL)
+            if (itemInfo.Status == InstallStatus.Error)
             {
                 WorkEnd.Invoke(item, (ErrorMessageType)itemInfo.Percentage);
 
@@ -51,8 +51,8 @@ namespace SU3.Install.Workers
 
             iteminfo.Guid = item.Guid;
 
-            item.Stage = InstallStage.STAGE_VERIFY;
-            item.Status = InstallStatus.PROCESS_NOW;
+            item.Stage = InstallStage.Verify;
+            item.Status = InstallStatus.InProgress;
             Progress?.Invoke(item, 0);
 
             string crtVersion = wrItem.CurrentVersion;
@@ -67,8 +67,8 @@ namespace SU3.Install.Workers
                 ptHandler.GetResult(wrItem);
             Log.Information("{0} Verify Result : {1}", item.Guid, item.VR);
 
-            iteminfo.Status = InstallStatus.PROCESS_SUCCESS;
-            WorkEnd?.Invoke(item, ErrorMessageType.ERROR_SUCCESS);
+            iteminfo.Status = InstallStatus.Reboot;
+            WorkEnd?.Invoke(item, ErrorMessageType.Success);
         }
     }
 }

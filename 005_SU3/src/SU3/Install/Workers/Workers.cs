@@ -33,7 +33,7 @@ namespace SU3.Install.Workers
             // lets resumed items move on.
             if (info.Stage != InstallStage.Download)
             {
-                WorkEnd?.Invoke(info, ErrorMessageType.NoError);
+                WorkEnd?.Invoke(info, ErrorMessageType.Success);
                 return;
             }
 
@@ -48,7 +48,7 @@ namespace SU3.Install.Workers
                 Progress?.Invoke(info, 0);
                 Thread.Sleep(10);
                 info.Status = InstallStatus.Reboot;
-                WorkEnd?.Invoke(info, ErrorMessageType.NoError);
+                WorkEnd?.Invoke(info, ErrorMessageType.Success);
                 return;
             }
 
@@ -90,7 +90,7 @@ namespace SU3.Install.Workers
                     {
                         var item = d.Content as InstallItem;
                         percent = p.Ratio;
-                        item.Status = InstallStatus.Install;
+                        item.Status = InstallStatus.InProgress;
                         item.Percentage = p.Ratio;
                         Progress?.Invoke(item, 0);
                     }
@@ -106,24 +106,24 @@ namespace SU3.Install.Workers
                     var item = d.Content as InstallItem;
                     item.Status = InstallStatus.Reboot;
 
-                    if (e.ErrorCode == ErrorMessageType.NoError || e.ErrorCode == ErrorMessageType.Item_AlreadyCurrent)
+                    if (e.ErrorCode == ErrorMessageType.Success || e.ErrorCode == ErrorMessageType.Item_AlreadyCurrent)
                     {
                         WorkEnd?.Invoke(item, e.ErrorCode);
                     }
-                    else if (prevStatus == InstallStatus.DelayToExecute)
+                    else if (prevStatus == InstallStatus.Retry)
                     {
                         WorkEnd?.Invoke(item, e.ErrorCode);
                     }
                     else // Network error
                     {
-                        WorkEnd?.Invoke(item, ErrorMessageType.URLConnectTimeoutError);
+                        WorkEnd?.Invoke(item, ErrorMessageType.Network_Error);
                     }
                 }
 
                 _downloader.ProgressChanged += changeHandler;
                 _downloader.DownloadCompleted += completeHandler;
 
-                info.Status = InstallStatus.Install;
+                info.Status = InstallStatus.InProgress;
 
                 await this._downloader.DownloadFileAsync(downloadItem.fURL, downloadFilePath);
             }
@@ -148,10 +148,10 @@ namespace SU3.Install.Workers
             var info = itemInfo as InstallItem;
             var hm = new HistoryHandler();
 
-            info.Stage = InstallStage.EAIHistory;
+            info.Stage = InstallStage.History;
             // Failed and AlreadyCurrent states are kept so the history record shows the real
             // outcome.
-            info.Status = (info.Status == InstallStatus.Failed || info.Status == InstallStatus.AlreadyCurrent) ? info.Status : InstallStatus.Install;
+            info.Status = (info.Status == InstallStatus.Error || info.Status == InstallStatus.Done) ? info.Status : InstallStatus.InProgress;
 
             Progress?.Invoke(info, 0);
 
@@ -160,7 +160,7 @@ namespace SU3.Install.Workers
             // Having no history data is not an error, and the item completes normally.
             if (witem == null)
             {
-                WorkEnd?.Invoke(info, ErrorMessageType.NoError);
+                WorkEnd?.Invoke(info, ErrorMessageType.Success);
                 return;
             }
 
@@ -178,8 +178,8 @@ namespace SU3.Install.Workers
             iActionLogs.Add(witem);
             hm.WriteActionLogOnFile(iActionLogs);
 
-            info.Status = (info.Status == InstallStatus.Failed || info.Status == InstallStatus.AlreadyCurrent) ? info.Status : InstallStatus.Install;
-            WorkEnd?.Invoke(info, ErrorMessageType.NoError);
+            info.Status = (info.Status == InstallStatus.Error || info.Status == InstallStatus.Done) ? info.Status : InstallStatus.InProgress;
+            WorkEnd?.Invoke(info, ErrorMessageType.Success);
         }
     }
 }

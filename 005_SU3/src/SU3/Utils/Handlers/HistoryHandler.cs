@@ -1,6 +1,5 @@
 using SU3.CommonInterface;
 using SU3.Data;
-using SU3.FileTransfer;
 using SU3.Install;
 using SU3.Utils.Handlers;
 using System;
@@ -38,11 +37,11 @@ namespace SU3.Utils.Handlers
         {
             // Cancellation takes priority over the condition results, but the ERROR_OCCURRED check
             // below runs afterwards and can still overwrite the code.
-            if (item.Status == InstallStatus.CANCELED)
+            if (item.Status == InstallStatus.Cancel)
             {
                 history.RESULTCODE = "-36";
             }
-            else if (item.CR == ConditionResult.OK)
+            else if (item.CR == ConditionResult.UNKNOWN)
             {
                 // Result codes are strings. An installed current version counts as success ("1"),
                 // and the lower, upper and missing product cases map to -101, -102 and -100.
@@ -55,7 +54,7 @@ namespace SU3.Utils.Handlers
                 else if (item.VR == VerifyResult.UPPER_VERSION_INSTALLED)
                     history.RESULTCODE = "-102";
 
-                else if (item.VR == VerifyResult.NO_PRODUCT)
+                else if (item.VR == VerifyResult.NOT_INSTALLED)
                     history.RESULTCODE = "-100";
 
             }
@@ -75,7 +74,7 @@ namespace SU3.Utils.Handlers
 
             // This check runs after all the branches above, so an error status replaces any result
             // code set earlier with the item's percentage.
-            if (item.Status == InstallStatus.ERROR_OCCURRED)
+            if (item.Status == InstallStatus.Error)
             {
                 foreach (ProcInfo sa in DataSourceManager.Instance.AllItems.FirstOrDefault(i => i.Guid == item.Guid).ProcCondition)
                 {

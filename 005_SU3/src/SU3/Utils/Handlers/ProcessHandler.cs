@@ -133,7 +133,7 @@ namespace SU3.Utils.Handlers
         /// <returns></returns>
         public ErrorMessageType AddCmd(ProcessItem di)
         {
-            ErrorMessageType result = ErrorMessageType.SUCCESS;
+            ErrorMessageType result = ErrorMessageType.Success;
             cmdCnt = 0;
             if (di.instCmdList == null)
             {
@@ -151,12 +151,12 @@ namespace SU3.Utils.Handlers
                     {
                         cmdQueue.Enqueue(new CmdInfo(di.guid, InstCmdType.GENERAL_EXECUTION, di.installFile, di.installPara1, ++cmdCnt));
                     }
-                    result = ErrorMessageType.SUCCESS;
+                    result = ErrorMessageType.Success;
                 }
                 else
                 {
                     Serilog.Log.Warning("Error : AddCmd - No installFile");
-                    result = ErrorMessageType.PROC_ADD_CMD_FAIL;
+                    result = ErrorMessageType.Process_UnknownInstCmd;
                 }
             }
             else
@@ -184,11 +184,11 @@ namespace SU3.Utils.Handlers
                 // whenever it completes.
                 if (cmdCnt == di.instCmdList.Count)
                 {
-                    result = ErrorMessageType.SUCCESS;
+                    result = ErrorMessageType.Success;
                 }
                 else
                 {
-                    result = ErrorMessageType.PROC_CMDTYPE_UNKNOWN;
+                    result = ErrorMessageType.Process_UnknownInstCmd;
                 }
             }
             return result;
@@ -203,7 +203,7 @@ namespace SU3.Utils.Handlers
         public ErrorMessageType Install(ProcessItem di, string unzipDir, bool archiveFile=true)
         {
 
-            ErrorMessageType result = ErrorMessageType.SUCCESS;
+            ErrorMessageType result = ErrorMessageType.Success;
 
             Serilog.Log.Information(string.Format("Start Install : {0}", di.guid));
             CmdInfo cmdInfo = null;
@@ -213,7 +213,7 @@ namespace SU3.Utils.Handlers
             if (di.ProcessStep == cmdQueue.Count)
             {
                 bNeedToReboot = false;
-                return ErrorMessageType.SUCCESS;
+                return ErrorMessageType.Success;
             }
 
             while (cmdQueue.Count > 0)
@@ -221,7 +221,7 @@ namespace SU3.Utils.Handlers
                 cmdQueue.TryDequeue(out cmdInfo);
                 if(di.ProcessStep >= cmdInfo.cmdSeq)
                 {
-                    result = ErrorMessageType.SUCCESS;
+                    result = ErrorMessageType.Success;
                     continue;
                 }
 
@@ -256,7 +256,7 @@ namespace SU3.Utils.Handlers
                             p.BeginOutputReadLine();
                             p.WaitForExit();
 
-                            item.Status = InstallStatus.ACTION_WORKING;
+                            item.Status = InstallStatus.InProgress;
                             item.ProcessStep = cmdInfo.cmdSeq;
 
                             p.Close();
@@ -264,22 +264,22 @@ namespace SU3.Utils.Handlers
                             // If Start throws, the catch returns before this line, so the changed
                             // current directory is not restored.
                             Environment.CurrentDirectory = CurDir;
-                            result = ErrorMessageType.SUCCESS;
+                            result = ErrorMessageType.Success;
 
 
                             break;
 
                         case InstCmdType.REBOOT:
-                            item.Status = InstallStatus.REQUIRE_REBOOT;
+                            item.Status = InstallStatus.BulkInstalled;
                             item.ProcessStep = cmdInfo.cmdSeq;
                             bNeedToReboot = true;
-                            result = ErrorMessageType.SUCCESS;
+                            result = ErrorMessageType.Success;
                             return result;
 
                         case InstCmdType.SHUTDOWN:
-                            item.Status = InstallStatus.NEED_SHUTDOWN;
+                            item.Status = InstallStatus.Shutdown;
                             item.ProcessStep = cmdInfo.cmdSeq;
-                            result = ErrorMessageType.SUCCESS;
+                            result = ErrorMessageType.Success;
                             return result;
                         case InstCmdType.WAIT:
                             {
@@ -288,27 +288,27 @@ namespace SU3.Utils.Handlers
                                 // that does not parse waits 0.
                                 Int32.TryParse(cmdInfo.cmdArg, out _sec);
 
-                                item.Status = InstallStatus.ACTION_WORKING;
+                                item.Status = InstallStatus.InProgress;
                                 System.Threading.Thread.Sleep(_sec);
-                                result = ErrorMessageType.SUCCESS;
+                                result = ErrorMessageType.Success;
                             }
 
                             break;
                         case InstCmdType.UNKNOWN:
-                            item.Status = InstallStatus.ERROR_OCCURRED;
+                            item.Status = InstallStatus.Error;
                             Serilog.Log.Warning("Error : Install - CmdType UNKNOWN");
-                            result = ErrorMessageType.PROC_CMDTYPE_UNKNOWN;
+                            result = ErrorMessageType.Process_UnknownInstCmd;
 
                             return result;
                     }
                 }
                 catch (Exception e)
                 {
-                    item.Status = InstallStatus.ERROR_OCCURRED;
+                    item.Status = InstallStatus.Error;
                     string currentMethod = MethodBase.GetCurrentMethod().ReflectedType.Name;
                     string currentMethod2 = MethodBase.GetCurrentMethod().Name;
                     Serilog.Log.Warning(currentMethod + ">" + currentMethod2 + " : " + e.Message);
-                    result = ErrorMessageType.PROC_EXE_FAIL;
+                    result = ErrorMessageType.Process_Error;
                     Serilog.Log.Verbose(e.StackTrace);
                     return result;
                 }
@@ -320,8 +320,8 @@ namespace SU3.Utils.Handlers
                 Serilog.Log.Warning("{0} is canceled.", di.guid);
                 // Percentage is set to 1 on cancellation.
                 item.Percentage = 1;
-                item.Status = InstallStatus.CANCELED;
-                result = ErrorMessageType.USER_CANCEL;
+                item.Status = InstallStatus.Cancel;
+                result = ErrorMessageType.Cancel;
                 return result;
             }
 
@@ -329,7 +329,7 @@ namespace SU3.Utils.Handlers
             // start with "00000", a reboot is requested anyway.
             if (DataSourceManager.Instance.getItemInfo(di.guid).SWCate2 == SWCate.Unknown && cmdInfo != null && cmdInfo.cmdType != InstCmdType.REBOOT && !item.CISCode.StartsWith("00000"))
             {
-                item.Status = InstallStatus.REQUIRE_REBOOT;
+                item.Status = InstallStatus.BulkInstalled;
                 bNeedToReboot = true;
             }
 
