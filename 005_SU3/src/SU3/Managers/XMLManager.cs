@@ -289,8 +289,8 @@ namespace SU3.Managers
             SystemInformation systemInfo = SystemInformation.Instance;
 
             // Items are kept only when filtering is off or checkROL accepts the item for this
-            // machine's region, OS and language. Each item that throws while being built comes
-            // back as null rather than being dropped, so the returned list can hold null entries.
+            // machine's region, OS and language. An item that throws while being built is
+            // dropped.
             return xDoc.Descendants("Item")
             .Where(i => !needFilter || Filtering.Instance.checkROL(systemInfo.Region, systemInfo.OS, systemInfo.Language, i))
             .Select(n =>
@@ -350,7 +350,7 @@ namespace SU3.Managers
                     Log.Verbose(ex.StackTrace);
                     return null;
                 }
-            }).ToList();
+            }).Where(i => i != null).ToList();
         }
 
         private List<PolicyInfo> MakePolicyInfo(XDocument xDoc)
