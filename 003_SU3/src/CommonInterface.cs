@@ -74,6 +74,8 @@ namespace SU3
         Shutdown,
         End,
         Error,
+        /// <summary>Ended without a result; the request is to be made again later.</summary>
+        Retry,
     };
 
     /// <summary>

@@ -46,7 +46,9 @@ namespace SU3
         NOT_SUPPORTED,
         INSTALL_AVAILABLE,
         INSTALLED,
-        UPDATE_AVAILABLE
+        UPDATE_AVAILABLE,
+        /// <summary>No result: the item has no install state to show.</summary>
+        Default
     }
 
     /// <summary>
@@ -96,7 +98,11 @@ namespace SU3
         /// <summary>Installed; a reboot must come before it is verified.</summary>
         BulkInstalled,
         /// <summary>An older version was installed; a reboot must come before it is verified.</summary>
-        Downgraded
+        Downgraded,
+        /// <summary>Queued; its turn has not come yet.</summary>
+        Waiting,
+        /// <summary>Installed before this run; progress reports leave it as it is.</summary>
+        Preinstall
     }
 
     /// <summary>

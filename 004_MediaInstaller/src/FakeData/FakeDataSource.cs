@@ -1,4 +1,3 @@
-using MediaInstaller.Engine.UI;
 using MediaInstaller.Model;
 using SU3;
 

@@ -281,7 +281,7 @@ namespace MediaInstaller.Model
                 _CurrentInstallStage = value;
                 // The progress display is indeterminate exactly while the stage is Installing. Any
                 // other stage clears it.
-                IsIndeterminate = (value == InstallStage.Installing);
+                IsIndeterminate = (value == InstallStage.Process);
                 RaisePropertyChanged(() => CurrentInstallStage);
             }
         }

@@ -50,7 +50,7 @@ namespace MediaInstaller.ViewModel
 
         private bool _useUrlProtocol = false;
 
-        private NewIpcInterface ipc = new NewIpcInterface();
+        private IPCInterface ipc = new IPCInterface();
         private ClientStateMachine stateMachine = new ClientStateMachine();
         /// <summary>
         /// Pending requests, matched to replies by message id only.
@@ -170,7 +170,7 @@ namespace MediaInstaller.ViewModel
                 try
                 {
                     int completeCount = DriversVM.SortedWorkingItemList.Count(v => v.CurrentInstallStatus == SU3.InstallStatus.Waiting);
-                    int totalCount = DriversVM.SortedWorkingItemList.Count(v => v.CurrentInstallStatus != SU3.InstallStatus.Default);
+                    int totalCount = DriversVM.SortedWorkingItemList.Count(v => v.CurrentInstallStatus != SU3.InstallStatus.Ready);
                     if (totalCount > 0)
                     {
                         _totalStatusText += string.Format("{0} / {1} ", completeCount, totalCount);
@@ -497,12 +497,12 @@ namespace MediaInstaller.ViewModel
         private async void OnResumeInstall(object param)
         {
             DriversVM.RefreshSort();
-            Message message = new Message { id = IPCMessage.RequestResumeInstall };
+            Message message = new Message { id = IPCMessage.RequestResumeInstallItem };
             // Every request follows the same order: write it to the engine queue, record it in
             // requestList until a reply with the same id arrives, then signal the state machine.
             _sendQueue.Enqueue(message);
             requestList.Enqueue(message);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SendMsg));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
         }
         /// <summary>
         /// Sends every driver whose result is Normal or Upgrade and whose working type is Install.
@@ -512,21 +512,21 @@ namespace MediaInstaller.ViewModel
         {
             Message message = new Message();
 
-            message.id = IPCMessage.RequestInstallDrivers;
-            if (DriversVM.DriverDetailPageVMList.Any(i => (i.InstallResultType == InstallResultType.Normal
-                    || i.InstallResultType == InstallResultType.Upgrade)
+            message.id = IPCMessage.RequestInstallItem;
+            if (DriversVM.DriverDetailPageVMList.Any(i => (i.InstallResultType == InstallResultType.INSTALL_AVAILABLE
+                    || i.InstallResultType == InstallResultType.UPDATE_AVAILABLE)
                     && i.SWCate == SWCate.Driver
                     && i.WorkingType == Model.WorkingType.Install))
             {
                 List<Guid> guidList = DriversVM.DriverDetailPageVMList.
-                        Where(i => (i.InstallResultType == InstallResultType.Normal
-                        || i.InstallResultType == InstallResultType.Upgrade)
+                        Where(i => (i.InstallResultType == InstallResultType.INSTALL_AVAILABLE
+                        || i.InstallResultType == InstallResultType.UPDATE_AVAILABLE)
                         && i.SWCate == SWCate.Driver
                         && i.WorkingType == Model.WorkingType.Install).Select(i => i.GUID).ToList();
                 message.content = JsonConverter<List<Guid>>.Instance.Serialize(guidList);
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SendMsg));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
 
                 DriversVM.RefreshSort();
                 // update install state
@@ -544,13 +544,13 @@ namespace MediaInstaller.ViewModel
                         DriversVM.WorkingItemList.Add(new Model.DriverItemModel { GUID = g, WorkingType = Model.WorkingType.Install, CurrentInstallStatus = InstallStatus.Waiting });
                     }
                     // Recounted after each GUID, so the count follows the list as it grows.
-                    DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                    DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                     // Update Installing state
                     if (DriversVM.InstallingItemList.Any(i => i.GUID == g))
                     {
                         Model.DriverItemModel updateItem = DriversVM.InstallingItemList.Where(i => i.GUID == g).First();
                         updateItem.CurrentInstallStatus = InstallStatus.Waiting;
-                        updateItem.CurrentInstallStage = InstallStage.Default;
+                        updateItem.CurrentInstallStage = InstallStage.Start;
                     }
                 }
             }
@@ -570,7 +570,7 @@ namespace MediaInstaller.ViewModel
 
             Message message = new Message();
 
-            message.id = IPCMessage.RequestInstallDrivers;
+            message.id = IPCMessage.RequestInstallItem;
 
             if (DriversVM.DriverDetailPageVMList.Any(i => i.GUID == item.GUID && i.WorkingType == Model.WorkingType.Install))
             {
@@ -580,7 +580,7 @@ namespace MediaInstaller.ViewModel
                 message.content = JsonConverter<List<Guid>>.Instance.Serialize(guidList);
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SendMsg));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
 
                 DriversVM.RefreshSort();
                 // update install state
@@ -592,21 +592,21 @@ namespace MediaInstaller.ViewModel
                         // A reused entry is reset to Default stage and status so that it counts as
                         // in progress again.
                         DriversVM.WorkingItemList.Where(i => i.GUID == g).First().WorkingType = Model.WorkingType.Install;
-                        DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStage = InstallStage.Default;
-                        DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStatus = InstallStatus.Default;
+                        DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStage = InstallStage.Start;
+                        DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStatus = InstallStatus.Ready;
                     }
                     else
                     {
                         DriversVM.WorkingItemList.Add(new Model.DriverItemModel { GUID = g, WorkingType = Model.WorkingType.Install });
                     }
-                    DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                    DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
 
                     // Update Installing state
                     if (DriversVM.InstallingItemList.Any(i => i.GUID == g))
                     {
                         Model.DriverItemModel updateItem = DriversVM.InstallingItemList.Where(i => i.GUID == g).First();
                         updateItem.CurrentInstallStatus = InstallStatus.Waiting;
-                        updateItem.CurrentInstallStage = InstallStage.Default;
+                        updateItem.CurrentInstallStage = InstallStage.Start;
                     }
                 }
 
@@ -626,7 +626,7 @@ namespace MediaInstaller.ViewModel
             {
                 Message message = new Message();
 
-                message.id = IPCMessage.RequestInstallDrivers;
+                message.id = IPCMessage.RequestInstallItem;
 
                 if (DriversVM.DriverDetailPageVMList.Any(i => i.GUID == item.GUID && i.WorkingType == Model.WorkingType.Install))
                 {
@@ -636,7 +636,7 @@ namespace MediaInstaller.ViewModel
                     message.content = JsonConverter<List<Guid>>.Instance.Serialize(guidList);
                     _sendQueue.Enqueue(message);
                     requestList.Enqueue(message);
-                    await stateMachine.Dispatch(new QEvent((int)ClientEvent.SendMsg));
+                    await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
 
                     // update install state
                     foreach (Guid g in guidList)
@@ -645,14 +645,14 @@ namespace MediaInstaller.ViewModel
                         if (DriversVM.WorkingItemList.Any(i => i.GUID == g))
                         {
                             DriversVM.WorkingItemList.Where(i => i.GUID == g).First().WorkingType = Model.WorkingType.Install;
-                            DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStage = InstallStage.Default;
-                            DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStatus = InstallStatus.Default;
+                            DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStage = InstallStage.Start;
+                            DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStatus = InstallStatus.Ready;
                         }
                         else
                         {
                             DriversVM.WorkingItemList.Add(new Model.DriverItemModel { GUID = g, WorkingType = Model.WorkingType.Install });
                         }
-                        DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                        DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                     }
                     DriversVM.RefreshSort();
                 }
@@ -669,10 +669,10 @@ namespace MediaInstaller.ViewModel
             Model.DriverItemModel item = param as Model.DriverItemModel;
             if (item != null)
             {
-                Message message = new Message { id = IPCMessage.RequestOpenDownloadFileItems, content = JsonConverter<Guid>.Instance.Serialize(item.GUID) };
+                Message message = new Message { id = IPCMessage.RequestOpenSingleDownload, content = JsonConverter<Guid>.Instance.Serialize(item.GUID) };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
             }
         }
         /// <summary>
@@ -687,7 +687,7 @@ namespace MediaInstaller.ViewModel
                 Model.DriverItemModel model = DriversVM.DriverDetailPageVMList.FirstOrDefault(d => (d.GUID == item.GUID && d.WorkingType == Model.WorkingType.Download));
                 if (model == null)
                     return;
-                model.CurrentInstallStage = InstallStage.Default;
+                model.CurrentInstallStage = InstallStage.Start;
                 model.CurrentInstallStatus = InstallStatus.Waiting;
                 model.CommandInvokedTime = DateTime.Now;
                 DriversVM.RefreshSort();
@@ -702,28 +702,28 @@ namespace MediaInstaller.ViewModel
 
                 // Sent with RequestOrBroadcast status. Download progress comes back under the same
                 // status and is handled in that branch of OnSU3EngineMessageQueued.
-                Message message = new Message { id = IPCMessage.RequestDownloadSW, content = JsonConverter<DownloadSWReqParam>.Instance.Serialize(param2), status = IPCStatus.RequestOrBroadcast };
+                Message message = new Message { id = IPCMessage.RequestSingleDownload, content = JsonConverter<DownloadSWReqParam>.Instance.Serialize(param2), status = IPCStatus.InProgress };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SendMsg));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
 
                 // Add WorkingList
                 if (DriversVM.WorkingItemList.Any(i => i.GUID == drv.Guid))
                 {
                     DriversVM.WorkingItemList.Where(i => i.GUID == drv.Guid).First().WorkingType = Model.WorkingType.Download;
-                    DriversVM.WorkingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStage = InstallStage.Default;
-                    DriversVM.WorkingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStatus = InstallStatus.Default;
+                    DriversVM.WorkingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStage = InstallStage.Start;
+                    DriversVM.WorkingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStatus = InstallStatus.Ready;
                 }
                 else
                 {
                     DriversVM.WorkingItemList.Add(new Model.DriverItemModel { GUID = drv.Guid, WorkingType = Model.WorkingType.Download });
                 }
-                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
 
                 // Update Downloading state
                 if (DriversVM.DownloadingItemList.Any(i => i.GUID == drv.Guid))
                 {
-                    DriversVM.InstallingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStatus = InstallStatus.Default;
+                    DriversVM.InstallingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStatus = InstallStatus.Ready;
                 }
 
                 item.CurrentInstallStatus = InstallStatus.Waiting;
@@ -740,10 +740,10 @@ namespace MediaInstaller.ViewModel
             if (selectedItem != null)
             {
                 DriverDisplayName request = new DriverDisplayName { Guid = selectedItem.GUID };
-                Message newMsg = new Message { id = IPCMessage.RequestDeviceDriveringDetailInformation, content = JsonConverter<DriverDisplayName>.Instance.Serialize(request) };
+                Message newMsg = new Message { id = IPCMessage.RequestDriverDetail, content = JsonConverter<DriverDisplayName>.Instance.Serialize(request) };
                 _sendQueue.Enqueue(newMsg);
                 requestList.Enqueue(newMsg);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
             }
         }
 
@@ -761,10 +761,10 @@ namespace MediaInstaller.ViewModel
                     DriversVM.RemoveDriverItemFromList(DriversVM.DriverDetailPageVMList.Where(l => l.SWCate == SWCate.Driver).ToList().FirstOrDefault());
                 }
             }
-            Message message = new Message { id = IPCMessage.RequestDeviceDriveringList };
+            Message message = new Message { id = IPCMessage.RequestDriverList };
             _sendQueue.Enqueue(message);
             requestList.Enqueue(message);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnGetSearchingModelList(object param)
@@ -781,7 +781,7 @@ namespace MediaInstaller.ViewModel
                         Message message = new Message { id = IPCMessage.RequestModelListByKeyword, content = request };
                         _sendQueue.Enqueue(message);
                         requestList.Enqueue(message);
-                        await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+                        await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
                     }
                 }
             }
@@ -792,10 +792,10 @@ namespace MediaInstaller.ViewModel
             string request = param as string;
             if (request != null)
             {
-                Message message = new Message { id = IPCMessage.RequestOSListByModelCode, content = JsonConverter<string>.Instance.Serialize(request) };
+                Message message = new Message { id = IPCMessage.RequestSupportedOSByModel, content = JsonConverter<string>.Instance.Serialize(request) };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
             }
         }
 
@@ -805,43 +805,43 @@ namespace MediaInstaller.ViewModel
         /// </summary>
         private async void OnCancelAllWorkingItems(object param)
         {
-            foreach (var item in DriversVM.InstallingItemList.ToList().FindAll(i => i.CurrentInstallStage != InstallStage.Completed))
+            foreach (var item in DriversVM.InstallingItemList.ToList().FindAll(i => i.CurrentInstallStage != InstallStage.End))
             {
                 // Items still at Default stage and Default status are left as they are, and so are
                 // items already at the Completed stage. In the installing and downloading lists,
                 // an item whose status is already Completed keeps it; in the working list below,
                 // it becomes Skipped.
-                if (item.CurrentInstallStage != InstallStage.Default || item.CurrentInstallStatus != InstallStatus.Default)
+                if (item.CurrentInstallStage != InstallStage.Start || item.CurrentInstallStatus != InstallStatus.Ready)
                 {
-                    item.CurrentInstallStage = InstallStage.Completed;
-                    item.CurrentInstallStatus = (item.CurrentInstallStatus == InstallStatus.Completed) ? item.CurrentInstallStatus : InstallStatus.Skipped;
+                    item.CurrentInstallStage = InstallStage.End;
+                    item.CurrentInstallStatus = (item.CurrentInstallStatus == InstallStatus.Done) ? item.CurrentInstallStatus : InstallStatus.Cancel;
                 }
             }
 
-            foreach (var item in DriversVM.DownloadingItemList.ToList().FindAll(i => i.CurrentInstallStage != InstallStage.Completed))
+            foreach (var item in DriversVM.DownloadingItemList.ToList().FindAll(i => i.CurrentInstallStage != InstallStage.End))
             {
-                if (item.CurrentInstallStage != InstallStage.Default || item.CurrentInstallStatus != InstallStatus.Default)
+                if (item.CurrentInstallStage != InstallStage.Start || item.CurrentInstallStatus != InstallStatus.Ready)
                 {
-                    item.CurrentInstallStage = InstallStage.Completed;
-                    item.CurrentInstallStatus = (item.CurrentInstallStatus == InstallStatus.Completed) ? item.CurrentInstallStatus : InstallStatus.Skipped;
+                    item.CurrentInstallStage = InstallStage.End;
+                    item.CurrentInstallStatus = (item.CurrentInstallStatus == InstallStatus.Done) ? item.CurrentInstallStatus : InstallStatus.Cancel;
                 }
             }
 
-            foreach (Model.DriverItemModel item in DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed))
+            foreach (Model.DriverItemModel item in DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End))
             {
-                if (item.CurrentInstallStage != InstallStage.Default || item.CurrentInstallStatus != InstallStatus.Default)
+                if (item.CurrentInstallStage != InstallStage.Start || item.CurrentInstallStatus != InstallStatus.Ready)
                 {
-                    item.CurrentInstallStage = InstallStage.Completed;
-                    item.CurrentInstallStatus = InstallStatus.Skipped;
+                    item.CurrentInstallStage = InstallStage.End;
+                    item.CurrentInstallStatus = InstallStatus.Cancel;
                 }
             }
 
-            DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+            DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
 
-            Message newMsg = new Message { id = IPCMessage.RequestCancelAll };
+            Message newMsg = new Message { id = IPCMessage.CancelAll };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         /// <summary>
@@ -854,19 +854,19 @@ namespace MediaInstaller.ViewModel
             if (cancelingItem != null)
             {
                 Model.DriverItemModel model = DriversVM.InstallingItemList.Find(i => i.GUID == cancelingItem.GUID);
-                model.CurrentInstallStage = InstallStage.Completed;
-                model.CurrentInstallStatus = InstallStatus.Skipped;
+                model.CurrentInstallStage = InstallStage.End;
+                model.CurrentInstallStatus = InstallStatus.Cancel;
 
                 Model.DriverItemModel model2 = DriversVM.WorkingItemList.Where(i => i.GUID == cancelingItem.GUID).First();
-                model2.CurrentInstallStage = InstallStage.Completed;
-                model2.CurrentInstallStatus = InstallStatus.Skipped;
+                model2.CurrentInstallStage = InstallStage.End;
+                model2.CurrentInstallStatus = InstallStatus.Cancel;
 
-                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
 
-                Message message = new Message { id = IPCMessage.RequestCancelInstallDriver, content = JsonConverter<Guid>.Instance.Serialize(cancelingItem.GUID) };
+                Message message = new Message { id = IPCMessage.CancelInstall, content = JsonConverter<Guid>.Instance.Serialize(cancelingItem.GUID) };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
             }
         }
 
@@ -880,18 +880,18 @@ namespace MediaInstaller.ViewModel
             if (cancelingItem != null)
             {
                 Model.DriverItemModel model = DriversVM.DownloadingItemList.Find(i => i.GUID == cancelingItem.GUID);
-                model.CurrentInstallStage = InstallStage.Completed;
-                model.CurrentInstallStatus = InstallStatus.Skipped;
+                model.CurrentInstallStage = InstallStage.End;
+                model.CurrentInstallStatus = InstallStatus.Cancel;
 
                 Model.DriverItemModel model2 = DriversVM.WorkingItemList.Where(i => i.GUID == cancelingItem.GUID).First();
-                model2.CurrentInstallStage = InstallStage.Completed;
-                model2.CurrentInstallStatus = InstallStatus.Skipped;
+                model2.CurrentInstallStage = InstallStage.End;
+                model2.CurrentInstallStatus = InstallStatus.Cancel;
 
-                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
-                Message message = new Message { id = IPCMessage.RequestCancelDownload, content = JsonConverter<Guid>.Instance.Serialize(cancelingItem.GUID) };
+                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
+                Message message = new Message { id = IPCMessage.CancelDownload, content = JsonConverter<Guid>.Instance.Serialize(cancelingItem.GUID) };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
             }
         }
 
@@ -901,61 +901,61 @@ namespace MediaInstaller.ViewModel
         /// </summary>
         private async void OnInitializeEngineCommand(object param)
         {
-            Message newMsg = new Message { id = IPCMessage.RequestInitializeEngine };
+            Message newMsg = new Message { id = IPCMessage.InitializeEngine };
             _sendQueue.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.RetryCheckEngine));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.ReadStatus));
         }
 
         private async void OnGetSettingInfoCommand(object param)
         {
-            Message newMsg = new Message { id = IPCMessage.RequestGetInformation };
+            Message newMsg = new Message { id = IPCMessage.RequestSettingInfo };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnSetSerialNumberCommand(object param)
         {
             // param must not be null; its string form is sent.
-            Message newMsg = new Message { id = IPCMessage.RequestSetSerialNumber, content = param.ToString() };
+            Message newMsg = new Message { id = IPCMessage.SetSerialNumber, content = param.ToString() };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnSetEulaCommand(object param)
         {
             // Only acceptance is ever sent. The reply triggers an engine re-initialization.
-            Message newMsg = new Message { id = IPCMessage.RequestSetEula, content = "Y" };
+            Message newMsg = new Message { id = IPCMessage.SetEULA, content = "Y" };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
         private async void OnSetTutorialCommand(object param)
         {
             // Sent as local time in yyyyMMddTHHmmss form, which is 15 characters.
-            Message newMsg = new Message { id = IPCMessage.RequestSetShowGuide, content = DateTime.Now.ToString("yyyyMMddTHHmmss") };
+            Message newMsg = new Message { id = IPCMessage.SetTutorial, content = DateTime.Now.ToString("yyyyMMddTHHmmss") };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnSetAutoupdateCommand(object param)
         {
             // param must be a boxed bool; it is sent as "Y" or "N".
-            Message newMsg = new Message { id = IPCMessage.RequestSetAutoupdate, content = (bool)param ? "Y" : "N" };
+            Message newMsg = new Message { id = IPCMessage.SetAutoUpdate, content = (bool)param ? "Y" : "N" };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnSetNotificationCommand(object param)
         {
             // param must be a boxed bool; it is sent as "Y" or "N".
-            Message newMsg = new Message { id = IPCMessage.RequestNotification, content = (bool)param ? "Y" : "N" };
+            Message newMsg = new Message { id = IPCMessage.SetNotification, content = (bool)param ? "Y" : "N" };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnRequestLanguageCommand(object param)
@@ -966,10 +966,10 @@ namespace MediaInstaller.ViewModel
             }
             // The content is a fresh GUID string, whereas the prepare phase sends a
             // JSON-serialized id.
-            Message newMsg = new Message { id = IPCMessage.RequestLocalizedInformation, content = Guid.NewGuid().ToString() };
+            Message newMsg = new Message { id = IPCMessage.RequestLanguage, content = Guid.NewGuid().ToString() };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
         private async void OnLaunchServiceDownloadCommand(object param)
@@ -1143,7 +1143,7 @@ namespace MediaInstaller.ViewModel
                     msgIdInitClient,
                 };
 
-                Message message = new Message { id = IPCMessage.RequestInitializeClientInformation, content = JsonConverter<List<string>>.Instance.Serialize(lParams) };
+                Message message = new Message { id = IPCMessage.InitializeClientInfo, content = JsonConverter<List<string>>.Instance.Serialize(lParams) };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
 
@@ -1162,7 +1162,7 @@ namespace MediaInstaller.ViewModel
             };
             sm.RequestLanguageAction += (PrepareStateMachine localSM) =>
             {
-                Message newMsg = new Message { id = IPCMessage.RequestLocalizedInformation, content = JsonConverter<string>.Instance.Serialize(msgIdReqLang) };
+                Message newMsg = new Message { id = IPCMessage.RequestLanguage, content = JsonConverter<string>.Instance.Serialize(msgIdReqLang) };
                 _sendQueue.Enqueue(newMsg);
                 requestList.Enqueue(newMsg);
 
@@ -1226,7 +1226,7 @@ namespace MediaInstaller.ViewModel
 
                     switch (msg.id)
                     {
-                        case IPCMessage.RequestInitializeClientInformation:
+                        case IPCMessage.InitializeClientInfo:
                             {
                                 // Clears every pending request with this id, whereas the main
                                 // handler removes only one.
@@ -1242,7 +1242,7 @@ namespace MediaInstaller.ViewModel
 
                                 try
                                 {
-                                    await sm.Dispatch(new QEvent((int)PrepareEvent.SU3isAvailable));
+                                    await sm.Dispatch(new QEvent((int)PrepareSignals.RecieveInitClientInfoResponse));
                                 }
                                 catch (Exception e)
                                 {
@@ -1253,7 +1253,7 @@ namespace MediaInstaller.ViewModel
                             }
                             break;
 
-                        case IPCMessage.RequestLocalizedInformation:
+                        case IPCMessage.RequestLanguage:
                             {
                                 if (requestList.Exists(i => i.id == msg.id))
                                 {
@@ -1272,7 +1272,7 @@ namespace MediaInstaller.ViewModel
                                 }
 
                                 try {
-                                    await sm.Dispatch(new QEvent((int)PrepareEvent.LanguageInitialized));
+                                    await sm.Dispatch(new QEvent((int)PrepareSignals.RecieveLanguageRevision));
                                 }
                                 catch (Exception e)
                                 {
@@ -1313,7 +1313,7 @@ namespace MediaInstaller.ViewModel
             _timer.Tick += async (st, et) =>
             {
                 _timer.IsEnabled = false;
-                await stateMachine.Dispatch(new QEvent((int)ClientEvent.RetryCheckEngine));
+                await stateMachine.Dispatch(new QEvent((int)CSignal.ReadStatus));
             };
             _timer.Interval = new TimeSpan(0, 0, 3);
             _timer.Start();
@@ -1388,16 +1388,16 @@ namespace MediaInstaller.ViewModel
                     switch (msg.id)
                     {
                         #region SM Area
-                        case IPCMessage.SendInitEngineResult:
+                        case IPCMessage.InitializeEngine:
                             {
                                 // An init result also answers any outstanding engine status
                                 // request, so every RequestEngineStatus entry is cleared, not just
                                 // one.
-                                if (requestList.Exists(i => i.id == IPCMessage.RequestEngineStatus))
+                                if (requestList.Exists(i => i.id == IPCMessage.CheckStatus))
                                 {
-                                    requestList.RemoveAll(i => i.id == IPCMessage.RequestEngineStatus);
+                                    requestList.RemoveAll(i => i.id == IPCMessage.CheckStatus);
                                 }
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.EngineInitialized));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.ReadStatus));
                                 // The first init result of the session requests localized texts
                                 // instead of replaying requests. Initialized stays true after
                                 // that, so later init results take the replay branch.
@@ -1418,11 +1418,12 @@ namespace MediaInstaller.ViewModel
                                 }
                             }
                             break;
-                        case IPCMessage.SendEngineHeartbit:
+                        case IPCMessage.EngineIdle:
+                        case IPCMessage.EngineRunning:
                             {
-                                if (requestList.Exists(i => i.id == IPCMessage.RequestEngineStatus))
+                                if (requestList.Exists(i => i.id == IPCMessage.CheckStatus))
                                 {
-                                    requestList.RemoveAll(i => i.id == IPCMessage.RequestEngineStatus);
+                                    requestList.RemoveAll(i => i.id == IPCMessage.CheckStatus);
                                 }
                                 // A heartbeat proves the engine is back, so an earlier unavailable
                                 // state and its dialog are cleared.
@@ -1438,47 +1439,52 @@ namespace MediaInstaller.ViewModel
                                 // statuses are ignored.
                                 switch (hbRes)
                                 {
-                                    case EngineStatus.STATUS_DEFAULT:
+                                    case EngineStatus.IDLE:
                                         {
-                                            // Loading is set before ToStandBy, and OnStandByEvent
-                                            // clears it again.
+                                            // Loading is set before the move to StandBy, and
+                                            // OnStandByEvent clears it again.
                                             Loading = true;
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToStandBy));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.ReadStatusCompleted));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_WORKING:
+                                    case EngineStatus.BUSY:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.HasWork));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.Loading));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_DATACOPYINGPROGRESS:
+                                    case EngineStatus.NEED_EULA:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.DataCopyProgress));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NeedEula));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_AUTOREFRESH:
+                                    case EngineStatus.NEED_TUTORIAL:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.AutoUpdateProgress));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NeedShowTutorial));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_NEEDCONNECTCHARGER:
+                                    case EngineStatus.NEED_SERIALNUMBER:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.LowBattery));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NeedSerialNumber));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_UPDATE:
+                                    case EngineStatus.NEED_RESUME:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SelfUpdating));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NeedResume));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_NEEDREAGENT:
+                                    case EngineStatus.SYSTEM_ERROR:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.NeedReAgent));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NeedToShowError));
                                         }
                                         break;
-                                    case EngineStatus.STATUS_NEEDREBOOT:
+                                    case EngineStatus.NOT_SUPPORT:
                                         {
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.NeedReboot));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NotSupport));
+                                        }
+                                        break;
+                                    case EngineStatus.NEED_REBOOT:
+                                        {
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.NeedReboot));
                                         }
                                         break;
                                     default:
@@ -1491,9 +1497,9 @@ namespace MediaInstaller.ViewModel
                             break;
                         #endregion
 
-                        case IPCMessage.RequestDeviceDriveringList:
+                        case IPCMessage.RequestDriverList:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                                 // The state moves to communicating before the content is parsed.
                                 // Items whose ResultStatus is Default are not listed. Thumbnails
                                 // are resolved one at a time, and each may download.
@@ -1534,8 +1540,8 @@ namespace MediaInstaller.ViewModel
                                 // Recomputed even when the list failed to parse. Install-all is
                                 // possible when any driver is not Latest and is idle (stage
                                 // Default) or finished (stage Completed).
-                                DriversVM.CanInstallAll = DriversVM.DriverDetailPageVMList.Any(i => (i.CurrentInstallStage == InstallStage.Completed || i.CurrentInstallStage == InstallStage.Default)
-                                    && i.InstallResultType != InstallResultType.Latest
+                                DriversVM.CanInstallAll = DriversVM.DriverDetailPageVMList.Any(i => (i.CurrentInstallStage == InstallStage.End || i.CurrentInstallStage == InstallStage.Start)
+                                    && i.InstallResultType != InstallResultType.INSTALLED
                                     && i.SWCate == SWCate.Driver);
                                 // The auto-install flag is cleared before installing, so it runs
                                 // at most once.
@@ -1547,9 +1553,9 @@ namespace MediaInstaller.ViewModel
                             }
                             break;
 
-                        case IPCMessage.RequestDeviceDriveringDetailInformation:
+                        case IPCMessage.RequestDriverDetail:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                                 ItemDetailInfo detailInfo = JsonConverter<ItemDetailInfo>.Instance.Deserialize(msg.content);
                                 if (detailInfo != null)
                                 {
@@ -1604,7 +1610,7 @@ namespace MediaInstaller.ViewModel
                                     }
                                     else
                                     {
-                                        drv.CurrentInstallStatus = InstallStatus.Default;
+                                        drv.CurrentInstallStatus = InstallStatus.Ready;
                                     }
 
                                     DriversVM.DetailModel = drv;
@@ -1612,14 +1618,14 @@ namespace MediaInstaller.ViewModel
                             }
                             break;
 
-                        case IPCMessage.RequestInstallDrivers:
-                        case IPCMessage.RequestResumeInstall:
-                        case IPCMessage.RequestDownloadSW:
+                        case IPCMessage.RequestInstallItem:
+                        case IPCMessage.RequestResumeInstallItem:
+                        case IPCMessage.RequestSingleDownload:
                             {
                                 // Refresh means the engine finished the batch. The content is
                                 // either a list of finished drivers or, for a download, a single
                                 // DownloadSWRespParam.
-                                if (msg.status == IPCStatus.Refresh)
+                                if (msg.status == IPCStatus.End)
                                 {
                                     List<DriverDisplayName> itemList = JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(msg.content);
 
@@ -1628,7 +1634,7 @@ namespace MediaInstaller.ViewModel
                                         // NeedToResume is cleared before WorkFinished, so later
                                         // list or Default replies do not send another resume.
                                         NeedToResume = false;
-                                        await stateMachine.Dispatch(new QEvent((int)ClientEvent.WorkFinished));
+                                        await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));
 
                                         foreach (DriverDisplayName updateInfo in itemList)
                                         {
@@ -1638,8 +1644,8 @@ namespace MediaInstaller.ViewModel
                                                 Model.DriverItemModel updateItem = DriversVM.InstallingItemList.Find(i => i.GUID == updateInfo.Guid);
 
                                                 updateItem.InstallResultType = updateInfo.ResultStatus;
-                                                updateItem.CurrentInstallStage = InstallStage.Completed;
-                                                updateItem.CurrentInstallStatus = InstallStatus.Completed;
+                                                updateItem.CurrentInstallStage = InstallStage.End;
+                                                updateItem.CurrentInstallStatus = InstallStatus.Done;
                                             }
 
                                             // Update WorkingList
@@ -1648,9 +1654,9 @@ namespace MediaInstaller.ViewModel
                                                 Model.DriverItemModel updateItem = DriversVM.WorkingItemList.Where(i => i.GUID == updateInfo.Guid).First();
 
                                                 updateItem.InstallResultType = updateInfo.ResultStatus;
-                                                updateItem.CurrentInstallStage = InstallStage.Completed;
-                                                updateItem.CurrentInstallStatus = InstallStatus.Completed;
-                                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                                                updateItem.CurrentInstallStage = InstallStage.End;
+                                                updateItem.CurrentInstallStatus = InstallStatus.Done;
+                                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                                             }
                                         }
 
@@ -1659,7 +1665,7 @@ namespace MediaInstaller.ViewModel
                                         // but only while SelectedIndex is 0 or -1. The one-second
                                         // sleep runs on the dispatcher thread and holds the UI for
                                         // that time.
-                                        if (msg.id == IPCMessage.RequestResumeInstall)
+                                        if (msg.id == IPCMessage.RequestResumeInstallItem)
                                         {
                                             OnRequestLanguageCommand(null);
                                         }
@@ -1680,24 +1686,24 @@ namespace MediaInstaller.ViewModel
                                             InstallItemInfo item = new InstallItemInfo
                                             {
                                                 Guid = result.Id,
-                                                Stage = InstallStage.Completed,
+                                                Stage = InstallStage.End,
                                                 Percentage = 100,
-                                                Status = InstallStatus.Completed,
+                                                Status = InstallStatus.Done,
                                             };
                                             DriversVM.UpdateDownloadingItem(item);
-                                            await stateMachine.Dispatch(new QEvent((int)ClientEvent.WorkFinished));
+                                            await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));
                                         }
                                     }
                                 }
-                                else if (msg.status == IPCStatus.Running)
+                                else if (msg.status == IPCStatus.InProgress)
                                 {
                                     // Running means the engine is still busy with earlier work.
                                     // NeedToResume makes the next driver list or Default-status
                                     // reply send RequestResumeInstall.
                                     NeedToResume = true;
-                                    await stateMachine.Dispatch(new QEvent((int)ClientEvent.DataCopyProgress));
+                                    await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
                                 }
-                                else if (msg.status == IPCStatus.RequestOrBroadcast)
+                                else if (msg.status == IPCStatus.InProgress)
                                 {
                                     // Use Receive message broadcasting.
                                     List<InstallItemInfo> itemList = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(msg.content);
@@ -1714,10 +1720,10 @@ namespace MediaInstaller.ViewModel
                                             if (!DriversVM.WorkingItemList.Any(i => i.GUID == model.GUID))
                                             {
                                                 DriversVM.WorkingItemList.Add(model);
-                                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                                             }
                                         }
-                                        DriversVM.UpdateInstallalingItem(itemList, IPCStatus.RequestOrBroadcast);
+                                        DriversVM.UpdateInstallalingItem(itemList, IPCStatus.InProgress);
                                     }
                                     else
                                     {
@@ -1732,7 +1738,7 @@ namespace MediaInstaller.ViewModel
                                                 Guid = res.ReqId,
                                                 CISCode = res.ItemInfo.CISCode,
                                                 Percentage = res.ItemInfo.Percentage,
-                                                Stage = res.Stage == DownloadStage.DownloadDone ? InstallStage.Installing : res.Stage == DownloadStage.Downloading ? InstallStage.Download : InstallStage.Completed,
+                                                Stage = res.Stage == DownloadStage.Clean ? InstallStage.Process : res.Stage == DownloadStage.Download ? InstallStage.Download : InstallStage.End,
                                                 Status = res.ItemInfo.Status
                                             };
                                             DriversVM.UpdateDownloadingItem(item);
@@ -1740,7 +1746,7 @@ namespace MediaInstaller.ViewModel
 
                                     }
                                 }
-                                else if (msg.status == IPCStatus.Default)
+                                else if (msg.status == IPCStatus.Ready)
                                 {
                                     List<InstallItemInfo> itemList = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(msg.content);
 
@@ -1752,7 +1758,7 @@ namespace MediaInstaller.ViewModel
                                             if (!DriversVM.WorkingItemList.Any(i => i.GUID == model.GUID))
                                             {
                                                 DriversVM.WorkingItemList.Add(model);
-                                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                                             }
                                         }
 
@@ -1767,15 +1773,15 @@ namespace MediaInstaller.ViewModel
                                 }
                                 else
                                 {
-                                    if (msg.status == IPCStatus.Skipped)
+                                    if (msg.status == IPCStatus.Error)
                                     {
                                         // Skipped means the engine aborted the batch, and the
                                         // content is the ErrorMessageType reason. NeedToResume is
                                         // cleared first so the aborted work is not resumed.
                                         NeedToResume = false;
-                                        await stateMachine.Dispatch(new QEvent((int)ClientEvent.WorkFinished));
+                                        await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));
                                         ErrorMessageType errorMessageType = JsonConverter<ErrorMessageType>.Instance.Deserialize(msg.content);
-                                        if (errorMessageType == ErrorMessageType.ErrorBatteryLowNeedCharger)
+                                        if (errorMessageType == ErrorMessageType.System_LowBattery)
                                         {
                                             // The low-battery dialog cannot be cancelled. In this
                                             // class it is closed only by setting DialogEnabled
@@ -1796,8 +1802,8 @@ namespace MediaInstaller.ViewModel
                                         {
                                             if (DriversVM.WorkingItemList.ToList().Exists(i => i.GUID == dim.GUID))
                                             {
-                                                dim.CurrentInstallStage = InstallStage.Completed;
-                                                dim.CurrentInstallStatus = InstallStatus.NeedToRestore;
+                                                dim.CurrentInstallStage = InstallStage.End;
+                                                dim.CurrentInstallStatus = InstallStatus.Retry;
                                                 dim.ErrorType = errorMessageType;
                                             }
                                             DriversVM.AddDriverItemToList(dim);
@@ -1809,12 +1815,12 @@ namespace MediaInstaller.ViewModel
                                         foreach (Model.DriverItemModel st in DriversVM.WorkingItemList.ToList())
                                         {
                                             st.ErrorType = errorMessageType;
-                                            st.CurrentInstallStage = InstallStage.Completed;
-                                            if (st.CurrentInstallStatus != InstallStatus.Skipped)
+                                            st.CurrentInstallStage = InstallStage.End;
+                                            if (st.CurrentInstallStatus != InstallStatus.Cancel)
                                             {
-                                                st.CurrentInstallStatus = InstallStatus.NeedToRestore;
+                                                st.CurrentInstallStatus = InstallStatus.Retry;
                                             }
-                                            DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
+                                            DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                                         }
                                     }
                                 }
@@ -1823,39 +1829,39 @@ namespace MediaInstaller.ViewModel
 
                         #region Send Working and Response message ------------
 
-                        case IPCMessage.RequestSetShowGuide:
+                        case IPCMessage.SetTutorial:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                                 // The show-guide reply returns straight to standby.
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToStandBy));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));
                             }
                             break;
-                        case IPCMessage.RequestSetSerialNumber:
+                        case IPCMessage.SetSerialNumber:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                                 // After a serial number or EULA reply, the engine is initialized
                                 // again through InitializeEngineCommand.
                                 InitializeEngineCommand.Execute(null);
                             }
                             break;
-                        case IPCMessage.RequestSetEula:
+                        case IPCMessage.SetEULA:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                                 InitializeEngineCommand.Execute(null);
                             }
                             break;
-                        case IPCMessage.RequestSetAutoupdate:
-                        case IPCMessage.RequestNotification:
-                        case IPCMessage.RequestOpenDownloadFileItems:
-                        case IPCMessage.RequestCancelDownload:
+                        case IPCMessage.SetAutoUpdate:
+                        case IPCMessage.SetNotification:
+                        case IPCMessage.RequestOpenSingleDownload:
+                        case IPCMessage.CancelDownload:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                             }
                             break;
 
-                        case IPCMessage.RequestLocalizedInformation:
+                        case IPCMessage.RequestLanguage:
                             {
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                                 // Resources load only the first time. The menu titles are
                                 // refreshed on every reply.
                                 if (!LanguageInitialized)
@@ -1878,17 +1884,26 @@ namespace MediaInstaller.ViewModel
                             }
                             break;
 
-                        case IPCMessage.RequestCancelInstallDriver:
+                        case IPCMessage.CancelInstall:
                             {
                                 // The content is the GUID of the cancelled install, and that item
                                 // must be in InstallingItemList.
                                 Model.DriverItemModel dim = DriversVM.InstallingItemList.Find(i => i.GUID == JsonConverter<Guid>.Instance.Deserialize(msg.content));
-                                dim.CurrentInstallStatus = InstallStatus.Skipped;
+                                dim.CurrentInstallStatus = InstallStatus.Cancel;
+                                for (int i = DriversVM.WorkingItemList.Count - 1; i >= 0; i--)
+                                {
+                                    if (DriversVM.WorkingItemList[i].CurrentInstallStage == InstallStage.End ||
+                                        DriversVM.WorkingItemList[i].CurrentInstallStatus == InstallStatus.Cancel)
+                                    {
+                                        DriversVM.WorkingItemList.RemoveAt(i);
+                                    }
+                                }
 
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                             }
                             break;
-                        case IPCMessage.RequestCancelAll:
+                        case IPCMessage.CancelAll:
                             {
                                 // The cancel reply ends any loading indicator.
                                 Loading = false;
@@ -1899,30 +1914,15 @@ namespace MediaInstaller.ViewModel
                                 // list.
                                 for (int i = DriversVM.WorkingItemList.Count - 1; i >= 0; i--)
                                 {
-                                    if (DriversVM.WorkingItemList[i].CurrentInstallStage == InstallStage.Completed ||
-                                        DriversVM.WorkingItemList[i].CurrentInstallStatus == InstallStatus.Skipped)
+                                    if (DriversVM.WorkingItemList[i].CurrentInstallStage == InstallStage.End ||
+                                        DriversVM.WorkingItemList[i].CurrentInstallStatus == InstallStatus.Cancel)
                                     {
                                         DriversVM.WorkingItemList.RemoveAt(i);
                                     }
                                 }
 
-                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
-                            }
-                            break;
-                        case IPCMessage.CancelInstallDriverResult:
-                            {
-                                for (int i = DriversVM.WorkingItemList.Count - 1; i >= 0; i--)
-                                {
-                                    if (DriversVM.WorkingItemList[i].CurrentInstallStage == InstallStage.Completed ||
-                                        DriversVM.WorkingItemList[i].CurrentInstallStatus == InstallStatus.Skipped)
-                                    {
-                                        DriversVM.WorkingItemList.RemoveAt(i);
-                                    }
-                                }
-
-                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.Completed).Count();
-                                await stateMachine.Dispatch(new QEvent((int)ClientEvent.ToCommunicating));
+                                DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
                             }
                             break;
 
@@ -1965,7 +1965,7 @@ namespace MediaInstaller.ViewModel
             {
                 Loading = true;
             }
-            Message newMsg = new Message { id = IPCMessage.RequestEngineStatus };
+            Message newMsg = new Message { id = IPCMessage.CheckStatus };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
         }
@@ -2013,7 +2013,7 @@ namespace MediaInstaller.ViewModel
         }
         public void OnRebootEvent()
         {
-            Message newMsg = new Message { id = IPCMessage.RequestRestoreDriveredDevice };
+            Message newMsg = new Message { id = IPCMessage.RequestSystemReboot };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
         }
@@ -2027,9 +2027,9 @@ namespace MediaInstaller.ViewModel
                 EngineAvailable = true;
                 DialogEnabled = false;
             }
-            await stateMachine.Dispatch(new QEvent((int)ClientEvent.SimpleRequest));
+            await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
 
-            Message newMsg = new Message { id = IPCMessage.RequestLocalizedInformation };
+            Message newMsg = new Message { id = IPCMessage.RequestLanguage };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using MediaInstaller.Engine.UI;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
 using Serilog;
@@ -9,10 +8,8 @@ using SU3;
 using SU3.Data;
 using SU3.Information;
 using SU3.IPCWork;
-using SU3.Scenario;
 using SU3.SysMon;
 using SU3.Utils;
-using Timer = SU3.Utils.Timer;
 
 namespace MediaInstaller.Engine.Scenario
 {
@@ -25,7 +22,7 @@ namespace MediaInstaller.Engine.Scenario
         private LocalIpcMessageQueue<Message> _recvQueue = LocalIpcMessageQueue<Message>.EngineQueue;
         private LocalIpcMessageQueue<Message> _sendQueue = LocalIpcMessageQueue<Message>.ClientQueue;
         private readonly ABackgroundThreadWorker worker = new EngineScenarioWorker();
-        private EngineStatus _status = EngineStatus.Ready;
+        private EngineStatus _status = EngineStatus.IDLE;
         private static EngineScenario _instance;
 
         private static object _sync = new object();
@@ -109,31 +106,31 @@ namespace MediaInstaller.Engine.Scenario
             {
                 if (!SystemInformation.Instance.Eula)
                 {
-                    _status = EngineStatus.NeedEula;
+                    _status = EngineStatus.NEED_EULA;
                 }
                 else if (!SystemInformation.Instance.Tutorial)
                 {
-                    _status = EngineStatus.NeedShowTutorial;
+                    _status = EngineStatus.NEED_TUTORIAL;
                 }
                 else if (DataSourceManager.Instance.SystemError)
                 {
-                    _status = EngineStatus.SystemError;
+                    _status = EngineStatus.SYSTEM_ERROR;
                 }
                 else if (DataSourceManager.Instance.NeedReboot)
                 {
-                    _status = EngineStatus.NeedReboot;
+                    _status = EngineStatus.NEED_REBOOT;
                 }
                 else if (DataSourceManager.Instance.NeedResume)
                 {
-                    _status = EngineStatus.NeedResume;
+                    _status = EngineStatus.NEED_RESUME;
                 }
                 else if (!DataSourceManager.Instance.Initialized)
                 {
-                    _status = EngineStatus.Loading;
+                    _status = EngineStatus.BUSY;
                 }
                 else
                 {
-                    _status = EngineStatus.Ready;
+                    _status = EngineStatus.IDLE;
                 }
 
                 return _status;

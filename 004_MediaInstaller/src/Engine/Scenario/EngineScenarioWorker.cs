@@ -32,7 +32,7 @@ namespace MediaInstaller.Engine.Scenario
         /// </summary>
         private LocalIpcMessageQueue<Message> _sendQueue = LocalIpcMessageQueue<Message>.ClientQueue;
 
-        private readonly NewIpcInterface ipc = new NewIpcInterface();
+        private readonly IPCInterface ipc = new IPCInterface();
         private int _cntDownloader = 0;
 
         // Resuming 진행중인지 확인 여부
@@ -111,7 +111,7 @@ namespace MediaInstaller.Engine.Scenario
                             Serilog.Log.Debug("Receive from client: InitializeClientInfo");
                             OnInitializeClientInfo(msg);
                             break;
-                        case IPCMessage.CheckEngineStatus:
+                        case IPCMessage.CheckStatus:
                             Serilog.Log.Debug("Receive from client: CheckStatus");
                             OnCheckEngineStatus();
                             break;
@@ -123,7 +123,7 @@ namespace MediaInstaller.Engine.Scenario
                             Serilog.Log.Information("Receive from client: SetSerialNumber");
                             OnSetSerialNumber(msg);
                             break;
-                        case IPCMessage.RequestAllItemList:
+                        case IPCMessage.RequestDriverList:
                             Serilog.Log.Information("Receive from client: RequestDriverList");
                             OnRequestAllItemList(msg);
                             break;
@@ -131,7 +131,7 @@ namespace MediaInstaller.Engine.Scenario
                             Serilog.Log.Information("Receive from client: RequestAppList");
                             OnRequestAppList(msg);
                             break;
-                        case IPCMessage.RequestIndividualItemDetail:
+                        case IPCMessage.RequestDriverDetail:
                             Serilog.Log.Information("Receive from client: RequestDriverDetail");
                             OnRequestDriverDetail(msg);
                             break;
@@ -230,7 +230,7 @@ namespace MediaInstaller.Engine.Scenario
 
             bool result = true;
             msg.content = JsonConverter<bool>.Instance.Serialize(result);
-            msg.status = IPCStatus.OK;
+            msg.status = IPCStatus.End;
 
             this.Init();
             ResponseToClientAsync(msg);
@@ -252,7 +252,7 @@ namespace MediaInstaller.Engine.Scenario
             // carries the exact status.
             ResponseToClientAsync(new Message
             {
-                id = (EngineScenario.Instance.Status == EngineStatus.Ready) ? IPCMessage.CheckEngineReady : IPCMessage.CheckEngineNotReady,
+                id = (EngineScenario.Instance.Status == EngineStatus.IDLE) ? IPCMessage.EngineIdle : IPCMessage.EngineRunning,
                 content = JsonConverter<EngineStatus>.Instance.Serialize(EngineScenario.Instance.Status),
             });
             Serilog.Log.Verbose("Leave EngineScenarioWorker::OnCheckEngineStatus");
@@ -265,7 +265,7 @@ namespace MediaInstaller.Engine.Scenario
             {
                 var appList = DataSourceManager.Instance.getAppDisplayNameList();
                 msg.content = JsonConverter<List<AppDisplayName>>.Instance.Serialize(appList);
-                msg.status = IPCStatus.OK;
+                msg.status = IPCStatus.End;
                 ResponseToClientAsync(msg);
             }
             Serilog.Log.Verbose("Leave EngineScenarioWorker::OnRequestAppList");
@@ -278,7 +278,7 @@ namespace MediaInstaller.Engine.Scenario
             {
                 var driverList = DataSourceManager.Instance.getAllItemDisplayNameList();
                 msg.content = JsonConverter<List<DriverDisplayName>>.Instance.Serialize(driverList);
-                msg.status = IPCStatus.OK;
+                msg.status = IPCStatus.End;
                 ResponseToClientAsync(msg);
             }
             Serilog.Log.Verbose("Leave EngineScenarioWorker::OnRequestAllItemList");
@@ -295,7 +295,7 @@ namespace MediaInstaller.Engine.Scenario
                     Serilog.Log.Information("Requested driver: GUID(" + driver.Guid + ")");
                     var driverDetail = DataSourceManager.Instance.getItemDetailInfo(driver.Guid);
                     msg.content = JsonConverter<ItemDetailInfo>.Instance.Serialize(driverDetail);
-                    msg.status = IPCStatus.OK;
+                    msg.status = IPCStatus.End;
                     ResponseToClientAsync(msg);
                 }
             }
@@ -306,7 +306,7 @@ namespace MediaInstaller.Engine.Scenario
         /// The request message is reused, so the reply keeps its id. Each report overwrites content
         /// and status. The status defaults to Progress.
         /// </summary>
-        private void OnReportProgress(Message msg, List<InstallItem> updateList, IPCStatus status = IPCStatus.Progress)
+        private void OnReportProgress(Message msg, List<InstallItem> updateList, IPCStatus status = IPCStatus.InProgress)
         {
             Serilog.Log.Verbose("Enter EngineScenarioWorker::OnReportProgress");
             if (msg != null)
@@ -346,28 +346,28 @@ namespace MediaInstaller.Engine.Scenario
             {
                 // 서비스는 정상화 시키도록 한다.
                 ConfigManager.Instance.ModifyServiceConfig("ENGINE", "STARTUPTYPE", "NORMAL");
-                if (completeQ.Any(w => w.Status == InstallStatus.ResultReboot))
+                if (completeQ.Any(w => w.Status == InstallStatus.BulkInstalled))
                 {
-                    msg.status = IPCStatus.NeedReboot;
+                    msg.status = IPCStatus.Reboot;
                     DataSourceManager.Instance.NeedReboot = true;
                 }
-                else if (completeQ.Any(w => w.Status == InstallStatus.ResultRetry))
+                else if (completeQ.Any(w => w.Status == InstallStatus.Retry))
                 {
                     msg.status = IPCStatus.Retry;
                 }
-                else if (!completeQ.Any(w => w.Status == InstallStatus.ResultFail))
+                else if (!completeQ.Any(w => w.Status == InstallStatus.Error))
                 {
                     // 모든 Status가 Not Reboot(1) 인경우
                     var driver = DataSourceManager.Instance.getDriverDisplayNameList(completeQ.ToList());
                     msg.content = JsonConverter<List<DriverDisplayName>>.Instance.Serialize(driver);
-                    msg.status = IPCStatus.OK;
+                    msg.status = IPCStatus.End;
                 }
                 else
                 {
                     // 하나라도 Fail 이 포함된 경우
                     var driver = DataSourceManager.Instance.getDriverDisplayNameList(completeQ.ToList());
                     msg.content = JsonConverter<List<DriverDisplayName>>.Instance.Serialize(driver);
-                    msg.status = IPCStatus.Fail;
+                    msg.status = IPCStatus.Error;
                 }
 
                 OnCompleteInstallItem(msg);
@@ -542,16 +542,16 @@ namespace MediaInstaller.Engine.Scenario
                 foreach (var item in iList)
                 {
                     InstallItemInfo iItem = item;
-                    iItem.Stage = InstallStage.Done;
-                    iItem.Status = InstallStatus.ResultFail;
+                    iItem.Stage = InstallStage.End;
+                    iItem.Status = InstallStatus.Error;
                 }
                 // With low battery, every item is first reported as Done/ResultFail in a Progress
                 // message. A Fail message carrying LowBattery follows, sent through the
                 // one-argument overload so the status summary is skipped.
                 OnReportProgress(msg, iList);
 
-                msg.status = IPCStatus.Fail;
-                msg.content = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.LowBattery);
+                msg.status = IPCStatus.Error;
+                msg.content = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.System_LowBattery);
                 this.OnCompleteInstallItem(msg);
 
                 Serilog.Log.Error("OnRequestInstallItem : LowBattery");
@@ -620,14 +620,14 @@ namespace MediaInstaller.Engine.Scenario
                 foreach (var item in iList)
                 {
                     InstallItemInfo iItem = item;
-                    iItem.Stage = InstallStage.Done;
-                    iItem.Status = InstallStatus.ResultFail;
+                    iItem.Stage = InstallStage.End;
+                    iItem.Status = InstallStatus.Error;
                     iItem.Percentage = 502;  //LowBattery  
                 }
                 OnReportProgress(msg, iList);
 
-                msg.status = IPCStatus.Fail;
-                msg.content = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.LowBattery);
+                msg.status = IPCStatus.Error;
+                msg.content = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.System_LowBattery);
                 this.OnCompleteInstallItem(msg);
 
                 Serilog.Log.Error("OnRequestInstallItem : LowBattery");

@@ -84,8 +84,8 @@ namespace MediaInstaller.ViewModel.SubViews
                 // Install entry.
                 DriverItemModel tempDriverItemModel = driverDetail.GetClone(WorkingType.Download);
 
-                tempDriverItemModel.CurrentInstallStatus = InstallStatus.None;
-                tempDriverItemModel.CurrentInstallStage = InstallStage.None;
+                tempDriverItemModel.CurrentInstallStatus = InstallStatus.Ready;
+                tempDriverItemModel.CurrentInstallStage = InstallStage.Start;
 
                 DriverDetailPageVMList.Add(tempDriverItemModel);
             }
@@ -97,7 +97,7 @@ namespace MediaInstaller.ViewModel.SubViews
         /// Applies each update to the Install snapshot and to WorkingItemList. Entries still in
         /// Preinstall are left unchanged. An empty updateList only recounts.
         /// </summary>
-        public void UpdateInstallalingItem(List<InstallItemInfo> updateList, IPCStatus status= IPCStatus.IPC_INSTALL_IN_PROGRESS)
+        public void UpdateInstallalingItem(List<InstallItemInfo> updateList, IPCStatus status= IPCStatus.InProgress)
         {
             // Update
             if (InstallingItemList.Count <= 0)
@@ -200,7 +200,7 @@ namespace MediaInstaller.ViewModel.SubViews
         /// </summary>
         public void OnCanInstallAllCommand(Object param)
         {
-            if (DriverDetailPageVMList.Any(i => (i.InstallResultType == InstallResultType.Available || i.InstallResultType == InstallResultType.IncludedInWU) && i.SWCate == SWCate.Driver))
+            if (DriverDetailPageVMList.Any(i => (i.InstallResultType == InstallResultType.INSTALL_AVAILABLE || i.InstallResultType == InstallResultType.UPDATE_AVAILABLE) && i.SWCate == SWCate.Driver))
             {
                 CanInstallAll = true;
             }

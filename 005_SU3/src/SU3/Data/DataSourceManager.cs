@@ -1683,9 +1683,12 @@ namespace SU3.Data
                     ItemInfo ItemToDisplay = itemInfoList.Find(e => e.Guid == item.Guid);
                     dList.Add(new DriverDisplayName
                     {
+                        CIS = ItemToDisplay.CIS,
+                        REV = ItemToDisplay.REV,
+                        SWCate = ItemToDisplay.SWCate2,
                         Thumbnail = ItemToDisplay.Thumbnail,
                         Guid = ItemToDisplay.Guid,
-                        Name = ItemToDisplay.MultiLangTitle,
+                        Name = string.IsNullOrEmpty(ItemToDisplay.MultiLangTitle) ? ItemToDisplay.DisplayName : ItemToDisplay.MultiLangTitle,
                         Size = ItemToDisplay.InstallFileSize,
                         Stage = item.Stage,
                         Version = string.IsNullOrEmpty(ItemToDisplay.CurrentVersion) || ItemToDisplay.CurrentVersion == "0" ? ItemToDisplay.VerifyAttribute : ItemToDisplay.CurrentVersion,

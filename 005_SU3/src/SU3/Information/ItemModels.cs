@@ -249,3 +249,27 @@ namespace SU3.Information
         public string OS { get; set; }
     }
 }
+
+namespace SU3
+{
+    /// <summary>A download-center request: its id and the drivers to download.</summary>
+    public class DownloadSWReqParam
+    {
+        public System.Guid Id { get; set; }
+        public System.Collections.Generic.List<SU3.Information.DriverDisplayName> SW { get; set; }
+    }
+
+    /// <summary>A download-center request that has ended.</summary>
+    public class DownloadSWRespParam
+    {
+        public System.Guid Id { get; set; }
+    }
+
+    /// <summary>The progress of one item of a download-center request.</summary>
+    public class DownloadSWProgress
+    {
+        public System.Guid ReqId { get; set; }
+        public DownloadStage Stage { get; set; }
+        public InstallItemInfo ItemInfo { get; set; }
+    }
+}

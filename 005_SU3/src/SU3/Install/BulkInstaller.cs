@@ -49,7 +49,7 @@ namespace SU3.Install
         {
             // The code is rebuilt as CIS followed by REV, so CIS and REV above split it back at
             // index 11.
-            return new InstallItem(InstallStage.Start, InstallStatus.Ready, dn.Guid, dn.CIS + dn.REV);
+            return new InstallItem(InstallStage.Start, InstallStatus.Waiting, dn.Guid, dn.CIS + dn.REV);
         }
     }
 
@@ -536,7 +536,7 @@ namespace SU3.Install
                     _workingDownload = true;
                     // Items resumed at a later stage keep that stage; the download worker only
                     // downloads items in the Download stage.
-                    item.Status = item.Stage == InstallStage.Start ? InstallStatus.Ready : item.Status;
+                    item.Status = item.Stage == InstallStage.Start ? InstallStatus.Waiting : item.Status;
                     item.Stage = item.Stage == InstallStage.Start ? InstallStage.Download : item.Stage;
 
                     await down.RunAsync(item);
@@ -560,7 +560,7 @@ namespace SU3.Install
 
                     _workingInstall = true;
                     item.Stage = InstallStage.Process;
-                    item.Status = InstallStatus.Ready;
+                    item.Status = InstallStatus.Waiting;
                     InstallStatusDB.Instance.SetInstallStage(item.Guid.ToString(), InstallStage.Process);
 
                     await install.RunAsync(item);
@@ -584,7 +584,7 @@ namespace SU3.Install
 
                     _workingVerify = true;
                     item.Stage = InstallStage.Verify;
-                    item.Status = item.Status == InstallStatus.Error ? InstallStatus.Error : InstallStatus.Ready;
+                    item.Status = item.Status == InstallStatus.Error ? InstallStatus.Error : InstallStatus.Waiting;
 
                     await verify.RunAsync(item);
 
@@ -607,7 +607,7 @@ namespace SU3.Install
 
                     _workingHistory = true;
                     item.Stage = InstallStage.History;
-                    item.Status = item.Status == InstallStatus.Error || item.Status == InstallStatus.Done ? item.Status : InstallStatus.Ready;
+                    item.Status = item.Status == InstallStatus.Error || item.Status == InstallStatus.Done ? item.Status : InstallStatus.Waiting;
 
                     await history.RunAsync(item);
 

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace MediaInstaller.View
+{
+    public partial class SettingsPanel : UserControl
+    {
+        public SettingsPanel()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace MediaInstaller.View
+{
+    public partial class SplashPage : UserControl
+    {
+        public SplashPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

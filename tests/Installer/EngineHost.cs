@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using MediaInstaller.Engine.Scenario;
+using SU3;
+using SU3.Data;
+using SU3.IPCWork;
+
+namespace QuavilorUpdate3.Tests.Installer
+{
+    /// <summary>
+    /// A staged medium as the launcher leaves it (the installer's assemblies, an IMGPKG XML and the
+    /// media config), with the engine started in an AppDomain of its own, as App starts it there,
+    /// so that each test gets a fresh engine. Messages go in on EngineQueue and come back on
+    /// ClientQueue, as between the view model and the engine.
+    /// </summary>
+    public sealed class StagedEngine : IDisposable
+    {
+        private readonly AppDomain _domain;
+        private readonly string _programData;
+        private readonly string _savedProgramData;
+
+        public string Stage { get; }
+
+        internal EngineHost Host { get; }
+
+        public StagedEngine(string items, string config = "{\"CheckEULA\":\"Y\",\"Tutorial\":\"20261213T120000\",\"SerialNumber\":\"SN-TEST\"}")
+        {
+            string root = Path.Combine(Path.GetTempPath(), "qu3-" + Guid.NewGuid().ToString("N"));
+            Stage = Directory.CreateDirectory(Path.Combine(root, "stage")).FullName;
+            _programData = Directory.CreateDirectory(Path.Combine(root, "programdata")).FullName;
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+            {
+                File.Copy(file, Path.Combine(Stage, Path.GetFileName(file)));
+            }
+            File.WriteAllText(Path.Combine(Stage, "IMGPKG_TEST.XML"),
+                "<MaxList><Head><Region>DNC</Region><OS>DNC</OS><Language>DNC</Language></Head>" + items + "</MaxList>");
+            string configDir = Directory.CreateDirectory(Path.Combine(_programData, "Quavilor", "QuavilorUpdate3", "config")).FullName;
+            if (config != null)
+            {
+                File.WriteAllText(Path.Combine(configDir, "SU3Media.cfg"), config);
+            }
+
+            _savedProgramData = Environment.GetEnvironmentVariable("PROGRAMDATA");
+            Environment.SetEnvironmentVariable("PROGRAMDATA", _programData);
+            _domain = AppDomain.CreateDomain("engine-" + Guid.NewGuid().ToString("N"), null, new AppDomainSetup { ApplicationBase = Stage });
+            Host = (EngineHost)_domain.CreateInstanceAndUnwrap(typeof(EngineHost).Assembly.FullName, typeof(EngineHost).FullName);
+            Host.Start(Stage);
+        }
+
+        public string ConfigFile
+        {
+            get { return Path.Combine(_programData, "Quavilor", "QuavilorUpdate3", "config", "SU3Media.cfg"); }
+        }
+
+        public void Send(IPCMessage id, string content = null, IPCStatus status = IPCStatus.Ready)
+        {
+            Host.Send((int)id, content, (int)status);
+        }
+
+        /// <summary>The next reply with this id (and status, when given): its content and status.</summary>
+        public (string Content, IPCStatus Status) Receive(IPCMessage id, IPCStatus? status = null, int timeoutMs = 30000)
+        {
+            string[] reply = Host.Receive((int)id, status.HasValue ? (int)status.Value : -1, timeoutMs);
+            if (reply == null)
+                throw new TimeoutException("No " + id + " reply" + (status.HasValue ? " with status " + status : "") + " came from the engine.");
+            return (reply[0], (IPCStatus)int.Parse(reply[1]));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PROGRAMDATA", _savedProgramData);
+            try
+            {
+                AppDomain.Unload(_domain);
+            }
+            catch (CannotUnloadAppDomainException)
+            {
+            }
+        }
+    }
+
+    /// <summary>Runs inside the staged engine's AppDomain.</summary>
+    internal class EngineHost : MarshalByRefObject
+    {
+        private readonly List<Message> _received = new List<Message>();
+
+        public void Start(string stage)
+        {
+            // What App does before it starts the engine.
+            ConfigManager.Instance.UseMediaDir(stage);
+            ConfigManager.Instance.MediaMode = true;
+            EngineScenario.Instance.StartAsync();
+        }
+
+        public void Send(int id, string content, int status)
+        {
+            LocalIpcMessageQueue<Message>.EngineQueue.Enqueue(new Message { id = (IPCMessage)id, content = content, status = (IPCStatus)status });
+        }
+
+        public string[] Receive(int id, int status, int timeoutMs)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < timeoutMs)
+            {
+                Message message;
+                while ((message = LocalIpcMessageQueue<Message>.ClientQueue.Dequeue()) != null)
+                {
+                    // The engine replies on the request's own object, so the reply is copied as
+                    // it is now.
+                    _received.Add(new Message { id = message.id, content = message.content, status = message.status });
+                }
+
+                Message found = _received.FirstOrDefault(m => (int)m.id == id && (status < 0 || (int)m.status == status));
+                if (found != null)
+                {
+                    _received.Remove(found);
+                    return new[] { found.content, ((int)found.status).ToString() };
+                }
+
+                Thread.Sleep(20);
+            }
+
+            return null;
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+    }
+}
