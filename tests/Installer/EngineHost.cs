@@ -19,13 +19,22 @@ namespace QuavilorUpdate3.Tests.Installer
     /// </summary>
     public sealed class StagedEngine : IDisposable
     {
-        private readonly AppDomain _domain;
+        private AppDomain _domain;
         private readonly string _programData;
         private readonly string _savedProgramData;
 
         public string Stage { get; }
 
-        internal EngineHost Host { get; }
+        internal EngineHost Host { get; private set; }
+
+        /// <summary>An item the staged medium installs with PKG/install.sh, which marks it done; it verifies by that mark.</summary>
+        public static string Installable(string cis, string para2 = "", int seconds = 0, string installFile = "/bin/sh")
+        {
+            return Engine.EngineRuleTests.Item(cis, "<ProcCondition/>", checkType: "FileExist", root: "{STAGE}/PKG/" + cis + ".done")
+                .Replace(@"<InstallPath>PKG\</InstallPath>", "<InstallPath>{STAGE}/PKG</InstallPath>")
+                .Replace("<InstallFile>setup.sh</InstallFile>", "<InstallFile>" + installFile + "</InstallFile>")
+                .Replace("<InstallPara1/><InstallPara2/>", "<InstallPara1>install.sh " + cis + " " + seconds + "</InstallPara1><InstallPara2>" + para2 + "</InstallPara2>");
+        }
 
         public StagedEngine(string items, string config = "{\"CheckEULA\":\"Y\",\"Tutorial\":\"20261213T120000\",\"SerialNumber\":\"SN-TEST\"}")
         {
@@ -36,8 +45,15 @@ namespace QuavilorUpdate3.Tests.Installer
             {
                 File.Copy(file, Path.Combine(Stage, Path.GetFileName(file)));
             }
+            string language = Directory.CreateDirectory(Path.Combine(Stage, "Language")).FullName;
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Language")))
+            {
+                File.Copy(file, Path.Combine(language, Path.GetFileName(file)));
+            }
+            Directory.CreateDirectory(Path.Combine(Stage, "PKG"));
+            File.WriteAllText(Path.Combine(Stage, "PKG", "install.sh"), "sleep \"${2:-0}\"\ntouch \"$1.done\"\n");
             File.WriteAllText(Path.Combine(Stage, "IMGPKG_TEST.XML"),
-                "<MaxList><Head><Region>DNC</Region><OS>DNC</OS><Language>DNC</Language></Head>" + items + "</MaxList>");
+                "<MaxList><Head><Region>DNC</Region><OS>DNC</OS><Language>DNC</Language></Head>" + items.Replace("{STAGE}", Stage) + "</MaxList>");
             string configDir = Directory.CreateDirectory(Path.Combine(_programData, "Quavilor", "QuavilorUpdate3", "config")).FullName;
             if (config != null)
             {
@@ -46,9 +62,47 @@ namespace QuavilorUpdate3.Tests.Installer
 
             _savedProgramData = Environment.GetEnvironmentVariable("PROGRAMDATA");
             Environment.SetEnvironmentVariable("PROGRAMDATA", _programData);
+            StartDomain();
+        }
+
+        private void StartDomain()
+        {
             _domain = AppDomain.CreateDomain("engine-" + Guid.NewGuid().ToString("N"), null, new AppDomainSetup { ApplicationBase = Stage });
             Host = (EngineHost)_domain.CreateInstanceAndUnwrap(typeof(EngineHost).Assembly.FullName, typeof(EngineHost).FullName);
             Host.Start(Stage);
+        }
+
+        /// <summary>The installer started again on the same medium, as after a restart.</summary>
+        public void Restart()
+        {
+            Unload();
+            StartDomain();
+        }
+
+        /// <summary>
+        /// Mono can wait for good on a domain whose pool threads are parked, so the unload gets a
+        /// few seconds and is then left to finish in the background.
+        /// </summary>
+        private void Unload()
+        {
+            AppDomain domain = _domain;
+            var unload = new Thread(() =>
+            {
+                try
+                {
+                    AppDomain.Unload(domain);
+                }
+                catch (CannotUnloadAppDomainException)
+                {
+                }
+            }) { IsBackground = true };
+            unload.Start();
+            unload.Join(5000);
+        }
+
+        public string MetadataFile(string name)
+        {
+            return Path.Combine(Stage, "metadata", name);
         }
 
         public string ConfigFile
@@ -73,13 +127,7 @@ namespace QuavilorUpdate3.Tests.Installer
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("PROGRAMDATA", _savedProgramData);
-            try
-            {
-                AppDomain.Unload(_domain);
-            }
-            catch (CannotUnloadAppDomainException)
-            {
-            }
+            Unload();
         }
     }
 
@@ -94,6 +142,17 @@ namespace QuavilorUpdate3.Tests.Installer
             ConfigManager.Instance.UseMediaDir(stage);
             ConfigManager.Instance.MediaMode = true;
             EngineScenario.Instance.StartAsync();
+        }
+
+        public string LoadLanguage(string language, string key)
+        {
+            CommonInterface.LocalizedStringManager.Instance.LoadMultilingualResource(language);
+            return CommonInterface.LocalizedStringManager.Instance.GetString(key);
+        }
+
+        public void SetLowBattery()
+        {
+            SU3.Information.SystemInformation.ReadPowerStatus = () => Tuple.Create(SU3.Information.ACLineStatus.Offline, SU3.Information.BatteryFlag.Low);
         }
 
         public void Send(int id, string content, int status)

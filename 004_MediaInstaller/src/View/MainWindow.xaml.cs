@@ -50,6 +50,8 @@ namespace MediaInstaller.View
             page.StateMachine.NetworkErrorEvent += () => OnUi(() => ShowMessage("The installer could not read the medium.", null));
 
             page.DriversVM.PropertyChanged += OnDriversChanged;
+            // The driver list is asked for each time the main page comes up.
+            _mainPage.Loaded += (s, e) => page.RefreshDriverListCommand.Execute(null);
         }
 
         private void OnDriversChanged(object sender, PropertyChangedEventArgs e)

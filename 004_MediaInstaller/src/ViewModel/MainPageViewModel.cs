@@ -723,7 +723,7 @@ namespace MediaInstaller.ViewModel
                 // Update Downloading state
                 if (DriversVM.DownloadingItemList.Any(i => i.GUID == drv.Guid))
                 {
-                    DriversVM.InstallingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStatus = InstallStatus.Ready;
+                    DriversVM.DownloadingItemList.Where(i => i.GUID == drv.Guid).First().CurrentInstallStatus = InstallStatus.Ready;
                 }
 
                 item.CurrentInstallStatus = InstallStatus.Waiting;
@@ -917,7 +917,7 @@ namespace MediaInstaller.ViewModel
         private async void OnSetSerialNumberCommand(object param)
         {
             // param must not be null; its string form is sent.
-            Message newMsg = new Message { id = IPCMessage.SetSerialNumber, content = param.ToString() };
+            Message newMsg = new Message { id = IPCMessage.SetSerialNumber, content = JsonConverter<string>.Instance.Serialize(param.ToString()) };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
             await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
@@ -926,15 +926,16 @@ namespace MediaInstaller.ViewModel
         private async void OnSetEulaCommand(object param)
         {
             // Only acceptance is ever sent. The reply triggers an engine re-initialization.
-            Message newMsg = new Message { id = IPCMessage.SetEULA, content = "Y" };
+            Message newMsg = new Message { id = IPCMessage.SetEULA, content = JsonConverter<string>.Instance.Serialize("Y") };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
             await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
         private async void OnSetTutorialCommand(object param)
         {
-            // Sent as local time in yyyyMMddTHHmmss form, which is 15 characters.
-            Message newMsg = new Message { id = IPCMessage.SetTutorial, content = DateTime.Now.ToString("yyyyMMddTHHmmss") };
+            // Sent as local time in yyyyMMddTHHmmss form, a JSON string like every value the
+            // engine stores.
+            Message newMsg = new Message { id = IPCMessage.SetTutorial, content = JsonConverter<string>.Instance.Serialize(DateTime.Now.ToString("yyyyMMddTHHmmss")) };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
             await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
@@ -943,7 +944,7 @@ namespace MediaInstaller.ViewModel
         private async void OnSetAutoupdateCommand(object param)
         {
             // param must be a boxed bool; it is sent as "Y" or "N".
-            Message newMsg = new Message { id = IPCMessage.SetAutoUpdate, content = (bool)param ? "Y" : "N" };
+            Message newMsg = new Message { id = IPCMessage.SetAutoUpdate, content = JsonConverter<string>.Instance.Serialize((bool)param ? "Y" : "N") };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
             await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
@@ -952,7 +953,7 @@ namespace MediaInstaller.ViewModel
         private async void OnSetNotificationCommand(object param)
         {
             // param must be a boxed bool; it is sent as "Y" or "N".
-            Message newMsg = new Message { id = IPCMessage.SetNotification, content = (bool)param ? "Y" : "N" };
+            Message newMsg = new Message { id = IPCMessage.SetNotification, content = JsonConverter<string>.Instance.Serialize((bool)param ? "Y" : "N") };
             _sendQueue.Enqueue(newMsg);
             requestList.Enqueue(newMsg);
             await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
@@ -1512,7 +1513,7 @@ namespace MediaInstaller.ViewModel
                                         {
                                             continue;
                                         }
-                                        Model.DriverItemModel drvItem = new Model.DriverItemModel { GUID = info.Guid, Cis = info.CIS, Rev = info.REV, Thumbnail = info.Thumbnail, DriverName = info.Name, Size = info.Size, InstallResultType = info.ResultStatus, CurrentInstallStage = info.Stage };
+                                        Model.DriverItemModel drvItem = new Model.DriverItemModel { GUID = info.Guid, Cis = info.CIS, Rev = info.REV, SWCate = info.SWCate, Thumbnail = info.Thumbnail, DriverName = info.Name, Size = info.Size, InstallResultType = info.ResultStatus, CurrentInstallStage = info.Stage };
                                         if (string.IsNullOrEmpty(info.Thumbnail))
                                         {
                                             if (info.Keyword != null)
@@ -1622,10 +1623,11 @@ namespace MediaInstaller.ViewModel
                         case IPCMessage.RequestResumeInstallItem:
                         case IPCMessage.RequestSingleDownload:
                             {
-                                // Refresh means the engine finished the batch. The content is
-                                // either a list of finished drivers or, for a download, a single
+                                // End means the engine finished the batch, and so does Error with
+                                // a list (some items failed). The content is either a list of
+                                // finished drivers or, for a download, a single
                                 // DownloadSWRespParam.
-                                if (msg.status == IPCStatus.End)
+                                if (msg.status == IPCStatus.End || msg.status == IPCStatus.Error && JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(msg.content) != null)
                                 {
                                     List<DriverDisplayName> itemList = JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(msg.content);
 
@@ -1697,14 +1699,6 @@ namespace MediaInstaller.ViewModel
                                 }
                                 else if (msg.status == IPCStatus.InProgress)
                                 {
-                                    // Running means the engine is still busy with earlier work.
-                                    // NeedToResume makes the next driver list or Default-status
-                                    // reply send RequestResumeInstall.
-                                    NeedToResume = true;
-                                    await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
-                                }
-                                else if (msg.status == IPCStatus.InProgress)
-                                {
                                     // Use Receive message broadcasting.
                                     List<InstallItemInfo> itemList = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(msg.content);
 
@@ -1746,6 +1740,19 @@ namespace MediaInstaller.ViewModel
 
                                     }
                                 }
+                                else if (msg.status == IPCStatus.Reboot || msg.status == IPCStatus.Retry)
+                                {
+                                    // The batch ended with items that wait for a restart, or that
+                                    // are to be made again later; the content is their last
+                                    // progress.
+                                    NeedToResume = false;
+                                    List<InstallItemInfo> itemList = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(msg.content);
+                                    if (itemList != null)
+                                    {
+                                        DriversVM.UpdateInstallalingItem(itemList, msg.status);
+                                    }
+                                    await stateMachine.Dispatch(new QEvent((int)(msg.status == IPCStatus.Reboot ? CSignal.NeedReboot : CSignal.StopProgress)));
+                                }
                                 else if (msg.status == IPCStatus.Ready)
                                 {
                                     List<InstallItemInfo> itemList = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(msg.content);
@@ -1775,8 +1782,8 @@ namespace MediaInstaller.ViewModel
                                 {
                                     if (msg.status == IPCStatus.Error)
                                     {
-                                        // Skipped means the engine aborted the batch, and the
-                                        // content is the ErrorMessageType reason. NeedToResume is
+                                        // Error without a list means the engine aborted the batch,
+                                        // and the content is the ErrorMessageType reason. NeedToResume is
                                         // cleared first so the aborted work is not resumed.
                                         NeedToResume = false;
                                         await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));

@@ -112,6 +112,10 @@ namespace MediaInstaller.Engine.Scenario
                 {
                     _status = EngineStatus.NEED_TUTORIAL;
                 }
+                else if (string.IsNullOrEmpty(SystemInformation.Instance.SerialNumber))
+                {
+                    _status = EngineStatus.NEED_SERIALNUMBER;
+                }
                 else if (DataSourceManager.Instance.SystemError)
                 {
                     _status = EngineStatus.SYSTEM_ERROR;

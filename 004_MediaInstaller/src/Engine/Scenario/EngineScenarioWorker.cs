@@ -55,7 +55,8 @@ namespace MediaInstaller.Engine.Scenario
             bool retVal = true;
             try
             {
-                _sendQueue.Enqueue(msg);
+                // A copy goes out: the request object is reused for later progress and completion.
+                _sendQueue.Enqueue(new Message { id = msg.id, content = msg.content, status = msg.status });
             }
             catch (Exception e)
             {
@@ -166,6 +167,14 @@ namespace MediaInstaller.Engine.Scenario
                         case IPCMessage.SetEULA:
                             Serilog.Log.Information("Receive from client: SetEULA");
                             OnSetEULA(msg);
+                            break;
+                        case IPCMessage.SetAutoUpdate:
+                            Serilog.Log.Information("Receive from client: SetAutoUpdate");
+                            OnSetAutoUpdate(msg);
+                            break;
+                        case IPCMessage.SetNotification:
+                            Serilog.Log.Information("Receive from client: SetNotification");
+                            OnSetNotification(msg);
                             break;
                         case IPCMessage.RequestLanguage:
                             Serilog.Log.Information("Receive from client: RequestLanguage");
@@ -439,6 +448,24 @@ namespace MediaInstaller.Engine.Scenario
             ResponseToClientAsync(msg);
         }
 
+        private void OnSetAutoUpdate(Message msg)
+        {
+            Serilog.Log.Verbose("Enter EngineScenarioWorker::OnSetAutoUpdate");
+            ConfigManager.Instance.AutoUpdate = JsonConverter<string>.Instance.Deserialize(msg.content);
+            ConfigManager.Instance.SaveConfigFile();
+            Serilog.Log.Verbose("Leave EngineScenarioWorker::OnSetAutoUpdate");
+            ResponseToClientAsync(msg);
+        }
+
+        private void OnSetNotification(Message msg)
+        {
+            Serilog.Log.Verbose("Enter EngineScenarioWorker::OnSetNotification");
+            ConfigManager.Instance.Notification = JsonConverter<string>.Instance.Deserialize(msg.content);
+            ConfigManager.Instance.SaveConfigFile();
+            Serilog.Log.Verbose("Leave EngineScenarioWorker::OnSetNotification");
+            ResponseToClientAsync(msg);
+        }
+
         /// <summary>
         /// Each non-empty guid is answered once, and repeats are dropped with no reply. An empty
         /// guid is never recorded, so it is always answered.
@@ -490,8 +517,8 @@ namespace MediaInstaller.Engine.Scenario
             DataSourceManager.Instance.NeedResume = false;
 
             // A resume request that arrives while one is running returns with no reply. NeedResume
-            // has already been cleared above, even in that case. The flag is reset only by the
-            // completion handler below.
+            // has already been cleared above, even in that case. The flag is reset when the
+            // resume ends.
             if (!_isRunningResume)
             {
                 _isRunningResume = true;
@@ -507,7 +534,7 @@ namespace MediaInstaller.Engine.Scenario
             // An entry in the status DB is kept only when its id matches a guid in the current
             // item list, and non-matching entries are removed from the DB. If the list is null or
             // empty the loop stops at the first entry, nothing is removed, and iList stays empty.
-            foreach (var item in InstallStatusDB.Instance.GetAllItemStatus())
+            foreach (var item in InstallStatusDB.Instance.GetAllItemStatus().ToList())
             {
                 if (driverList == null) break;
 
@@ -545,8 +572,8 @@ namespace MediaInstaller.Engine.Scenario
                     iItem.Stage = InstallStage.End;
                     iItem.Status = InstallStatus.Error;
                 }
-                // With low battery, every item is first reported as Done/ResultFail in a Progress
-                // message. A Fail message carrying LowBattery follows, sent through the
+                // With low battery, every item is first reported as End/Error in a progress
+                // message. An Error message carrying System_LowBattery follows, sent through the
                 // one-argument overload so the status summary is skipped.
                 OnReportProgress(msg, iList);
 
@@ -555,6 +582,16 @@ namespace MediaInstaller.Engine.Scenario
                 this.OnCompleteInstallItem(msg);
 
                 Serilog.Log.Error("OnRequestInstallItem : LowBattery");
+                _isRunningResume = false;
+                return;
+            }
+
+            // InstallItem 목록이 없는 경우
+            if (iList.Count <= 0)
+            {
+                this.OnCompleteInstallItem(msg, new SU3Queue<InstallItem>());
+                Serilog.Log.Information("No resume items.");
+                _isRunningResume = false;
                 return;
             }
 
@@ -589,16 +626,15 @@ namespace MediaInstaller.Engine.Scenario
                 bi.BulkItemStatusChanged += onStatusChanged;
                 bi.PrepareInstallation();
             }
-            // InstallItem 목록이 없는 경우
-            if (iList.Count <= 0)
-            {
-                this.OnCompleteInstallItem(msg, new SU3Queue<InstallItem>());
-                Serilog.Log.Information("No resume items.");
-                return;
-            }
-
             // Startup Task 설정
-            EngineScenario.RegisterRebootTask();
+            try
+            {
+                EngineScenario.RegisterRebootTask();
+            }
+            catch (Exception ie)
+            {
+                Serilog.Log.Error("EngineScenarioWorker>OnRequestResumeInstallItem : " + ie.Message);
+            }
 
             SU3HeartBeat.Instance.StartSendHeartBeat();
 

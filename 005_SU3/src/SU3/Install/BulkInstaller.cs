@@ -274,6 +274,9 @@ namespace SU3.Install
                 if (w.Stage != InstallStage.Emergency) BulkItemStatusChangedHandler(w);
                 if ((int)f < 100)
                 {
+                    // The job is done, so the store no longer counts it as remaining work.
+                    InstallStatusDB.Instance.SetInstallStage(w.Guid.ToString(), InstallStage.End);
+                    InstallStatusDB.Instance.SetInstallStatus(w.Guid.ToString(), w.Status == InstallStatus.Error ? InstallStatus.Error : InstallStatus.Done);
                     completeQ.Append(w as InstallItem);
                     return;
                 }
@@ -492,7 +495,7 @@ namespace SU3.Install
         public void CancelInstallation(InstallItem item)
         {
             // The download running now can only be stopped through its token; waiting items are
-            // just removed from the queue.
+            // just removed from the download and install queues.
             if ((down as DownloadWorker).currentItemID == item.Guid)
             {
                 (down as DownloadWorker).CancelAsync();
@@ -503,6 +506,7 @@ namespace SU3.Install
                 {
                     downQ.RemoveAll(i => i.Guid == item.Guid);
                 }
+                instQ.RemoveAll(i => i.Guid == item.Guid);
             }
             bulkWork.RemoveAll(i => i.Guid == item.Guid);
             InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());

@@ -234,8 +234,8 @@ namespace SU3.Install.Workers
         }
 
         /// <summary>
-        /// Only items still at STAGE_DOWNLOAD are installed. Any other stage is reported as success
-        /// at once, so the pipeline moves on.
+        /// Only items at the Process stage, which the install loop sets, are installed. Any other
+        /// stage is reported as success at once, so the pipeline moves on.
         /// </summary>
         public override async Task RunAsync(InstallItemInfo itemInfo)
         {

@@ -25,7 +25,7 @@ namespace SU3.Install.Workers
         {
             InstallItem item = itemInfo as InstallItem;
 
-            // Items at STAGE_PROCESS skip verification and are reported as success.
+            // Items still at the Process stage skip verification and are reported as success.
             if (item.Stage == InstallStage.Process)
             {
                 WorkEnd?.Invoke(item, ErrorMessageType.Success);

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using SU3;
+using SU3.CommonInterface;
+using SU3.Information;
+using Xunit;
+
+namespace QuavilorUpdate3.Tests.Installer
+{
+    public class PayloadTests
+    {
+        /// <summary>
+        /// The main page tells a reply's payload by trying one shape, then another; a value the
+        /// page sends as text must reach the engine's reader whole.
+        /// </summary>
+        [Fact]
+        public void PayloadsAreToldApartByTheirShape()
+        {
+            string list = JsonConverter<List<DriverDisplayName>>.Instance.Serialize(new List<DriverDisplayName> { new DriverDisplayName { CIS = "AAAAAAAAAAA", REV = "01" } });
+            string single = JsonConverter<DownloadSWRespParam>.Instance.Serialize(new DownloadSWRespParam { Id = Guid.NewGuid() });
+            string error = JsonConverter<ErrorMessageType>.Instance.Serialize(ErrorMessageType.System_LowBattery);
+
+            Assert.Equal("AAAAAAAAAAA01", JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(list)[0].CISCode);
+            Assert.Null(JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(single));
+            Assert.Null(JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(error));
+            Assert.NotNull(JsonConverter<DownloadSWRespParam>.Instance.Deserialize(single));
+            Assert.Equal(ErrorMessageType.System_LowBattery, JsonConverter<ErrorMessageType>.Instance.Deserialize(error));
+            Assert.Null(JsonConverter<string>.Instance.Deserialize(null));
+            Assert.Null(JsonConverter<string>.Instance.Deserialize("raw text"));
+            Assert.Equal("SN 12\"34", JsonConverter<string>.Instance.Deserialize(JsonConverter<string>.Instance.Serialize("SN 12\"34")));
+        }
+    }
+}
