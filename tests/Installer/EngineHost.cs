@@ -20,6 +20,7 @@ namespace QuavilorUpdate3.Tests.Installer
     public sealed class StagedEngine : IDisposable
     {
         private AppDomain _domain;
+        private readonly string _server;
         private readonly string _programData;
         private readonly string _savedProgramData;
 
@@ -36,12 +37,13 @@ namespace QuavilorUpdate3.Tests.Installer
                 .Replace("<InstallPara1/><InstallPara2/>", "<InstallPara1>install.sh " + cis + " " + seconds + "</InstallPara1><InstallPara2>" + para2 + "</InstallPara2>");
         }
 
-        public StagedEngine(string items, string config = "{\"CheckEULA\":\"Y\",\"Tutorial\":\"20261213T120000\",\"SerialNumber\":\"SN-TEST\"}")
+        public StagedEngine(string items, string config = "{\"CheckEULA\":\"Y\",\"Tutorial\":\"20261213T120000\",\"SerialNumber\":\"SN-TEST\"}", string server = null)
         {
+            _server = server;
             string root = Path.Combine(Path.GetTempPath(), "qu3-" + Guid.NewGuid().ToString("N"));
             Stage = Directory.CreateDirectory(Path.Combine(root, "stage")).FullName;
             _programData = Directory.CreateDirectory(Path.Combine(root, "programdata")).FullName;
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".exe.config")))
             {
                 File.Copy(file, Path.Combine(Stage, Path.GetFileName(file)));
             }
@@ -67,7 +69,18 @@ namespace QuavilorUpdate3.Tests.Installer
 
         private void StartDomain()
         {
-            _domain = AppDomain.CreateDomain("engine-" + Guid.NewGuid().ToString("N"), null, new AppDomainSetup { ApplicationBase = Stage });
+            var setup = new AppDomainSetup { ApplicationBase = Stage };
+            if (_server != null)
+            {
+                // The installer's .config, pointed at the server stand-in.
+                setup.ConfigurationFile = Path.Combine(Stage, "MediaInstaller.exe.config");
+                File.WriteAllText(setup.ConfigurationFile, "<configuration><appSettings><add key=\"UpdateServiceAddress\" value=\"" + _server + "\"/>"
+                    + "<add key=\"ImageServiceAddress\" value=\"" + _server + "\"/></appSettings><system.serviceModel><bindings><basicHttpBinding>"
+                    + "<binding name=\"DownloadCenterSoap\"/></basicHttpBinding></bindings><client><endpoint address=\"" + _server + "DownloadCenter.asmx\" "
+                    + "binding=\"basicHttpBinding\" bindingConfiguration=\"DownloadCenterSoap\" contract=\"DownloadCenter.DownloadCenterSoap\" name=\"DownloadCenterSoap\"/>"
+                    + "</client></system.serviceModel></configuration>");
+            }
+            _domain = AppDomain.CreateDomain("engine-" + Guid.NewGuid().ToString("N"), null, setup);
             Host = (EngineHost)_domain.CreateInstanceAndUnwrap(typeof(EngineHost).Assembly.FullName, typeof(EngineHost).FullName);
             Host.Start(Stage);
         }
@@ -126,8 +139,9 @@ namespace QuavilorUpdate3.Tests.Installer
 
         public void Dispose()
         {
+            // The domain is left as it is: its engine threads are pool threads, which end with
+            // the test run, and an unload can stall under Mono.
             Environment.SetEnvironmentVariable("PROGRAMDATA", _savedProgramData);
-            Unload();
         }
     }
 

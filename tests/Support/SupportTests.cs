@@ -36,6 +36,7 @@ namespace QuavilorUpdate3.Tests.Support
                 }
                 ALogWriter.SetLogger(null);
 
+                System.Threading.SpinWait.SpinUntil(() => File.ReadAllText(path).EndsWith("through the writer]\r\n"), 5000);
                 string[] lines = File.ReadAllText(path).Split(new[] { "\r\n" }, StringSplitOptions.None);
                 Assert.Equal("HEAD", lines[0]);
                 Assert.Matches(@"^\[0\]\[ \d+:\d+\.\d+\.\d+\]\[WARNING\]\[.+:LoggerWritesRecordsByTypeAndTagsTheCaller:careful\]$", lines[2]);

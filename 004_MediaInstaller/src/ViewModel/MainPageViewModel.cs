@@ -250,6 +250,37 @@ namespace MediaInstaller.ViewModel
             }
         }
         private ObservableCollection<string> _SearchingModelOSList = new ObservableCollection<string>();
+        public ObservableCollection<string> SearchingModelList
+        {
+            get { return _SearchingModelList; }
+            set
+            {
+                _SearchingModelList = value;
+                RaisePropertyChanged(() => SearchingModelList);
+            }
+        }
+        private ObservableCollection<string> _SearchingModelList = new ObservableCollection<string>();
+        /// <summary>The engine's settings as its last settings reply gave them ("" or "Y" is on).</summary>
+        public bool AutoUpdate
+        {
+            get { return _AutoUpdate; }
+            set
+            {
+                _AutoUpdate = value;
+                RaisePropertyChanged(() => AutoUpdate);
+            }
+        }
+        private bool _AutoUpdate;
+        public bool Notification
+        {
+            get { return _Notification; }
+            set
+            {
+                _Notification = value;
+                RaisePropertyChanged(() => Notification);
+            }
+        }
+        private bool _Notification;
         #endregion
 
         #region Command
@@ -486,6 +517,24 @@ namespace MediaInstaller.ViewModel
             }
         }
         private ICommand _launchServiceDownloadCommand;
+        /// <summary>Searches the download center's models by the keyword given as the parameter.</summary>
+        public ICommand SearchModelCommand
+        {
+            get { return _searchModelCommand ?? (_searchModelCommand = new DelegateCommand(p => OnGetSearchingModelList(p))); }
+        }
+        private ICommand _searchModelCommand;
+        /// <summary>Asks for the OS list and the model code of the model given as the parameter.</summary>
+        public ICommand SelectSearchingModelCommand
+        {
+            get { return _selectSearchingModelCommand ?? (_selectSearchingModelCommand = new DelegateCommand(p => OnGetSearchingModelOSCodeList(p))); }
+        }
+        private ICommand _selectSearchingModelCommand;
+        /// <summary>Makes a bundle of the selected model's drivers for the OS given as the parameter.</summary>
+        public ICommand DownloadModelBundleCommand
+        {
+            get { return _downloadModelBundleCommand ?? (_downloadModelBundleCommand = new DelegateCommand(p => OnDownloadModelBundle(p))); }
+        }
+        private ICommand _downloadModelBundleCommand;
         #endregion
 
         #region Event
@@ -795,7 +844,25 @@ namespace MediaInstaller.ViewModel
                 Message message = new Message { id = IPCMessage.RequestSupportedOSByModel, content = JsonConverter<string>.Instance.Serialize(request) };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
+                _searchingModel = request;
+                Message code = new Message { id = IPCMessage.RequestModelCodeByName, content = JsonConverter<string>.Instance.Serialize(request) };
+                _sendQueue.Enqueue(code);
+                requestList.Enqueue(code);
                 await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
+            }
+        }
+        private string _searchingModel;
+
+        private async void OnDownloadModelBundle(object param)
+        {
+            string os = param as string;
+            if (os != null && !string.IsNullOrEmpty(LastModelCode))
+            {
+                DownloadTargetInfo target = new DownloadTargetInfo { ModelName = _searchingModel, ModelCode = LastModelCode, OS = os };
+                Message message = new Message { id = IPCMessage.RequestBulkDownload, content = JsonConverter<DownloadTargetInfo>.Instance.Serialize(target) };
+                _sendQueue.Enqueue(message);
+                requestList.Enqueue(message);
+                await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
             }
         }
 
@@ -1891,6 +1958,45 @@ namespace MediaInstaller.ViewModel
                             }
                             break;
 
+                        case IPCMessage.RequestModelListByKeyword:
+                            {
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
+                                SearchingModelList = new ObservableCollection<string>(JsonConverter<List<string>>.Instance.Deserialize(msg.content) ?? new List<string>());
+                            }
+                            break;
+                        case IPCMessage.RequestSupportedOSByModel:
+                            {
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
+                                SearchingModelOSList = new ObservableCollection<string>(JsonConverter<List<string>>.Instance.Deserialize(msg.content) ?? new List<string>());
+                            }
+                            break;
+                        case IPCMessage.RequestModelCodeByName:
+                            {
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
+                                LastModelCode = JsonConverter<string>.Instance.Deserialize(msg.content) ?? "";
+                            }
+                            break;
+                        case IPCMessage.RequestSettingInfo:
+                            {
+                                await stateMachine.Dispatch(new QEvent((int)CSignal.EndSimpleRequest));
+                                SU3.Data.SU3Config settings = JsonConverter<SU3.Data.SU3Config>.Instance.Deserialize(msg.content);
+                                if (settings != null)
+                                {
+                                    AutoUpdate = string.IsNullOrEmpty(settings.AutoUpdate) || settings.AutoUpdate.ToUpper() == "Y";
+                                    Notification = string.IsNullOrEmpty(settings.Notification) || settings.Notification.ToUpper() == "Y";
+                                }
+                            }
+                            break;
+                        case IPCMessage.RequestBulkDownload:
+                            {
+                                // Progress keeps the page busy; the end of the bundle, made or not,
+                                // ends it.
+                                if (msg.status != IPCStatus.InProgress)
+                                {
+                                    await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));
+                                }
+                            }
+                            break;
                         case IPCMessage.CancelInstall:
                             {
                                 // The content is the GUID of the cancelled install, and that item

@@ -11,6 +11,7 @@ using SU3.IPCWork;
 using SU3.Install;
 using SU3.Information;
 using SU3;
+using SU3.Download;
 
 namespace MediaInstaller.Engine.Scenario
 {
@@ -167,6 +168,51 @@ namespace MediaInstaller.Engine.Scenario
                         case IPCMessage.SetEULA:
                             Serilog.Log.Information("Receive from client: SetEULA");
                             OnSetEULA(msg);
+                            break;
+                        case IPCMessage.RequestSingleDownload:
+                            Serilog.Log.Information("Receive from client: RequestSingleDownload");
+                            OnRequestSingleDownload(msg);
+                            break;
+                        case IPCMessage.RequestOpenSingleDownload:
+                            Serilog.Log.Information("Receive from client: RequestOpenSingleDownload");
+                            OnRequestOpenSingleDownload(msg);
+                            break;
+                        case IPCMessage.CancelDownload:
+                            Serilog.Log.Information("Receive from client: CancelDownload");
+                            OnCancelDownload(msg);
+                            break;
+                        case IPCMessage.RequestModelListByKeyword:
+                            Serilog.Log.Information("Receive from client: RequestModelListByKeyword");
+                            msg.content = JsonConverter<List<string>>.Instance.Serialize(ServerInterface.Instance.GetModelListByKeyword(msg.content).Result);
+                            msg.status = IPCStatus.End;
+                            ResponseToClientAsync(msg);
+                            break;
+                        case IPCMessage.RequestSupportedOSByModel:
+                            Serilog.Log.Information("Receive from client: RequestSupportedOSByModel");
+                            msg.content = JsonConverter<List<string>>.Instance.Serialize(ServerInterface.Instance.GetSupportedOSByModel(JsonConverter<string>.Instance.Deserialize(msg.content)).Result);
+                            msg.status = IPCStatus.End;
+                            ResponseToClientAsync(msg);
+                            break;
+                        case IPCMessage.RequestModelCodeByName:
+                            Serilog.Log.Information("Receive from client: RequestModelCodeByName");
+                            msg.content = JsonConverter<string>.Instance.Serialize(ServerInterface.Instance.GetModelCodeByName(JsonConverter<string>.Instance.Deserialize(msg.content)).Result);
+                            msg.status = IPCStatus.End;
+                            ResponseToClientAsync(msg);
+                            break;
+                        case IPCMessage.RequestBulkDownload:
+                            Serilog.Log.Information("Receive from client: RequestBulkDownload");
+                            OnRequestBulkDownload(msg);
+                            break;
+                        case IPCMessage.RequestSettingInfo:
+                            Serilog.Log.Information("Receive from client: RequestSettingInfo");
+                            msg.content = JsonConverter<SU3Config>.Instance.Serialize(new SU3Config
+                            {
+                                AutoUpdate = ConfigManager.Instance.AutoUpdate,
+                                Notification = ConfigManager.Instance.Notification,
+                                DownloadPath = ConfigManager.Instance.DownloadPath
+                            });
+                            msg.status = IPCStatus.End;
+                            ResponseToClientAsync(msg);
                             break;
                         case IPCMessage.SetAutoUpdate:
                             Serilog.Log.Information("Receive from client: SetAutoUpdate");
@@ -446,6 +492,108 @@ namespace MediaInstaller.Engine.Scenario
             Serilog.Log.Verbose("Leave EngineScenarioWorker::OnSetEULA");
 
             ResponseToClientAsync(msg);
+        }
+
+        private readonly Dictionary<Guid, DriverSingleDownloader> _downloaders = new Dictionary<Guid, DriverSingleDownloader>();
+
+        /// <summary>Reports a download item's progress on the request's message.</summary>
+        private void OnReportDownload(Message msg, Guid id, DownloadStage stage, DownloadItem item)
+        {
+            msg.status = IPCStatus.InProgress;
+            msg.content = JsonConverter<DownloadSWProgress>.Instance.Serialize(new DownloadSWProgress
+            {
+                ReqId = id,
+                Stage = stage,
+                ItemInfo = new InstallItemInfo { Guid = item.Guid, CISCode = item.CIS + item.Rev, Percentage = item.Percentage, Stage = item.Stage, Status = item.Status }
+            });
+            ResponseToClientAsync(msg);
+        }
+
+        /// <summary>Ends a download request: the request id when it finished or was cancelled, the error otherwise.</summary>
+        private void OnCompleteDownload(Message msg, Guid id, ErrorMessageType result)
+        {
+            msg.status = result < ErrorMessageType.Error ? IPCStatus.End : IPCStatus.Error;
+            msg.content = result < ErrorMessageType.Error
+                ? JsonConverter<DownloadSWRespParam>.Instance.Serialize(new DownloadSWRespParam { Id = id })
+                : JsonConverter<ErrorMessageType>.Instance.Serialize(result);
+            ResponseToClientAsync(msg);
+        }
+
+        /// <summary>Downloads the drivers of the request into the download folder the config names.</summary>
+        private async void OnRequestSingleDownload(Message msg)
+        {
+            DownloadSWReqParam param = JsonConverter<DownloadSWReqParam>.Instance.Deserialize(msg.content);
+            if (param == null || param.SW == null)
+                return;
+
+            var downloader = new DriverSingleDownloader(param.Id) { TargetPath = ConfigManager.Instance.DownloadPath };
+            lock (_downloaders) _downloaders[param.Id] = downloader;
+            downloader.DownloadItemStatusChanged += (id, stage, item) => OnReportDownload(msg, id, stage, item);
+            downloader.DownloadCompleted += (id, result) =>
+            {
+                lock (_downloaders) _downloaders.Remove(id);
+                OnCompleteDownload(msg, id, result);
+            };
+            await downloader.RunAsync();
+            foreach (DriverDisplayName sw in param.SW)
+            {
+                downloader.Add(new DownloadItem { Guid = sw.Guid, CIS = sw.CIS, Rev = sw.REV });
+            }
+        }
+
+        /// <summary>Shows the downloaded file of an item in its folder; Error when it is not there.</summary>
+        private void OnRequestOpenSingleDownload(Message msg)
+        {
+            ItemInfo item = DataSourceManager.Instance.getItemInfo(JsonConverter<Guid>.Instance.Deserialize(msg.content));
+            string file = item == null || !System.IO.Directory.Exists(ConfigManager.Instance.DownloadPath) ? null
+                : System.IO.Directory.GetFiles(ConfigManager.Instance.DownloadPath, DriverDownloader.GetItemDownloadTargetName(item) + ".*").FirstOrDefault();
+            msg.status = file == null ? IPCStatus.Error : IPCStatus.End;
+            if (file != null)
+            {
+                try
+                {
+                    Process.Start("explorer.exe", "/select, \"" + file + "\"");
+                }
+                catch (Exception e)
+                {
+                    Serilog.Log.Warning("EngineScenarioWorker>OnRequestOpenSingleDownload : " + e.Message);
+                }
+            }
+            ResponseToClientAsync(msg);
+        }
+
+        private void OnCancelDownload(Message msg)
+        {
+            DriverSingleDownloader downloader;
+            lock (_downloaders) _downloaders.TryGetValue(JsonConverter<Guid>.Instance.Deserialize(msg.content), out downloader);
+            downloader?.CancelAsync();
+            ResponseToClientAsync(msg);
+        }
+
+        /// <summary>Makes a bundle (a medium) of every driver the server lists for a model and OS.</summary>
+        private async void OnRequestBulkDownload(Message msg)
+        {
+            DownloadTargetInfo target = JsonConverter<DownloadTargetInfo>.Instance.Deserialize(msg.content);
+            if (target == null)
+                return;
+
+            Message list = await ServerInterface.Instance.GetDownloadSWListByModel(target.ModelCode, target.OS);
+            List<ItemInfo> items = JsonConverter<List<ItemInfo>>.Instance.Deserialize(list.content);
+            if (list.status != IPCStatus.End || items == null || items.Count == 0)
+            {
+                OnCompleteDownload(msg, Guid.Empty, list.status == IPCStatus.End ? ErrorMessageType.Process_NoInstallFile : ErrorMessageType.Network_Error);
+                return;
+            }
+
+            Guid id = Guid.NewGuid();
+            var downloader = new DriverBulkDownloader(id, target, items);
+            downloader.DownloadItemStatusChanged += (d, stage, item) => OnReportDownload(msg, id, stage, item);
+            downloader.DownloadCompleted += (d, result) => OnCompleteDownload(msg, id, result);
+            await downloader.RunAsync();
+            foreach (ItemInfo item in items.Where(i => !string.IsNullOrEmpty(i.FURL)))
+            {
+                downloader.Add(new DownloadItem { Guid = item.Guid, CIS = item.CIS, Rev = item.REV, FURL = item.FURL });
+            }
         }
 
         private void OnSetAutoUpdate(Message msg)

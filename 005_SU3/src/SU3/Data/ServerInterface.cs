@@ -106,7 +106,7 @@ namespace SU3.Data
         private ServerInterface()
         {
             client.Timeout = new TimeSpan(0, 0, OperationTimeoutSec);
-            client.BaseAddress = new Uri("https://update-service.example:10443");
+            client.BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateServiceAddress"] ?? "https://update-service.example:10443");
 
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
@@ -586,7 +586,7 @@ namespace SU3.Data
             {
                 DownloadCenterSoapClient WSCall = new DownloadCenterSoapClient();
                 WSCall.InnerChannel.OperationTimeout = new TimeSpan(0, 0, OperationTimeoutSec);
-                return WSCall.GetModelListBykeywordAsync(keyword, "").GetAwaiter().GetResult();
+                return WSCall.GetModelListBykeyword(keyword, "");
             };
             ModelList list = await Task<ModelList>.Factory.StartNew(() => { return sc.CallSvrIf(f); });
 
@@ -622,7 +622,7 @@ namespace SU3.Data
             {
                 DownloadCenterSoapClient WSCall = new DownloadCenterSoapClient();
                 WSCall.InnerChannel.OperationTimeout = new TimeSpan(0, 0, OperationTimeoutSec);
-                return WSCall.GetSupportedOSListAsync(model).GetAwaiter().GetResult();
+                return WSCall.GetSupportedOSList(model);
             };
             OSList os = await Task<OSList>.Factory.StartNew(() => { return sc.CallSvrIf(f); });
 
@@ -659,7 +659,7 @@ namespace SU3.Data
                 {
                     DownloadCenterSoapClient WSCall = new DownloadCenterSoapClient();
                     WSCall.InnerChannel.OperationTimeout = new TimeSpan(0, 0, OperationTimeoutSec);
-                    return WSCall.GetModelCodeAsync(modelName).GetAwaiter().GetResult();
+                    return WSCall.GetModelCode(modelName);
                 };
                 ModelCode rt = await Task<ModelCode>.Factory.StartNew(() => { return sc.CallSvrIf(f); });
 

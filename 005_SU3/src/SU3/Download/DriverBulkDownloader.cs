@@ -106,6 +106,8 @@ namespace SU3.Download
                 Directory.CreateDirectory(_targetPath);
                 DirectoryInfo dInfo = new DirectoryInfo(_targetPath);
 
+                try
+                {
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
                 // Grants the built-in Users group read, write, execute and delete rights,
                 // inherited by child folders and files but only one level deep
@@ -114,6 +116,12 @@ namespace SU3.Download
                         new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
                 dInfo.SetAccessControl(dSecurity);
+                }
+                catch (Exception aclError)
+                {
+                    // Where the folder's rights cannot be changed the bundle is made all the same.
+                    Log.Warning($"Cannot grant Users access to {_targetPath}: {aclError.Message}");
+                }
             }
             catch (Exception ex)
             {
@@ -121,9 +129,9 @@ namespace SU3.Download
                 var mtdNm = MethodBase.GetCurrentMethod().Name;
                 Log.Error($"{classNm}>{mtdNm} : {ex.Message}");
                 Log.Verbose(ex.StackTrace);
-                // If the folder cannot be created or its access cannot be set, the method returns
-                // before any handler is attached or worker started, and no completion event is
-                // raised.
+                // If the folder cannot be created, the method returns before any handler is
+                // attached or worker started, and reports the failure.
+                DownloadCompleted?.Invoke(this, ErrorMessageType.Process_PackagingFail);
                 return;
             }
 
@@ -382,10 +390,7 @@ namespace SU3.Download
                 File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "SystemSoftware.exe.config"), Path.Combine(_targetPath, "SystemSoftware.exe.config"), true);
                 File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "Serilog.dll"), Path.Combine(_targetPath, "Serilog.dll"), true);
                 File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "Serilog.Sinks.PersistentFile.dll"), Path.Combine(_targetPath, "Serilog.Sinks.PersistentFile.dll"), true);
-
-                // Show the files in a Windows Explorer window.
-                string argument = "/select, " + string.Format("{0}", "\"" + Path.Combine(_targetPath, "SystemSoftware.exe") + "\"");
-                Process.Start("Explorer.exe", argument);
+                File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "Serilog.Sinks.File.dll"), Path.Combine(_targetPath, "Serilog.Sinks.File.dll"), true);
             }
             catch (Exception ex)
             {
@@ -394,6 +399,17 @@ namespace SU3.Download
                 Log.Warning($"{classNm}>{mtdNm} : {ex.Message}");
                 Log.Verbose(ex.StackTrace);
                 return ErrorMessageType.Process_MakePackageFail;
+            }
+
+            try
+            {
+                // Show the files in a Windows Explorer window; the bundle is made either way.
+                string argument = "/select, " + string.Format("{0}", "\"" + Path.Combine(_targetPath, "SystemSoftware.exe") + "\"");
+                Process.Start("Explorer.exe", argument);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning($"Cannot show the bundle: {ex.Message}");
             }
             return ErrorMessageType.Success;
         }
@@ -457,7 +473,7 @@ namespace SU3.Download
         {
             return await Task.Run(async () =>
             {
-                string downloadPath = $"http://imageservice.example/filedownloader.aspx?type=IMG&filename={imageFileName}";
+                string downloadPath = (System.Configuration.ConfigurationManager.AppSettings["ImageServiceAddress"] ?? "http://imageservice.example/") + $"filedownloader.aspx?type=IMG&filename={imageFileName}";
                 try
                 {
                     if (!Directory.Exists(dstDir)) Directory.CreateDirectory(dstDir);

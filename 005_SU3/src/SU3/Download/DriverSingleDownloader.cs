@@ -141,6 +141,8 @@ namespace SU3.Download
                             var dInfo = new DirectoryInfo(
                                 destinationFileInfo.Directory.FullName);
 
+                            try
+                            {
                             var dSecurity = dInfo.GetAccessControl();
                             // Gives the built-in Users group the same rights that the bulk
                             // downloader sets on its folder.
@@ -163,6 +165,12 @@ namespace SU3.Download
                                 PropagationFlags.NoPropagateInherit,
                                 AccessControlType.Allow));
                             dInfo.SetAccessControl(dSecurity);
+                            }
+                            catch (Exception aclError)
+                            {
+                                // Where the folder's rights cannot be changed the file is moved all the same.
+                                Log.Warning($"Cannot grant Users access to {dInfo.FullName}: {aclError.Message}");
+                            }
 
                             // Any existing file with the target name is replaced, because
                             // File.Move throws when the destination already exists.

@@ -506,8 +506,8 @@ namespace SU3.Install
                 {
                     downQ.RemoveAll(i => i.Guid == item.Guid);
                 }
-                instQ.RemoveAll(i => i.Guid == item.Guid);
             }
+            instQ.RemoveAll(i => i.Guid == item.Guid);
             bulkWork.RemoveAll(i => i.Guid == item.Guid);
             InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());
         }
@@ -529,7 +529,10 @@ namespace SU3.Install
         {
             while (_running)
             {
-                var item = downQ.Fetch();
+                // Taken and marked busy in one step, so an item is never between the queue and
+                // the worker when the history loop looks for remaining jobs.
+                InstallItem item;
+                lock (_jobsLock) { item = downQ.Fetch(); _workingDownload = item != null; }
                 if (item == null) { waitDown.WaitOne(); Thread.Sleep(10); }
                 else
                 {
@@ -556,7 +559,10 @@ namespace SU3.Install
         {
             while (_running)
             {
-                var item = instQ.Fetch();
+                // Taken and marked busy in one step, so an item is never between the queue and
+                // the worker when the history loop looks for remaining jobs.
+                InstallItem item;
+                lock (_jobsLock) { item = instQ.Fetch(); _workingInstall = item != null; }
                 if (item == null) { waitInst.WaitOne(); Thread.Sleep(10); }
                 else
                 {
@@ -580,7 +586,10 @@ namespace SU3.Install
         {
             while (_running)
             {
-                var item = verifyQ.Fetch();
+                // Taken and marked busy in one step, so an item is never between the queue and
+                // the worker when the history loop looks for remaining jobs.
+                InstallItem item;
+                lock (_jobsLock) { item = verifyQ.Fetch(); _workingVerify = item != null; }
                 if (item == null) { waitVerify.WaitOne(); Thread.Sleep(10); }
                 else
                 {
@@ -603,7 +612,10 @@ namespace SU3.Install
         {
             while (_running)
             {
-                var item = historyQ.Fetch();
+                // Taken and marked busy in one step, so an item is never between the queue and
+                // the worker when the history loop looks for remaining jobs.
+                InstallItem item;
+                lock (_jobsLock) { item = historyQ.Fetch(); _workingHistory = item != null; }
                 if (item == null) { waitHistory.WaitOne(); Thread.Sleep(10); }
                 else
                 {
@@ -642,8 +654,11 @@ namespace SU3.Install
             }
         }
 
+        private readonly object _jobsLock = new object();
+
         private bool IsRemainingJobs()
         {
+            lock (_jobsLock)
             return (downQ.Count > 0 || instQ.Count > 0 || verifyQ.Count > 0 || historyQ.Count > 0 ||
                     _workingDownload || _workingInstall || _workingVerify || _workingHistory) ? true : false;
         }
