@@ -541,7 +541,7 @@ namespace MediaInstaller.ViewModel
 
         /// <summary>
         /// Asks the engine to continue interrupted work. It is called when NeedToResume is set and
-        /// a list or Default-status reply arrives.
+        /// a list or Ready-status reply arrives.
         /// </summary>
         private async void OnResumeInstall(object param)
         {
@@ -749,7 +749,7 @@ namespace MediaInstaller.ViewModel
                 DriverDisplayName drv = new DriverDisplayName { Guid = model.GUID, CIS = model.Cis, REV = model.Rev };
                 param2.SW.Add(drv);
 
-                // Sent with RequestOrBroadcast status. Download progress comes back under the same
+                // Sent with InProgress status. Download progress comes back under the same
                 // status and is handled in that branch of OnSU3EngineMessageQueued.
                 Message message = new Message { id = IPCMessage.RequestSingleDownload, content = JsonConverter<DownloadSWReqParam>.Instance.Serialize(param2), status = IPCStatus.InProgress };
                 _sendQueue.Enqueue(message);
@@ -963,7 +963,7 @@ namespace MediaInstaller.ViewModel
         }
 
         /// <summary>
-        /// Not recorded in requestList. The engine answers with SendInitEngineResult, which then
+        /// Not recorded in requestList. The engine answers with an InitializeEngine reply, which then
         /// replays the newest pending request.
         /// </summary>
         private async void OnInitializeEngineCommand(object param)
@@ -1459,7 +1459,7 @@ namespace MediaInstaller.ViewModel
                         case IPCMessage.InitializeEngine:
                             {
                                 // An init result also answers any outstanding engine status
-                                // request, so every RequestEngineStatus entry is cleared, not just
+                                // request, so every CheckStatus entry is cleared, not just
                                 // one.
                                 if (requestList.Exists(i => i.id == IPCMessage.CheckStatus))
                                 {
@@ -1836,7 +1836,7 @@ namespace MediaInstaller.ViewModel
                                             }
                                         }
 
-                                        // A Default-status reply lists work the engine already
+                                        // A Ready-status reply lists work the engine already
                                         // holds. A pending resume is sent only after those items
                                         // are in WorkingItemList.
                                         if (NeedToResume)
@@ -2132,7 +2132,7 @@ namespace MediaInstaller.ViewModel
         }
         private async void OnResumeEvent()
         {
-            // Set so that the next driver list or Default-status reply sends RequestResumeInstall.
+            // Set so that the next driver list or Ready-status reply sends RequestResumeInstallItem.
             // The language request below carries no content, unlike the other language requests.
             NeedToResume = true;
             if (EngineAvailable == false)

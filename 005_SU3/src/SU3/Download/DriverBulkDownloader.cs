@@ -67,12 +67,12 @@ namespace SU3.Download
         #region Public Methods
 
         /// <summary>
-        /// Items are accepted only while running, so anything added before RunAsync starts or after
-        /// a failure is dropped and does not count toward the total.
+        /// Items are accepted until the run ends; anything added after a failure, or without a
+        /// download address, is dropped and does not count toward the total.
         /// </summary>
         public void Add(DownloadItem item)
         {
-            if (_isRunning)
+            if (_isRunning && !string.IsNullOrEmpty(item.FURL))
             {
                 // Increments the pending count that the package stage decrements. Packaging starts
                 // when it returns to zero, so the count must rise before the item is queued.
@@ -253,8 +253,7 @@ namespace SU3.Download
 
         /// <summary>
         /// Runs one download at a time. An empty queue parks the loop on the signal until Add sets
-        /// it. Items with an empty FURL are taken off the queue and skipped, so they never reach
-        /// the package stage and the pending count never returns to zero for them.
+        /// it.
         /// </summary>
         private async void DownloadWorker(object obj)
         {

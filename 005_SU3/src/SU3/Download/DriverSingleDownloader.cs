@@ -61,7 +61,7 @@ namespace SU3.Download
         #region Public Methods
 
         /// <summary>
-        /// Items added before RunAsync or after a run has ended are ignored.
+        /// Items added after a run has ended are ignored.
         /// </summary>
         public void Add(DownloadItem item)
         {

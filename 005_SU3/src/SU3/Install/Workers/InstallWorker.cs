@@ -118,7 +118,7 @@ namespace SU3.Install.Workers
                 ret = handler.Install(processItem, unzipDir, fileInfo.Extension.ToUpper().EndsWith("ZIP"));
                 if (ret == ErrorMessageType.Success)
                 {
-                    // A successful install still ends in REBOOT_NEEDED when the handler reports
+                    // A successful install still ends in BulkInstalled when the handler reports
                     // that a restart is required.
                     if (handler.NeedToReboot == false)
                     {
@@ -131,7 +131,7 @@ namespace SU3.Install.Workers
                 }
                 else if (ret == ErrorMessageType.Cancel)
                 {
-                    // A cancelled install resets the status to NONE rather than PROCESS_FAIL.
+                    // A cancelled install sets the status to Cancel rather than Error.
                     item.Status = InstallStatus.Cancel;
                     SendWorkEnd(item, ret);
                     return;

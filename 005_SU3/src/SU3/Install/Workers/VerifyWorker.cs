@@ -35,7 +35,7 @@ namespace SU3.Install.Workers
 
             // A failed install is passed on without verifying. The error code is read back from
             // Percentage, which therefore holds an ErrorMessageType value when the status is
-            // PROCESS_FAIL.
+            // Error.
             if (itemInfo.Status == InstallStatus.Error)
             {
                 WorkEnd.Invoke(item, (ErrorMessageType)itemInfo.Percentage);
