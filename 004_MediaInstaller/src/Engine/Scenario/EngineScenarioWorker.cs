@@ -590,7 +590,7 @@ namespace MediaInstaller.Engine.Scenario
             downloader.DownloadItemStatusChanged += (d, stage, item) => OnReportDownload(msg, id, stage, item);
             downloader.DownloadCompleted += (d, result) => OnCompleteDownload(msg, id, result);
             await downloader.RunAsync();
-            foreach (ItemInfo item in items.Where(i => !string.IsNullOrEmpty(i.FURL)))
+            foreach (ItemInfo item in items)
             {
                 downloader.Add(new DownloadItem { Guid = item.Guid, CIS = item.CIS, Rev = item.REV, FURL = item.FURL });
             }

@@ -537,10 +537,9 @@ namespace SU3.Install
                 else
                 {
                     // Stops the loop when a reboot is needed and leaves the remaining items
-                    // queued.
-                    if (DataSourceManager.Instance.NeedReboot) break;
+                    // queued; the fetched item is dropped and no longer keeps the worker busy.
+                    if (DataSourceManager.Instance.NeedReboot) { _workingDownload = false; break; }
 
-                    _workingDownload = true;
                     // Items resumed at a later stage keep that stage; the download worker only
                     // downloads items in the Download stage.
                     item.Status = item.Stage == InstallStage.Start ? InstallStatus.Waiting : item.Status;
@@ -566,9 +565,9 @@ namespace SU3.Install
                 if (item == null) { waitInst.WaitOne(); Thread.Sleep(10); }
                 else
                 {
-                    if (DataSourceManager.Instance.NeedReboot) break;
+                    // The fetched item is dropped and no longer keeps the worker busy.
+                    if (DataSourceManager.Instance.NeedReboot) { _workingInstall = false; break; }
 
-                    _workingInstall = true;
                     item.Stage = InstallStage.Process;
                     item.Status = InstallStatus.Waiting;
                     InstallStatusDB.Instance.SetInstallStage(item.Guid.ToString(), InstallStage.Process);
@@ -593,9 +592,9 @@ namespace SU3.Install
                 if (item == null) { waitVerify.WaitOne(); Thread.Sleep(10); }
                 else
                 {
-                    if (DataSourceManager.Instance.NeedReboot) break;
+                    // The fetched item is dropped and no longer keeps the worker busy.
+                    if (DataSourceManager.Instance.NeedReboot) { _workingVerify = false; break; }
 
-                    _workingVerify = true;
                     item.Stage = InstallStage.Verify;
                     item.Status = item.Status == InstallStatus.Error ? InstallStatus.Error : InstallStatus.Waiting;
 
@@ -619,9 +618,9 @@ namespace SU3.Install
                 if (item == null) { waitHistory.WaitOne(); Thread.Sleep(10); }
                 else
                 {
-                    if (DataSourceManager.Instance.NeedReboot) break;
+                    // The fetched item is dropped and no longer keeps the worker busy.
+                    if (DataSourceManager.Instance.NeedReboot) { _workingHistory = false; break; }
 
-                    _workingHistory = true;
                     item.Stage = InstallStage.History;
                     item.Status = item.Status == InstallStatus.Error || item.Status == InstallStatus.Done ? item.Status : InstallStatus.Waiting;
 
