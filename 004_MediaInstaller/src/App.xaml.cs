@@ -54,8 +54,13 @@ namespace MediaInstaller
 
             page.CompletePrepareEvent += prepared =>
             {
+                // The first InitializeEngine reply of the session asks for the localized texts.
                 if (prepared)
-                    Dispatcher.BeginInvoke(new Action(page.Initialize));
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        page.Initialize();
+                        page.InitializeEngineCommand.Execute(null);
+                    }));
             };
             page.PrepareClient(AssemblyDirectory);
         }

@@ -70,7 +70,7 @@ namespace QuavilorUpdate3.Tests.Installer
         [Fact]
         public void HandshakeAnswersTheClientAndNamesItsLanguage()
         {
-            using (var engine = new StagedEngine(""))
+            using (var engine = new StagedEngine(StagedEngine.Installable("AAAAAAAAAAA01")))
             {
                 string sent = Json(new List<string> { engine.Stage, Guid.NewGuid().ToString() });
                 engine.Send(IPCMessage.InitializeClientInfo, sent);
@@ -80,6 +80,12 @@ namespace QuavilorUpdate3.Tests.Installer
                 string language = engine.Receive(IPCMessage.RequestLanguage).Content;
                 Assert.Contains(language, Enum.GetNames(typeof(Language)));
                 Assert.Equal("Quavilor Update", engine.Host.LoadLanguage(language, "Main_Title_AppName"));
+
+                // App then initializes the engine once, while it may still be loading.
+                engine.Send(IPCMessage.InitializeEngine);
+                engine.Receive(IPCMessage.InitializeEngine);
+                Assert.Equal(EngineStatus.IDLE, StatusOnceLoaded(engine));
+                Assert.Single(Drivers(engine));
             }
         }
 
@@ -93,16 +99,18 @@ namespace QuavilorUpdate3.Tests.Installer
                 engine.Receive(IPCMessage.SetEULA);
                 engine.Send(IPCMessage.InitializeEngine);
                 engine.Receive(IPCMessage.InitializeEngine);
-                Assert.Equal(EngineStatus.NEED_TUTORIAL, StatusOnceLoaded(engine));
-
-                engine.Send(IPCMessage.SetTutorial, Json("20261213T120000"));
-                engine.Receive(IPCMessage.SetTutorial);
+                // The serial number comes while the replies still re-initialize the engine; the
+                // tutorial's reply returns straight to stand-by.
                 Assert.Equal(EngineStatus.NEED_SERIALNUMBER, StatusOnceLoaded(engine));
 
                 engine.Send(IPCMessage.SetSerialNumber, Json("SN-1234"));
                 Assert.Equal(("true", IPCStatus.End), engine.Receive(IPCMessage.SetSerialNumber));
                 engine.Send(IPCMessage.InitializeEngine);
                 engine.Receive(IPCMessage.InitializeEngine);
+                Assert.Equal(EngineStatus.NEED_TUTORIAL, StatusOnceLoaded(engine));
+
+                engine.Send(IPCMessage.SetTutorial, Json("20261213T120000"));
+                engine.Receive(IPCMessage.SetTutorial);
                 Assert.Equal(EngineStatus.IDLE, StatusOnceLoaded(engine));
 
                 JObject config = Config(engine);

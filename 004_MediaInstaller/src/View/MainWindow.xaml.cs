@@ -15,33 +15,31 @@ namespace MediaInstaller.View
     {
         private readonly MainPageViewModel _page;
         private readonly MainPage _mainPage = new MainPage();
-        private readonly EULAPageViewModel _eula = new EULAPageViewModel();
 
         public MainWindow(MainPageViewModel page)
         {
             InitializeComponent();
             _page = page;
             DataContext = page;
-            page.EulaVM = _eula;
             Show(new SplashPage { DataContext = new SplashViewModel() });
 
             page.CompletePrepareEvent += prepared => OnUi(() =>
             {
                 if (prepared) Show(_mainPage);
+                else OnEngineLost();
             });
             page.ChangePanelEvent += index => OnUi(() =>
             {
                 page.SelectedIndex = index;
                 _mainPage.Panels.SelectedIndex = index;
-                Show(_mainPage);
+                // A first-run page stays until its own reply moves on.
+                if (!(PageHost.Content is EulaPage || PageHost.Content is TutorialPage || PageHost.Content is SerialNumberPage))
+                    Show(_mainPage);
             });
-            page.ShowServiceDownloadEvent += () => OnUi(() =>
-            {
-                MessageBox.Show(this, "The update engine does not answer.", Title);
-                page.LaunchServiceDownloadCommand.Execute(null);
-            });
+            page.ShowServiceDownloadEvent += () => OnUi(OnEngineLost);
 
-            page.StateMachine.EulaEvent += () => OnUi(() => Show(new EulaPage { DataContext = _eula }));
+            // The EULA text is read when its page is first shown, once the language is loaded.
+            page.StateMachine.EulaEvent += () => OnUi(() => Show(new EulaPage { DataContext = page.EulaVM ?? (page.EulaVM = new EULAPageViewModel()) }));
             page.StateMachine.TutorialEvent += () => OnUi(() => Show(new TutorialPage { DataContext = new TutorialPageViewModel() }));
             page.StateMachine.SerialNumberEvent += () => OnUi(() => Show(new SerialNumberPage { DataContext = new SerialNumberInputPageViewModel() }));
             page.StateMachine.StandByEvent += () => OnUi(() => Show(_mainPage));
@@ -52,6 +50,12 @@ namespace MediaInstaller.View
             page.DriversVM.PropertyChanged += OnDriversChanged;
             // The driver list is asked for each time the main page comes up.
             _mainPage.Loaded += (s, e) => page.RefreshDriverListCommand.Execute(null);
+        }
+
+        private void OnEngineLost()
+        {
+            MessageBox.Show(this, "The update engine does not answer.", Title);
+            _page.LaunchServiceDownloadCommand.Execute(null);
         }
 
         private void OnDriversChanged(object sender, PropertyChangedEventArgs e)

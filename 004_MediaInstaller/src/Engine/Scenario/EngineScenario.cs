@@ -108,13 +108,13 @@ namespace MediaInstaller.Engine.Scenario
                 {
                     _status = EngineStatus.NEED_EULA;
                 }
-                else if (!SystemInformation.Instance.Tutorial)
-                {
-                    _status = EngineStatus.NEED_TUTORIAL;
-                }
                 else if (string.IsNullOrEmpty(SystemInformation.Instance.SerialNumber))
                 {
                     _status = EngineStatus.NEED_SERIALNUMBER;
+                }
+                else if (!SystemInformation.Instance.Tutorial)
+                {
+                    _status = EngineStatus.NEED_TUTORIAL;
                 }
                 else if (DataSourceManager.Instance.SystemError)
                 {
