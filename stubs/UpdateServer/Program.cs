@@ -63,7 +63,9 @@ namespace UpdateServer
             catch (Exception error)
             {
                 Console.WriteLine(request.Url + ": " + error.Message);
-                Fail(context, HttpStatusCode.InternalServerError);
+                // A client that dropped a download has its headers already: its response is dropped too.
+                try { Fail(context, HttpStatusCode.InternalServerError); }
+                catch (InvalidOperationException) { context.Response.Abort(); }
             }
         }
 

@@ -158,7 +158,7 @@ namespace MediaInstaller.Model
                 }
                 else
                 {
-                    _thumbnail = string.Format("https://files.example:10443/filedownloader.aspx?type=IMG&filename={0}", value);
+                    _thumbnail = string.Format("{0}filedownloader.aspx?type=IMG&filename={1}", System.Configuration.ConfigurationManager.AppSettings["ImageServiceAddress"] ?? "https://files.example:10443/", value);
                 }
                 RaisePropertyChanged(() => Thumbnail);
             }

@@ -1058,7 +1058,7 @@ namespace MediaInstaller.ViewModel
         {
             return await Task.Run(async () =>
               {
-                  string imageUri = string.Format("http://images.example/filedownloader.aspx?type=IMG&filename={0}", imageFileName);
+                  string imageUri = string.Format("{0}filedownloader.aspx?type=IMG&filename={1}", System.Configuration.ConfigurationManager.AppSettings["ImageServiceAddress"] ?? "http://images.example/", imageFileName);
 
                   try
                   {
@@ -1847,7 +1847,13 @@ namespace MediaInstaller.ViewModel
                                 }
                                 else
                                 {
-                                    if (msg.status == IPCStatus.Error)
+                                    if (msg.status == IPCStatus.Error && msg.id == IPCMessage.RequestSingleDownload)
+                                    {
+                                        // A cancelled or failed download has ended its own row with
+                                        // its last report; install rows are left alone.
+                                        await stateMachine.Dispatch(new QEvent((int)CSignal.StopProgress));
+                                    }
+                                    else if (msg.status == IPCStatus.Error)
                                     {
                                         // Error without a list means the engine aborted the batch,
                                         // and the content is the ErrorMessageType reason. NeedToResume is

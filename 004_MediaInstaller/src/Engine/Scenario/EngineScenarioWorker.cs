@@ -509,11 +509,12 @@ namespace MediaInstaller.Engine.Scenario
             ResponseToClientAsync(msg);
         }
 
-        /// <summary>Ends a download request: the request id when it finished or was cancelled, the error otherwise.</summary>
+        /// <summary>Ends a download request: the request id when it finished, the reason when it was cancelled or failed.</summary>
         private void OnCompleteDownload(Message msg, Guid id, ErrorMessageType result)
         {
-            msg.status = result < ErrorMessageType.Error ? IPCStatus.End : IPCStatus.Error;
-            msg.content = result < ErrorMessageType.Error
+            bool finished = result < ErrorMessageType.Error && result != ErrorMessageType.Cancel;
+            msg.status = finished ? IPCStatus.End : IPCStatus.Error;
+            msg.content = finished
                 ? JsonConverter<DownloadSWRespParam>.Instance.Serialize(new DownloadSWRespParam { Id = id })
                 : JsonConverter<ErrorMessageType>.Instance.Serialize(result);
             ResponseToClientAsync(msg);
@@ -532,6 +533,9 @@ namespace MediaInstaller.Engine.Scenario
             downloader.DownloadCompleted += (id, result) =>
             {
                 lock (_downloaders) _downloaders.Remove(id);
+                // A download that did not finish ends its own row as cancelled or failed.
+                if (result == ErrorMessageType.Cancel || result >= ErrorMessageType.Error)
+                    OnReportDownload(msg, id, DownloadStage.None, new DownloadItem { Guid = id, Status = result == ErrorMessageType.Cancel ? InstallStatus.Cancel : InstallStatus.Error });
                 OnCompleteDownload(msg, id, result);
             };
             await downloader.RunAsync();

@@ -130,7 +130,7 @@ namespace SU3.Data
                 {
                     try
                     {
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://update-service.example/monitor.html");
+                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateServiceAddress"] ?? "http://update-service.example/"), "monitor.html"));
                         request.Timeout = (int)TimeSpan.FromSeconds(35).TotalMilliseconds;
 
                         HttpWebResponse response = (HttpWebResponse)request.GetResponse();

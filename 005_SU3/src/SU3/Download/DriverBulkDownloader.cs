@@ -151,8 +151,8 @@ namespace SU3.Download
                     _pkgQueue.Append(item as DownloadItem);
                     _sigPkgMgr.Set();
                 }
-                else
-                {//DownloadFail
+                else if (result != ErrorMessageType.Cancel)
+                {//DownloadFail: a download cancelled by the run's own end is not reported again
                     item.Status = InstallStatus.Error;
                     // Any single failed download ends the whole bulk run. Both worker loops stop
                     // once this flag is cleared.
@@ -382,9 +382,17 @@ namespace SU3.Download
             // WRITE Setup.exe
             try
             {
-                // The installer folder is copied without overwrite, because DirectoryCopy passes
-                // false to CopyTo. The single files that follow are copied with overwrite.
-                DirectoryCopy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "MediaInstaller"), Path.Combine(_targetPath, "MediaInstaller"), true);
+                // The installer the engine runs in is copied without overwrite, because
+                // DirectoryCopy passes false to CopyTo; what its stage added (the medium's item
+                // list and images, the engine's data and metadata) stays behind. The single files
+                // that follow are copied with overwrite.
+                DirectoryInfo installer = new DirectoryInfo(DataSourceManager.Instance.GetAssemblyDirectory());
+                string bundleInstaller = Directory.CreateDirectory(Path.Combine(_targetPath, "MediaInstaller")).FullName;
+                foreach (FileInfo file in installer.GetFiles().Where(f => !f.Name.StartsWith("IMGPKG", StringComparison.OrdinalIgnoreCase)))
+                    file.CopyTo(Path.Combine(bundleInstaller, file.Name), false);
+                string[] staged = { "images", "data", "metadata" };
+                foreach (DirectoryInfo dir in installer.GetDirectories().Where(d => !staged.Contains(d.Name, StringComparer.OrdinalIgnoreCase)))
+                    DirectoryCopy(dir.FullName, Path.Combine(bundleInstaller, dir.Name), true);
                 File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "SystemSoftware.exe"), Path.Combine(_targetPath, "SystemSoftware.exe"), true);
                 File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "SystemSoftware.exe.config"), Path.Combine(_targetPath, "SystemSoftware.exe.config"), true);
                 File.Copy(Path.Combine(DataSourceManager.Instance.GetAssemblyDirectory(), "Serilog.dll"), Path.Combine(_targetPath, "Serilog.dll"), true);
@@ -519,16 +527,16 @@ namespace SU3.Download
         }
 
         /// <summary>
-        /// Cancels an in-flight download when a token exists, then always runs Cleanup, including
-        /// when the run has already finished.
+        /// Cancels the token when one exists and the in-flight download, then always runs Cleanup,
+        /// including when the run has already finished.
         /// </summary>
         public void CancelAsync()
         {
             if (_cts != null)
             {
                 _cts.Cancel();
-                _downloader.CancelAsync();
             }
+            _downloader.CancelAsync();
             Cleanup();
         }
 
