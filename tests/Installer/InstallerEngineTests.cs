@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using QuavilorUpdate3.Tests.Engine;
 using SU3;
@@ -26,6 +28,22 @@ namespace QuavilorUpdate3.Tests.Installer
                 Assert.Equal(("Item AAAAAAAAAAA01", 42L), (driver.Name, driver.Size));
                 Assert.Equal(("AAAAAAAAAAA", "01", SWCate.Driver), (driver.CIS, driver.REV, driver.SWCate));
                 Assert.Equal(InstallResultType.INSTALL_AVAILABLE, driver.ResultStatus);
+            }
+        }
+
+        [Fact]
+        public void EngineOutlivesAFullCollectionInAProcessOfItsOwn()
+        {
+            using (var engine = new StagedEngine(""))
+            {
+                var run = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(engine.Stage, "EngineProcess.exe") + "\" \"" + engine.Stage + "\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                });
+                string output = run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(60000));
+                Assert.Equal((0, "alive"), (run.ExitCode, output.Trim().Split('\n').Last()));
             }
         }
     }

@@ -214,6 +214,12 @@ namespace QuavilorUpdate3.Tests.Installer
 
                 var done = engine.Receive(IPCMessage.RequestInstallItem, IPCStatus.End);
                 Assert.Equal(new[] { all[0] }, JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(done.Content).Select(d => d.Guid));
+                // No cancelled item comes back in a later progress report.
+                List<InstallItemInfo> last = null;
+                string[] report;
+                while ((report = engine.Host.Receive((int)IPCMessage.RequestInstallItem, (int)IPCStatus.InProgress, 50)) != null)
+                    last = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(report[0]);
+                Assert.Equal(new[] { all[0] }, last.Select(i => i.Guid));
                 Assert.Equal(new[] { true, false, false }, new[] { "AAAAAAAAAAA01", "BBBBBBBBBBB01", "CCCCCCCCCCC01" }.Select(c => File.Exists(Path.Combine(engine.Stage, "PKG", c + ".done"))));
             }
         }

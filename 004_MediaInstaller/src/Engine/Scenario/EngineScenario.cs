@@ -48,6 +48,8 @@ namespace MediaInstaller.Engine.Scenario
         /// </summary>
         public static void RegisterRebootTask()
         {
+            if (!SystemInformation.HasTaskScheduler)
+                return;
             using (TaskService service = new TaskService()) // Connect to local system.
             {
                 // Create a new task definition and assign properties 
@@ -163,9 +165,12 @@ namespace MediaInstaller.Engine.Scenario
             {
                 // Removes the relaunch task on every start. Any exception is swallowed, so a
                 // missing task does not stop initialization.
-                using (TaskService ts = new TaskService())
+                if (SystemInformation.HasTaskScheduler)
                 {
-                    ts.RootFolder.DeleteTask(@"\Quavilor\QuavilorUpdate\MediaLauncher", true);
+                    using (TaskService ts = new TaskService())
+                    {
+                        ts.RootFolder.DeleteTask(@"\Quavilor\QuavilorUpdate\MediaLauncher", true);
+                    }
                 }
             }
             catch (Exception ee)

@@ -234,7 +234,7 @@ namespace SU3.Data
             {
                 // Once no jobs remain, the scheduled launcher task is deleted. Any failure to do
                 // so is ignored.
-                if (!_db.Data.Any())
+                if (!_db.Data.Any() && SU3.Information.SystemInformation.HasTaskScheduler)
                 {
                     using (var taskService = new Microsoft.Win32.TaskScheduler.TaskService())
                     {

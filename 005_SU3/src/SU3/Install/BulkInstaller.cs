@@ -467,14 +467,15 @@ namespace SU3.Install
         /// </summary>
         public void CancelAllBulkInstallation()
         {
-            // The install queue is drained before the download queue, and each drained item is
-            // removed from the status store; only the running download is cancelled, and the other
-            // stages finish their current items.
+            // The install queue is drained before the download queue, and each drained item leaves
+            // the batch, as a single cancel does, and the status store; only the running download
+            // is cancelled, and the other stages finish their current items.
             while (instQ.Count > 0)
             {
                 var item = instQ.Fetch();
                 if (item != null)
                 {
+                    bulkWork.RemoveAll(i => i.Guid == item.Guid);
                     InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());
                 }
             }
@@ -483,6 +484,7 @@ namespace SU3.Install
                 var item = downQ.Fetch();
                 if (item != null)
                 {
+                    bulkWork.RemoveAll(i => i.Guid == item.Guid);
                     InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());
                 }
             }

@@ -104,6 +104,8 @@ namespace SU3.Managers
 
         public void MakeTaskScheduler(string path)
         {
+            if (!SystemInformation.HasTaskScheduler)
+                return;
             try
             {
                 TaskService ts = new TaskService();
