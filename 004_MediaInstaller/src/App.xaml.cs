@@ -54,12 +54,13 @@ namespace MediaInstaller
 
             page.CompletePrepareEvent += prepared =>
             {
-                // The first InitializeEngine reply of the session asks for the localized texts.
+                // The engine initialized itself when it started; the start asks only for the
+                // localized texts, whose reply fills the tabs' titles.
                 if (prepared)
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
                         page.Initialize();
-                        page.InitializeEngineCommand.Execute(null);
+                        page.OnRequestLanguageCommand(null);
                     }));
             };
             page.PrepareClient(AssemblyDirectory);

@@ -67,24 +67,37 @@ namespace QuavilorUpdate3.Tests.Installer
             return status;
         }
 
+        /// <summary>
+        /// The installer's start as App makes it: the handshake, then what the main page sends once
+        /// joined, Initialize's status request and the start's language request for the tabs'
+        /// titles. The engine initialized itself when it started, so the start's own request
+        /// changes neither the status nor the boot time that initialization saved.
+        /// </summary>
+        private static (string Language, EngineStatus Status) StartAsApp(StagedEngine engine)
+        {
+            string sent = Json(new List<string> { engine.Stage, Guid.NewGuid().ToString() });
+            engine.Send(IPCMessage.InitializeClientInfo, sent);
+            Assert.Equal(sent, engine.Receive(IPCMessage.InitializeClientInfo).Content);
+            engine.Send(IPCMessage.RequestLanguage, Json(Guid.NewGuid().ToString()));
+            string language = engine.Receive(IPCMessage.RequestLanguage).Content;
+
+            EngineStatus status = StatusOnceLoaded(engine);
+            DateTime? boot = (DateTime?)Config(engine)["LastBootUpTime"];
+            engine.Send(IPCMessage.RequestLanguage, Guid.NewGuid().ToString());
+            Assert.Equal(language, engine.Receive(IPCMessage.RequestLanguage).Content);
+            Assert.Equal((status, boot), (StatusOnceLoaded(engine), (DateTime?)Config(engine)["LastBootUpTime"]));
+            return (language, status);
+        }
+
         [Fact]
         public void HandshakeAnswersTheClientAndNamesItsLanguage()
         {
             using (var engine = new StagedEngine(StagedEngine.Installable("AAAAAAAAAAA01")))
             {
-                string sent = Json(new List<string> { engine.Stage, Guid.NewGuid().ToString() });
-                engine.Send(IPCMessage.InitializeClientInfo, sent);
-                Assert.Equal(sent, engine.Receive(IPCMessage.InitializeClientInfo).Content);
-
-                engine.Send(IPCMessage.RequestLanguage, Json(Guid.NewGuid().ToString()));
-                string language = engine.Receive(IPCMessage.RequestLanguage).Content;
-                Assert.Contains(language, Enum.GetNames(typeof(Language)));
-                Assert.Equal("Quavilor Update", engine.Host.LoadLanguage(language, "Main_Title_AppName"));
-
-                // App then initializes the engine once, while it may still be loading.
-                engine.Send(IPCMessage.InitializeEngine);
-                engine.Receive(IPCMessage.InitializeEngine);
-                Assert.Equal(EngineStatus.IDLE, StatusOnceLoaded(engine));
+                var start = StartAsApp(engine);
+                Assert.Contains(start.Language, Enum.GetNames(typeof(Language)));
+                Assert.Equal("Quavilor Update", engine.Host.LoadLanguage(start.Language, "Main_Title_AppName"));
+                Assert.Equal(EngineStatus.IDLE, start.Status);
                 Assert.Single(Drivers(engine));
             }
         }
@@ -160,7 +173,7 @@ namespace QuavilorUpdate3.Tests.Installer
                 Assert.Equal(EngineStatus.NEED_REBOOT, Status(engine));
 
                 engine.Restart();
-                Assert.Equal(EngineStatus.NEED_RESUME, StatusOnceLoaded(engine));
+                Assert.Equal(EngineStatus.NEED_RESUME, StartAsApp(engine).Status);
                 engine.Send(IPCMessage.RequestResumeInstallItem);
                 var done = engine.Receive(IPCMessage.RequestResumeInstallItem, IPCStatus.End);
 

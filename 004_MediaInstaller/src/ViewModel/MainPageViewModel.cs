@@ -1026,7 +1026,7 @@ namespace MediaInstaller.ViewModel
             await stateMachine.Dispatch(new QEvent((int)CSignal.StartSimpleRequest));
         }
 
-        private async void OnRequestLanguageCommand(object param)
+        internal async void OnRequestLanguageCommand(object param)
         {
             if (LanguageInitialized == false)
             {
