@@ -9,6 +9,7 @@ using SU3.CommonInterface;
 using SU3.Data;
 using SU3.Information;
 using Xunit;
+using static QuavilorUpdate3.Tests.Installer.InstallerJobTests;
 
 namespace QuavilorUpdate3.Tests.Installer
 {
@@ -18,11 +19,6 @@ namespace QuavilorUpdate3.Tests.Installer
     /// </summary>
     public class DownloadCenterTests
     {
-        private static string Json<T>(T value)
-        {
-            return JsonConverter<T>.Instance.Serialize(value);
-        }
-
         private static string Config(string downloads)
         {
             return "{\"CheckEULA\":\"Y\",\"Tutorial\":\"20261213T120000\",\"SerialNumber\":\"SN-TEST\",\"DownloadPath\":" + Json(downloads) + "}";
@@ -51,8 +47,7 @@ namespace QuavilorUpdate3.Tests.Installer
                 string downloads = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "qu3-dl-" + Guid.NewGuid().ToString("N"))).FullName;
                 using (var engine = new StagedEngine(item, Config(downloads), server.Base))
                 {
-                    engine.Send(IPCMessage.RequestDriverList);
-                    DriverDisplayName driver = JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(engine.Receive(IPCMessage.RequestDriverList).Content).Single();
+                    DriverDisplayName driver = Drivers(engine).Single();
                     engine.Send(IPCMessage.RequestOpenSingleDownload, Json(driver.Guid));
                     Assert.Equal(IPCStatus.Error, engine.Receive(IPCMessage.RequestOpenSingleDownload).Status);
 
@@ -78,8 +73,7 @@ namespace QuavilorUpdate3.Tests.Installer
                 string downloads = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "qu3-dl-" + Guid.NewGuid().ToString("N"))).FullName;
                 using (var engine = new StagedEngine(item, Config(downloads), server.Base))
                 {
-                    engine.Send(IPCMessage.RequestDriverList);
-                    DriverDisplayName driver = JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(engine.Receive(IPCMessage.RequestDriverList).Content).Single();
+                    DriverDisplayName driver = Drivers(engine).Single();
                     var request = new DownloadSWReqParam { Id = driver.Guid, SW = new List<DriverDisplayName> { new DriverDisplayName { Guid = driver.Guid, CIS = driver.CIS, REV = driver.REV } } };
                     engine.Send(IPCMessage.RequestSingleDownload, Json(request), IPCStatus.InProgress);
                     engine.Receive(IPCMessage.RequestSingleDownload, IPCStatus.InProgress);

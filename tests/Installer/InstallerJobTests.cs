@@ -17,12 +17,12 @@ namespace QuavilorUpdate3.Tests.Installer
     /// </summary>
     public class InstallerJobTests
     {
-        private static string Json<T>(T value)
+        internal static string Json<T>(T value)
         {
             return JsonConverter<T>.Instance.Serialize(value);
         }
 
-        private static List<DriverDisplayName> Drivers(StagedEngine engine)
+        internal static List<DriverDisplayName> Drivers(StagedEngine engine)
         {
             engine.Send(IPCMessage.RequestDriverList);
             return JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(engine.Receive(IPCMessage.RequestDriverList).Content);
