@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -18,6 +20,11 @@ namespace QuavilorUpdate3.Tests.Support
             // Reflected 0x1021 from 0 is 0x2189 on "123456789"; the final inversion gives 0xDE76.
             Assert.Equal(unchecked((short)0xDE76), CRC16.Compute("123456789"));
             Assert.Equal(CRC16.Compute("123456789"), CRC16.Compute(new MemoryStream(Encoding.ASCII.GetBytes("123456789"))));
+
+            // The static overloads share one register: callers on other threads still get their own sums.
+            byte[] zeros = new byte[4096];
+            short zerosSum = CRC16.Compute(zeros);
+            Assert.True(Enumerable.Range(0, 4000).AsParallel().All(i => i % 2 == 0 ? CRC16.Compute("123456789") == unchecked((short)0xDE76) : CRC16.Compute(zeros) == zerosSum));
         }
 
         [Fact]
@@ -42,6 +49,13 @@ namespace QuavilorUpdate3.Tests.Support
                 Assert.Matches(@"^\[0\]\[ \d+:\d+\.\d+\.\d+\]\[WARNING\]\[.+:LoggerWritesRecordsByTypeAndTagsTheCaller:careful\]$", lines[2]);
                 Assert.Matches(@"^\[1\].*\[FAULT\]\[.+:LoggerWritesRecordsByTypeAndTagsTheCaller:broken\]$", lines[3]);
                 Assert.Matches(@"^\[2\].*\[INFO\]\[.+:LoggerWritesRecordsByTypeAndTagsTheCaller:through the writer\]$", lines[4]);
+
+                // A logger that is never disposed does not keep its process from ending.
+                var run = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EngineProcess.exe") + "\" logger \"" + Path.Combine(temp.Path, "open.log") + "\"") { UseShellExecute = false });
+                bool ended = run.WaitForExit(20000);
+                if (!ended)
+                    run.Kill();
+                Assert.True(ended);
             }
         }
 

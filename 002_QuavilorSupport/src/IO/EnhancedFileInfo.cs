@@ -247,81 +247,86 @@ namespace Quavilor.Support.IO
 
             EnhancedFileStream dstFile = null;
 
-            // Create truncates an existing target; CreateNew makes the open throw IOException if
-            // the target exists.
-            if (overwrite)
+            try
             {
-                dstFile = new EnhancedFileStream(path,
-                                              FileMode.Create,
-                                              FileAccess.ReadWrite,
-                                              FileShare.None);
-            }
-            else
-            {
-                dstFile = new EnhancedFileStream(path,
-                                              FileMode.CreateNew,
-                                              FileAccess.ReadWrite,
-                                              FileShare.None);
-            }
-
-            // About 1% of the source per block, so progress can move about one point per read. A
-            // 250,000,000-byte file gives 2,500,000-byte blocks. A 50-byte file gives 0, which is
-            // then raised to 50. Sources over 100 GiB are capped at 1 GiB. An empty source leaves
-            // the size at 0.
-            ulong blockSize = (ulong)srcFile.Length / 100;
-
-            if (blockSize == 0)
-            {
-                blockSize = (ulong)srcFile.Length;
-            }
-
-            if (blockSize > MAX_BLOCK_SIZE)
-            {
-                blockSize = MAX_BLOCK_SIZE;
-            }
-
-
-            byte[] buffer = new byte[blockSize];
-            int bytesRead = 0;
-            ulong totalBytesRead = 0;
-            double percentComplete = 0;
-
-            do
-            {
-                // The final pass reads 0 bytes and writes nothing, which ends the loop.
-                bytesRead = srcFile.Read(buffer, 0, buffer.Length);
-                dstFile.Write(buffer, 0, bytesRead);
-                totalBytesRead += (ulong)bytesRead;
-
-                if (ProgressChanged != null)
+                // Create truncates an existing target; CreateNew makes the open throw IOException if
+                // the target exists.
+                if (overwrite)
                 {
-                    // Example: 40 of 200 bytes gives 20.0.
-                    double currentPercent = (double)totalBytesRead / (double)srcFile.Length * 100;
-
-                    // Fires only when progress has grown by more than one point since the last
-                    // event, which keeps the count under 100.
-                    if (currentPercent - percentComplete > 1)
-                    {
-                        percentComplete = currentPercent;
-                        ProgressChanged(this,
-                                        new FileCopyProgressChangedEventArgs(currentPercent,
-                                                                             totalBytesRead));
-                    }
+                    dstFile = new EnhancedFileStream(path,
+                                                  FileMode.Create,
+                                                  FileAccess.ReadWrite,
+                                                  FileShare.None);
+                }
+                else
+                {
+                    dstFile = new EnhancedFileStream(path,
+                                                  FileMode.CreateNew,
+                                                  FileAccess.ReadWrite,
+                                                  FileShare.None);
                 }
 
-            } while (bytesRead > 0);
+                // About 1% of the source per block, so progress can move about one point per read. A
+                // 250,000,000-byte file gives 2,500,000-byte blocks. A 50-byte file gives 0, which is
+                // then raised to 50. Sources over 100 GiB are capped at 1 GiB. An empty source leaves
+                // the size at 0.
+                ulong blockSize = (ulong)srcFile.Length / 100;
 
-            // A final 100% event is always raised after the loop, even when the last step was
-            // under one point.
-            if (ProgressChanged != null)
-            {
-                ProgressChanged(this,
-                                new FileCopyProgressChangedEventArgs(100,
-                                                                     totalBytesRead));
+                if (blockSize == 0)
+                {
+                    blockSize = (ulong)srcFile.Length;
+                }
+
+                if (blockSize > MAX_BLOCK_SIZE)
+                {
+                    blockSize = MAX_BLOCK_SIZE;
+                }
+
+
+                byte[] buffer = new byte[blockSize];
+                int bytesRead = 0;
+                ulong totalBytesRead = 0;
+                double percentComplete = 0;
+
+                do
+                {
+                    // The final pass reads 0 bytes and writes nothing, which ends the loop.
+                    bytesRead = srcFile.Read(buffer, 0, buffer.Length);
+                    dstFile.Write(buffer, 0, bytesRead);
+                    totalBytesRead += (ulong)bytesRead;
+
+                    if (ProgressChanged != null)
+                    {
+                        // Example: 40 of 200 bytes gives 20.0.
+                        double currentPercent = (double)totalBytesRead / (double)srcFile.Length * 100;
+
+                        // Fires only when progress has grown by more than one point since the last
+                        // event, which keeps the count under 100.
+                        if (currentPercent - percentComplete > 1)
+                        {
+                            percentComplete = currentPercent;
+                            ProgressChanged(this,
+                                            new FileCopyProgressChangedEventArgs(currentPercent,
+                                                                                 totalBytesRead));
+                        }
+                    }
+
+                } while (bytesRead > 0);
+
+                // A final 100% event is always raised after the loop, even when the last step was
+                // under one point.
+                if (ProgressChanged != null)
+                {
+                    ProgressChanged(this,
+                                    new FileCopyProgressChangedEventArgs(100,
+                                                                         totalBytesRead));
+                }
             }
-
-            srcFile.Dispose();
-            dstFile.Dispose();
+            finally
+            {
+                srcFile.Dispose();
+                dstFile?.Dispose();
+            }
 
             return new EnhancedFileInfo(path);
         }
@@ -433,8 +438,9 @@ namespace Quavilor.Support.IO
         }
 
         /// <summary>
-        /// Copy followed by delete, not a rename. It never overwrites an existing target.
-        /// Afterwards this object describes the new path.
+        /// Copy followed by delete, not a rename. It never overwrites an existing target, and a
+        /// source that cannot be deleted fails the move as Delete does. Afterwards this object
+        /// describes the new path.
         /// </summary>
         public void MoveTo(string path)
         {
@@ -497,7 +503,7 @@ namespace Quavilor.Support.IO
 
             }
 
-            Kernel32Wrapper.DeleteFile(_fullName);
+            Delete();
             _fullName = path;
 
             Refresh();

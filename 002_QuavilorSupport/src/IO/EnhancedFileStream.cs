@@ -131,8 +131,9 @@ namespace Quavilor.Support.IO
             }
             set
             {
-                // Only positions up to Length - 1 are accepted here; Seek has no such check.
-                if (value > Length - 1)
+                // Positions up to Length are accepted here, so a write can append; Seek has no
+                // such check.
+                if (value > Length)
                 {
                     throw new EndOfStreamException("Cannot set position beyond the end of the disk.");
                 }
@@ -172,7 +173,10 @@ namespace Quavilor.Support.IO
                 !_fileHandle.IsInvalid &&
                 !_fileHandle.IsClosed)
             {
-                Kernel32Wrapper.FlushFileBuffers(_fileHandle);
+                if (!Kernel32Wrapper.FlushFileBuffers(_fileHandle))
+                {
+                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                }
                 return;
             }
 

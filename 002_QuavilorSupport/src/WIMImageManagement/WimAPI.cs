@@ -103,8 +103,8 @@ namespace Quavilor.Support.WIMImageManagement
             if (!applyDirInfo.Exists)
                 throw new DirectoryNotFoundException();
 
-            // Temporary files are written to the target volume's mount point. The image is also
-            // applied to that mount point, not to applyDirPath.
+            // Temporary files are written to the target volume's mount point. The image is applied
+            // to applyDirPath in its drive-letter form.
             if (!WimgapiWrapper.WimSetTemporaryPath(_wimHandle, targetVolume.MountPoint))
             {
                 var errorCode = (WinError)Marshal.GetLastWin32Error();
@@ -118,9 +118,10 @@ namespace Quavilor.Support.WIMImageManagement
                 throw new IOException("Failed to load image with error code " + errorCode, (int)errorCode);
             }
 
-            if (!WimgapiWrapper.WimApplyImage(imageHandle, targetVolume.MountPoint, Convert.ToUInt32(applyFlags)))
+            if (!WimgapiWrapper.WimApplyImage(imageHandle, Path.Combine(targetVolume.MountPoint, applyDirPath.Substring(targetVolume.DeviceID.Length)), Convert.ToUInt32(applyFlags)))
             {
                 uint errorCode = (uint)Marshal.GetLastWin32Error();
+                WimgapiWrapper.WimCloseHandle(imageHandle);
                 throw new IOException("Failed to apply image with error code " + errorCode, (int)errorCode);
             }
 

@@ -664,12 +664,13 @@ namespace Quavilor.Support.DiskManagement.NTFS
             List<UInt64> clusters = new List<ulong>();
             SafeFileHandle safeFileHandle = null;
             IntPtr ptrRetreivalPointers = IntPtr.Zero; ;
+            GCHandle gchStartVcn = new GCHandle();
 
             try
             {
                 safeFileHandle = Kernel32Wrapper.OpenFileToReadAttributes(fileName);
                 long startVcn = 0;
-                GCHandle gchStartVcn = GCHandle.Alloc(startVcn, GCHandleType.Pinned);
+                gchStartVcn = GCHandle.Alloc(startVcn, GCHandleType.Pinned);
                 IntPtr ptrStartVcn = gchStartVcn.AddrOfPinnedObject();
 
                 // Allocate a buffer big enough so we don't need to go back
@@ -715,7 +716,9 @@ namespace Quavilor.Support.DiskManagement.NTFS
                     // values of 8 and then 20 give runs of 8 and 12 clusters.
                     extent.TotalClusters = nextVcn - prevNextVcn;
 
-                    for (ulong clusterIndex = 0; clusterIndex < extent.TotalClusters; clusterIndex++)
+                    // An LCN of -1 marks a sparse or compressed run with no clusters on disk; it
+                    // adds none, but still moves prevNextVcn forward.
+                    for (ulong clusterIndex = 0; lcn != ulong.MaxValue && clusterIndex < extent.TotalClusters; clusterIndex++)
                     {
                         clusters.Add(extent.StartingCluster + clusterIndex);
                     }
@@ -729,9 +732,11 @@ namespace Quavilor.Support.DiskManagement.NTFS
             {
                 if (safeFileHandle != null)
                 {
-                    // The handle is closed via CloseHandle here, while GetExtentsByFile disposes
-                    // its handle instead.
-                    Kernel32Wrapper.CloseHandle(safeFileHandle);
+                    safeFileHandle.Dispose();
+                }
+                if (gchStartVcn.IsAllocated)
+                {
+                    gchStartVcn.Free();
                 }
 
                 if (ptrRetreivalPointers != IntPtr.Zero)
@@ -751,12 +756,13 @@ namespace Quavilor.Support.DiskManagement.NTFS
             List<ExtentInfo> extents = new List<ExtentInfo>();
             SafeFileHandle safeFileHandle = null;
             IntPtr ptrRetreivalPointers = IntPtr.Zero; ;
+            GCHandle gchStartVcn = new GCHandle();
 
             try
             {
                 safeFileHandle = Kernel32Wrapper.OpenFileToReadAttributes(fileName);
                 long startVcn = 0;
-                GCHandle gchStartVcn = GCHandle.Alloc(startVcn, GCHandleType.Pinned);
+                gchStartVcn = GCHandle.Alloc(startVcn, GCHandleType.Pinned);
                 IntPtr ptrStartVcn = gchStartVcn.AddrOfPinnedObject();
 
                 uint bufferSize = MAX_BUFFER_SIZE;
@@ -821,6 +827,10 @@ namespace Quavilor.Support.DiskManagement.NTFS
                 if (safeFileHandle != null)
                 {
                     safeFileHandle.Dispose();
+                }
+                if (gchStartVcn.IsAllocated)
+                {
+                    gchStartVcn.Free();
                 }
                 if (ptrRetreivalPointers != IntPtr.Zero)
                 {

@@ -11,7 +11,7 @@ namespace Quavilor.Support.IO.Log
     {
         private Object _sync = new Object();
         private Stream _logFileStream;
-        private UInt64 _sequenceNumber;
+        private Int64 _sequenceNumber;
 
         private Boolean _disposed;
 
@@ -40,8 +40,9 @@ namespace Quavilor.Support.IO.Log
             _threadEnd = false;
             // The worker thread is started before the stream is assigned; it only touches the
             // stream after a record is enqueued, which a caller cannot do until the constructor
-            // returns.
-            _thread = new Thread(DoWork);
+            // returns. It is a background thread, so a logger that is never disposed, or whose
+            // constructor throws below, does not keep the process from exiting.
+            _thread = new Thread(DoWork) { IsBackground = true };
             _eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
             _thread.Start();
 
@@ -81,9 +82,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            // The post-increment is not under the lock, so concurrent callers can read the same
-            // number and produce duplicate sequence numbers.
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.INFO, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.INFO, stringBuilder.ToString() + message));
         }
 
         public void Warning(String message)
@@ -92,7 +91,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.WARNING, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.WARNING, stringBuilder.ToString() + message));
         }
 
         public void Bug(String message)
@@ -101,7 +100,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.BUG, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.BUG, stringBuilder.ToString() + message));
         }
 
         public void Debug(String message)
@@ -110,7 +109,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.DEBUG, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.DEBUG, stringBuilder.ToString() + message));
         }
 
         public void Trace(String message)
@@ -119,7 +118,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.TRACE, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.TRACE, stringBuilder.ToString() + message));
         }
 
         public void Error(String message)
@@ -128,7 +127,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.ERROR, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.ERROR, stringBuilder.ToString() + message));
         }
 
         public void Fault(String message)
@@ -137,7 +136,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, LogType.FAULT, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.FAULT, stringBuilder.ToString() + message));
         }
 
         public void Append(LogType type, String message)
@@ -146,7 +145,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord(_sequenceNumber++, type, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, type, stringBuilder.ToString() + message));
         }
 
         /// <summary>

@@ -78,27 +78,39 @@ namespace Quavilor.Support.Security.CRC
         public static short Compute(string asciiString)
         {
             // All static overloads share _defaultCRC and reset its register first, so an earlier
-            // result does not carry over.
-            _defaultCRC.Initialize();
-            return ToInt16(_defaultCRC.ComputeHash(asciiString));
+            // result does not carry over; the lock keeps concurrent callers from sharing it.
+            lock (_defaultCRC)
+            {
+                _defaultCRC.Initialize();
+                return ToInt16(_defaultCRC.ComputeHash(asciiString));
+            }
         }
 
         public static short Compute(Stream inputStream)
         {
-            _defaultCRC.Initialize();
-            return ToInt16(_defaultCRC.ComputeHash(inputStream));
+            lock (_defaultCRC)
+            {
+                _defaultCRC.Initialize();
+                return ToInt16(_defaultCRC.ComputeHash(inputStream));
+            }
         }
 
         public static short Compute(byte[] buffer)
         {
-            _defaultCRC.Initialize();
-            return ToInt16(_defaultCRC.ComputeHash(buffer));
+            lock (_defaultCRC)
+            {
+                _defaultCRC.Initialize();
+                return ToInt16(_defaultCRC.ComputeHash(buffer));
+            }
         }
 
         public static short Compute(byte[] buffer, int offset, int count)
         {
-            _defaultCRC.Initialize();
-            return ToInt16(_defaultCRC.ComputeHash(buffer, offset, count));
+            lock (_defaultCRC)
+            {
+                _defaultCRC.Initialize();
+                return ToInt16(_defaultCRC.ComputeHash(buffer, offset, count));
+            }
         }
 
         public byte[] ComputeHash(string asciiString)

@@ -36,9 +36,10 @@ namespace Quavilor.Support.Windows.Tools
                 {
                     InterOp.GET_DISK_ATTRIBUTES diskAttributes = new InterOp.GET_DISK_ATTRIBUTES();
                     // Any exception during the query is swallowed and leaves result false.
+                    IntPtr outBuffer = IntPtr.Zero;
                     try
                     {
-                        IntPtr outBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(diskAttributes));
+                        outBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(diskAttributes));
                         uint bytesReturned = 0;
 
                         if (DeviceIoControl(deviceHandle,
@@ -51,7 +52,6 @@ namespace Quavilor.Support.Windows.Tools
                                             IntPtr.Zero))
                         {
                             diskAttributes = (InterOp.GET_DISK_ATTRIBUTES)Marshal.PtrToStructure(outBuffer, typeof(InterOp.GET_DISK_ATTRIBUTES));
-                            Marshal.FreeHGlobal(outBuffer);
                             // Bit 0 of Attributes is DISK_ATTRIBUTE_OFFLINE; every other bit is
                             // ignored.
                             if ((diskAttributes.Attributes & 1) == 1)
@@ -60,6 +60,10 @@ namespace Quavilor.Support.Windows.Tools
                     }
                     catch (Exception)
                     {
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(outBuffer);
                     }
                 }
             }

@@ -21,8 +21,8 @@ namespace Quavilor.Support.Windows.Tools
         }
 
         /// <summary>
-        /// Builds "/setosimage /path &lt;path&gt; /index &lt;index&gt;" and appends "/target
-        /// &lt;target&gt;" only when target is non-null.
+        /// Builds "/setosimage /path "&lt;path&gt;" /index &lt;index&gt;" and appends "/target
+        /// "&lt;target&gt;"" only when target is non-null; the paths are quoted, as they may hold spaces.
         /// </summary>
         public void SetOSImage(string path, uint index, string target = null)
         {
@@ -34,10 +34,10 @@ namespace Quavilor.Support.Windows.Tools
             if (path == null)
                 throw new ArgumentNullException("path", "Can not be null");
 
-            // For example, path R:\os.wim and index 1 give "/setosimage /path R:\os.wim /index 1".
-            string args = string.Format("/setosimage /path {0} /index {1}", path, index);
+            // For example, path R:\os.wim and index 1 give "/setosimage /path "R:\os.wim" /index 1".
+            string args = string.Format("/setosimage /path \"{0}\" /index {1}", path, index);
             if (target != null)
-                args += " /target " + target;
+                args += " /target \"" + target + "\"";
 
             Exec(args);
         }
@@ -51,9 +51,9 @@ namespace Quavilor.Support.Windows.Tools
             if (path == null)
                 throw new ArgumentNullException("path", "Can not be null");
 
-            string args = "/setreimage /path " + path;
+            string args = "/setreimage /path \"" + path + "\"";
             if (target != null)
-                args += " /target " + target;
+                args += " /target \"" + target + "\"";
 
             Exec(args);
         }

@@ -35,9 +35,9 @@ namespace Quavilor.Support.Windows.Tools
 
             // Same layout as REAgentC: path and index are always passed, and target only when it
             // is non-null.
-            string args = string.Format("/setosimage /path {0} /index {1}", path, index);
+            string args = string.Format("/setosimage /path \"{0}\" /index {1}", path, index);
             if (target != null)
-                args += " /target " + target;
+                args += " /target \"" + target + "\"";
 
             Exec(args);
         }
@@ -48,10 +48,10 @@ namespace Quavilor.Support.Windows.Tools
             if (path == null)
                 throw new ArgumentNullException("path", "Can not be null");
 
-            // The path is inserted exactly as given, with no quoting added.
-            string args = "/setreimage /path " + path;
+            // The path is quoted, as it may hold spaces.
+            string args = "/setreimage /path \"" + path + "\"";
             if (target != null)
-                args += " /target " + target;
+                args += " /target \"" + target + "\"";
 
             Exec(args);
         }
