@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MediaInstaller.Model;
 using SU3;
 using SU3.CommonInterface;
 using SU3.Information;
@@ -28,6 +29,19 @@ namespace QuavilorUpdate3.Tests.Installer
             Assert.Null(JsonConverter<string>.Instance.Deserialize(null));
             Assert.Null(JsonConverter<string>.Instance.Deserialize("raw text"));
             Assert.Equal("SN 12\"34", JsonConverter<string>.Instance.Deserialize(JsonConverter<string>.Instance.Serialize("SN 12\"34")));
+        }
+
+        /// <summary>
+        /// A row's thumbnail named by file becomes an image-server address; the download row made
+        /// from it, and a secure address given as it is, keep their address.
+        /// </summary>
+        [Fact]
+        public void DownloadRowKeepsTheInstallRowsThumbnail()
+        {
+            var row = new DriverItemModel { Thumbnail = "a.png" };
+            Assert.EndsWith("filedownloader.aspx?type=IMG&filename=a.png", row.Thumbnail);
+            Assert.Equal(row.Thumbnail, row.GetClone(WorkingType.Download).Thumbnail);
+            Assert.Equal("https://images.example/b.png", new DriverItemModel { Thumbnail = "https://images.example/b.png" }.Thumbnail);
         }
     }
 }

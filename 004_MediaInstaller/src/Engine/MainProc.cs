@@ -103,9 +103,10 @@ namespace MediaInstaller.Engine
                     var userRegKey = Registry.Users.CreateSubKey(userName).CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections");
                     var defaultRegKey = Registry.Users.CreateSubKey(".DEFAULT").CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections");
 
-                    // If the user has no such value, GetValue returns null and SetValue throws.
-                    // Main catches and logs that.
-                    defaultRegKey.SetValue("DefaultConnectionSettings", userRegKey.GetValue("DefaultConnectionSettings"), RegistryValueKind.Binary);
+                    // A user with no such value has nothing to copy, and the engine still starts.
+                    var settings = userRegKey.GetValue("DefaultConnectionSettings");
+                    if (settings != null)
+                        defaultRegKey.SetValue("DefaultConnectionSettings", settings, RegistryValueKind.Binary);
 
                     userRegKey?.Close();
                     defaultRegKey?.Close();

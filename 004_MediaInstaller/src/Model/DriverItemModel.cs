@@ -152,7 +152,7 @@ namespace MediaInstaller.Model
                 {
                     _thumbnail = "/MediaInstaller;component/Resource/400/ic_consulting.scale-400.png";
                 }
-                else if (value.StartsWith("http://") || value.StartsWith("/MediaInstaller") || value.StartsWith("file://"))
+                else if (value.StartsWith("http://") || value.StartsWith("https://") || value.StartsWith("/MediaInstaller") || value.StartsWith("file://"))
                 {
                     _thumbnail = value;
                 }

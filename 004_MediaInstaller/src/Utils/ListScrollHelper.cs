@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 using Serilog;
 
 namespace MediaInstaller.Utils
@@ -24,7 +25,7 @@ namespace MediaInstaller.Utils
 
         /// <summary>
         /// Every call adds another PreviewMouseWheel handler, whatever the value, and none is ever
-        /// removed.
+        /// removed; a handler passes the wheel on only while the value is true.
         /// </summary>
         public static void SetByPassScrollEventToParent(DependencyObject obj, bool value)
         {
@@ -34,18 +35,18 @@ namespace MediaInstaller.Utils
                 selector.SetValue(ByPassScrollEventToParentProperty, value);
                 selector.PreviewMouseWheel += (sender, e) =>
                 {
-                    if (!e.Handled)
+                    if (!e.Handled && GetByPassScrollEventToParent((DependencyObject)sender))
                     {
                         // Marking the event handled stops the selector from scrolling itself; a
-                        // new MouseWheel is then raised on the logical parent, which must be a
-                        // UIElement.
+                        // new MouseWheel is then raised on the logical parent, or on the visual
+                        // parent when there is no logical one (inside a template).
                         e.Handled = true;
                         var eventArg = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
                         {
                             RoutedEvent = UIElement.MouseWheelEvent,
                             Source = sender
                         };
-                        (((Control)sender).Parent as UIElement).RaiseEvent(eventArg);
+                        ((((Control)sender).Parent ?? VisualTreeHelper.GetParent((DependencyObject)sender)) as UIElement)?.RaiseEvent(eventArg);
                     }
                 };
             }

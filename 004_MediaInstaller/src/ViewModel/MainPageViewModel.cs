@@ -169,11 +169,11 @@ namespace MediaInstaller.ViewModel
             {
                 try
                 {
-                    int completeCount = DriversVM.SortedWorkingItemList.Count(v => v.CurrentInstallStatus == SU3.InstallStatus.Waiting);
+                    int completeCount = DriversVM.SortedWorkingItemList.Count(v => v.CurrentInstallStatus == SU3.InstallStatus.Done);
                     int totalCount = DriversVM.SortedWorkingItemList.Count(v => v.CurrentInstallStatus != SU3.InstallStatus.Ready);
                     if (totalCount > 0)
                     {
-                        _totalStatusText += string.Format("{0} / {1} ", completeCount, totalCount);
+                        return _totalStatusText + string.Format("{0} / {1} ", completeCount, totalCount);
                     }
                     return _totalStatusText;
                 }

@@ -75,6 +75,8 @@ namespace MediaInstaller.Engine.Scenario
         {
             base.Init();
 
+            // Init runs again when the serial number is set; the handler is subscribed once.
+            _recvQueue.Enqueued -= WorkEnqueued;
             _recvQueue.Enqueued += WorkEnqueued;
         }
 

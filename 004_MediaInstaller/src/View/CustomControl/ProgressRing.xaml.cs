@@ -126,7 +126,7 @@ namespace MediaInstaller.View.CustomControl
         private void Stop()
         {
             this.animationTimer.Stop();
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
             // A new delegate for the same method and target matches the one that was added.
             // Removing a handler that is not attached does nothing, so Stop can run from both
             // Unloaded and a visibility change.

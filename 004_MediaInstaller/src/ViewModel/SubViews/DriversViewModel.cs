@@ -63,8 +63,10 @@ namespace MediaInstaller.ViewModel.SubViews
                 if (DriverDetailPageVMList[i].GUID == driverDetail.GUID)
                 {
                     // The i-- keeps the index on the element that slid into the freed slot, so
-                    // adjacent duplicates are all removed.
-                    DriverDetailPageVMList.RemoveAt(i--);
+                    // adjacent duplicates are all removed. The bound list changes on the UI
+                    // dispatcher only.
+                    Application.Current.Dispatcher.Invoke(() => DriverDetailPageVMList.RemoveAt(i));
+                    i--;
                 }
             }
 
@@ -87,7 +89,7 @@ namespace MediaInstaller.ViewModel.SubViews
                 tempDriverItemModel.CurrentInstallStatus = InstallStatus.Ready;
                 tempDriverItemModel.CurrentInstallStage = InstallStage.Start;
 
-                DriverDetailPageVMList.Add(tempDriverItemModel);
+                Application.Current.Dispatcher.Invoke(() => DriverDetailPageVMList.Add(tempDriverItemModel));
             }
 
             RaisePropertyChanged(() => DriverDetailPageVMList);
