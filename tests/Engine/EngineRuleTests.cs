@@ -26,10 +26,10 @@ namespace QuavilorUpdate3.Tests.Engine
 <VerifyPara1/><VerifyPara2/><AND/><Region>{region}</Region><OS>DONCR</OS><Lang>DNC</Lang>{extra}</Item>";
         }
 
-        private static List<ItemInfo> Parse(string items)
+        private static List<ItemInfo> Parse(string items, string headRegion = "DNC")
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".XML");
-            File.WriteAllText(file, "<MaxList><Head><Region>DNC</Region><OS>DNC</OS><Language>DNC</Language></Head>" + items + "</MaxList>");
+            File.WriteAllText(file, "<MaxList><Head><Region>" + headRegion + "</Region><OS>DNC</OS><Language>DNC</Language></Head>" + items + "</MaxList>");
             try
             {
                 SystemInformation.Instance.Region = "US";
@@ -52,10 +52,12 @@ namespace QuavilorUpdate3.Tests.Engine
             string otherRegion = Item("ABCDEFGHIJK02", region: "KR");
             string broken = Item("ABCDEFGHIJK03").Replace("<CheckType>NoVerify</CheckType>", "");
             string plain = Item("ABCDEFGHIJK04", region: "US");
+            string anyOS = Item("ABCDEFGHIJK05").Replace("<OS>DONCR</OS>", "<OS>DNC</OS>");
 
-            List<ItemInfo> items = Parse(full + otherRegion + broken + plain);
+            List<ItemInfo> items = Parse(full + otherRegion + broken + plain + anyOS);
 
-            Assert.Equal(new[] { "ABCDEFGHIJK01", "ABCDEFGHIJK04" }, items.Select(i => i.CISCode));
+            Assert.Equal(new[] { "ABCDEFGHIJK01", "ABCDEFGHIJK04", "ABCDEFGHIJK05" }, items.Select(i => i.CISCode));
+            Assert.Empty(Parse(plain, headRegion: "KR"));
             ItemInfo item = items[0];
             Assert.Equal(("ABCDEFGHIJK", "01"), (item.CIS, item.REV));
             Assert.Equal((0L, 42L, 20000), (item.InstallOrgFileSize, item.InstallFileSize, item.MediaSequence));
@@ -105,11 +107,12 @@ namespace QuavilorUpdate3.Tests.Engine
             var present = Info("EEEEEEEEEEE01");
             var absent = Info("FFFFFFFFFFF01");
             var unnamed = Info("GGGGGGGGGGG01");
-            list = new List<ItemInfo> { present, absent, unnamed, Info("HHHHHHHHHHH01", and: "EEEEEEEEEEE", root: "ALWAYS"),
+            var information = Info("JJJJJJJJJJJ01", itemType: "INFORMATION");
+            list = new List<ItemInfo> { present, absent, information, unnamed, Info("HHHHHHHHHHH01", and: "EEEEEEEEEEE", root: "ALWAYS"),
                 Info("IIIIIIIIIII01", and: "FFFFFFFFFFF", root: @"PCI\VEN_FFFF&DEV_FFFF") };
             Filtering.Instance.filteringByDevice(list);
 
-            Assert.Equal(new[] { present, absent, unnamed }, list);
+            Assert.Equal(new[] { present, absent, unnamed, information }, list);
             Assert.Equal(VerifyResult.NOT_INSTALLED, present.getVerifyResult());
             Assert.Equal(VerifyResult.NOT_SUPPORTED, absent.getVerifyResult());
             Assert.Equal(VerifyResult.NOT_INSTALLED, unnamed.getVerifyResult());
@@ -226,6 +229,23 @@ namespace QuavilorUpdate3.Tests.Engine
         }
 
         [Fact]
+        public void ABootIsSeenOnceNotOnEachRead()
+        {
+            string saved = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
+            try
+            {
+                ConfigManager.Instance.LastBootUpTime = new DateTime(1900, 1, 1);
+                Assert.True(DataSourceManager.Instance.Rebooted);
+                Assert.DoesNotContain(true, Enumerable.Range(0, 200).Select(_ => DataSourceManager.Instance.Rebooted));
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(ConfigFile, saved); else File.Delete(ConfigFile);
+                ConfigManager.Instance.Reload();
+            }
+        }
+
+        [Fact]
         public void JobStoreIsSavedByNameAndClearsFinishedJobs()
         {
             var db = InstallStatusDB.Instance;
@@ -271,7 +291,13 @@ namespace QuavilorUpdate3.Tests.Engine
             Assert.True(handler.WriteHistoryOnFile(before.Concat(new[] { record }).ToList()));
             ItemWorkHistory back = handler.ReadHistoryFromFileAsync().Last();
             Assert.Equal(("SN-1", "AAAAAAAAAAA", "1"), (back.SN, back.CIS, back.RESULTCODE));
-            handler.WriteHistoryOnFile(before);
+
+            // A backup that cannot be made (a folder took its name) fails this write, and a write
+            // from another thread still gets the file.
+            Directory.CreateDirectory(ConfigManager.Instance.LocalTempHistoryFileBackup);
+            Assert.ThrowsAny<Exception>(() => handler.WriteHistoryOnFile(before));
+            Directory.Delete(ConfigManager.Instance.LocalTempHistoryFileBackup);
+            Assert.True(System.Threading.Tasks.Task.Run(() => handler.WriteHistoryOnFile(before)).Wait(10000));
         }
     }
 }

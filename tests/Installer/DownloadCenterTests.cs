@@ -57,9 +57,16 @@ namespace QuavilorUpdate3.Tests.Installer
                     Assert.Equal((driver.Guid, "AAAAAAAAAAA01"), (progress.ReqId, progress.ItemInfo.CISCode));
                     Assert.Equal(driver.Guid, JsonConverter<DownloadSWRespParam>.Instance.Deserialize(engine.Receive(IPCMessage.RequestSingleDownload, IPCStatus.End).Content).Id);
 
-                    Assert.Equal(package, File.ReadAllBytes(Assert.Single(Directory.GetFiles(downloads))));
+                    string file = Assert.Single(Directory.GetFiles(downloads));
+                    Assert.Equal(package, File.ReadAllBytes(file));
                     engine.Send(IPCMessage.RequestOpenSingleDownload, Json(driver.Guid));
                     Assert.Equal(IPCStatus.End, engine.Receive(IPCMessage.RequestOpenSingleDownload).Status);
+
+                    // A download that cannot be put where the file was (a folder took its name) ends in an error.
+                    File.Delete(file);
+                    Directory.CreateDirectory(file);
+                    engine.Send(IPCMessage.RequestSingleDownload, Json(request), IPCStatus.InProgress);
+                    Assert.Equal(ErrorMessageType.Process_Error, JsonConverter<ErrorMessageType>.Instance.Deserialize(engine.Receive(IPCMessage.RequestSingleDownload, IPCStatus.Error).Content));
                 }
             }
         }

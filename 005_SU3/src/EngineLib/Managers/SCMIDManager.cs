@@ -189,7 +189,7 @@ namespace EngineLib.Managers
             _dicSCMID.Add("RFD", "SEC_PC_RFD");
             _dicSCMID.Add("RFH", "SEC_PC_RFH");
             _dicSCMID.Add("RFG", "SEC_PC_RFG");
-            _dicSCMID.Add("RFS", "SEC_PC_RFH");
+            _dicSCMID.Add("RFS", "SEC_PC_RFS");
             _dicSCMID.Add("REX", "SEC_PC_REX");
             _dicSCMID.Add("RFA", "SEC_PC_RFA");
         }

@@ -281,14 +281,15 @@ namespace SU3.Data
             get
             {
                 DateTime lastBootupTime = ConfigManager.Instance.LastBootUpTime;
-                // The boot time is estimated as now minus Environment.TickCount milliseconds.
-                // TickCount is a signed 32-bit value that wraps after about 24.9 days of uptime,
-                // so the estimate is only meaningful within that range.
-                DateTime currentBootupTime = DateTime.Now.AddMilliseconds(Environment.TickCount * -1);
+                // The boot time is estimated as now minus Environment.TickCount milliseconds, read
+                // unsigned: the 32-bit count goes negative after about 24.9 days of uptime and
+                // wraps to 0 after about 49.7 days, so the estimate is only meaningful within that.
+                DateTime currentBootupTime = DateTime.Now.AddMilliseconds(-(long)(uint)Environment.TickCount);
                 // The getter has a side effect: when a newer boot is detected, it saves that boot
                 // time. A second read in the same session therefore returns false, so callers
-                // should read it only once per decision.
-                if (DateTime.Compare(currentBootupTime, lastBootupTime) > 0)
+                // should read it only once per decision. The estimate moves by some milliseconds
+                // between reads, so only a boot more than a second later counts.
+                if (DateTime.Compare(currentBootupTime, lastBootupTime.AddSeconds(1)) > 0)
                 {
                     ConfigManager.Instance.LastBootUpTime = currentBootupTime;
                     ConfigManager.Instance.SaveConfigFile();

@@ -82,7 +82,7 @@ namespace SU3.Data
 
         /// <summary>
         /// Returns true only when a Region, an OS and a Lang child each match. An empty value or
-        /// the wildcard token also counts as a match. Lang also matches on the part before the
+        /// the wildcard token ("DNC", and for OS also the items' "DONCR") also counts as a match. Lang also matches on the part before the
         /// first dash, so "en-US" is accepted by a node holding "EN".
         /// </summary>
         public bool checkROL(string region, string os, string lang, XElement node)
@@ -91,7 +91,7 @@ namespace SU3.Data
                     .Where(xml => xml.Name.ToString().Contains("Region") && (xml.Value.Contains("DNC") || xml.Value.Contains(region.ToUpper()) || string.IsNullOrEmpty(xml.Value)))
                     .FirstOrDefault();
             XElement os_node = node.Elements()
-                    .Where(xml => xml.Name.ToString().Contains("OS") && (xml.Value.Contains("DONCR") || xml.Value.Contains(os.ToUpper()) || string.IsNullOrEmpty(xml.Value)))
+                    .Where(xml => xml.Name.ToString().Contains("OS") && (xml.Value.Contains("DONCR") || xml.Value.Contains("DNC") || xml.Value.Contains(os.ToUpper()) || string.IsNullOrEmpty(xml.Value)))
                     .FirstOrDefault();
             XElement lang_node = node.Elements()
                     .Where(xml => xml.Name.ToString().Contains("Lang") && (xml.Value.Contains("DNC") || xml.Value.Contains(lang.ToUpper()) || xml.Value.Contains(lang.ToUpper().Split('-')[0]) || string.IsNullOrEmpty(xml.Value)))
@@ -165,7 +165,7 @@ namespace SU3.Data
             }
             // This removal has to run after the loop above, because that loop still reads the AND
             // lists of these items.
-            list.RemoveAll(item => !string.IsNullOrEmpty(item.AND) && (!string.IsNullOrEmpty(item.Verify.Root)));
+            list.RemoveAll(item => resultList.Contains(item) || (!string.IsNullOrEmpty(item.AND) && (!string.IsNullOrEmpty(item.Verify.Root))));
             list.AddRange(resultList);
         }
     }

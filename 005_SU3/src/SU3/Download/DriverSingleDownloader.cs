@@ -183,9 +183,9 @@ namespace SU3.Download
                         }
                         catch (Exception ex)
                         {
-                            // Completion is still reported with the download result even though
-                            // the move failed. The failure shows only in the log.
-                            DownloadCompleted?.Invoke(_id, result);
+                            // A file that could not be moved into the target directory is not
+                            // downloaded there: the run ends with an error.
+                            DownloadCompleted?.Invoke(_id, ErrorMessageType.Process_Error);
                             Log.Error(
                                 $"Cannot move downloaded file into target directory.(CIS: {dlItem.CIS}, Rev.: {dlItem.Rev})");
                             Log.Verbose(ex.Message);

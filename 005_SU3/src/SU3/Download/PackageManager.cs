@@ -107,6 +107,14 @@ namespace SU3.Download
                         return;
                     }
                 }
+                else
+                {
+                    // Cancelled before unpacking: nothing was extracted, so the item ends as
+                    // cancelled and its archive is deleted.
+                    WorkEnd?.Invoke(item, ErrorMessageType.Cancel);
+                    DeleteCompressedFile(item.LocalCompressFileInfo.FullName);
+                    return;
+                }
                 ret = DeleteCompressedFile(item.LocalCompressFileInfo.FullName);
                 if (ret != ErrorMessageType.Success)
                 {

@@ -207,13 +207,13 @@ namespace SU3.Information
         {
             // Default result when nothing matches or the query fails: version "0" with empty IDs.
             DriverInformation ret = new DriverInformation("", "", "0", "");
+            ManagementObjectSearcher searcher = null;
             try
             {
                 /************************** Section A ***************************/
                 // DeviceID 먼저 검색
                 // EX) BTH\MS_RFCOMM\7&11A9190B&0&0000
                 // DeviceID가 None일수도 있음.
-                ManagementObjectSearcher searcher = null;
                 // Backslashes and single quotes are escaped for the WQL LIKE literal. The trailing
                 // % matches any DeviceID that starts with hwId.
                 searcher = new ManagementObjectSearcher($"select HardWareID, DeviceID, DriverVersion, DriverProviderName from win32_pnpsigneddriver where deviceid like '{hwId.Replace("\\", "\\\\").Replace("'", "\\'")}%'");
@@ -223,8 +223,8 @@ namespace SU3.Information
                 options.ReturnImmediately = true;
                 foreach (ManagementBaseObject obj in searcher.Get())
                 {
-                    ret = new DriverInformation(obj["HardwareID"].ToString().ToUpper(), obj["DeviceID"].ToString(),
-                                                                    (obj["DriverVersion"]).ToString(), (obj["DriverProviderName"]).ToString());
+                    ret = new DriverInformation((obj["HardwareID"] ?? "").ToString().ToUpper(), (obj["DeviceID"] ?? "").ToString(),
+                                                                    (obj["DriverVersion"] ?? "0").ToString(), (obj["DriverProviderName"] ?? "").ToString());
 
                     // 제조사 버전일때 리턴
                     if (ret.Provider.ToUpper() != "MICROSOFT" && ret.Version != "0")
@@ -233,22 +233,25 @@ namespace SU3.Information
                 /************************** Section B ***************************/
                 // HardwareId롱 검색
                 // Ex) BTH\MS_RFCOMM
+                searcher.Dispose();
                 searcher = new ManagementObjectSearcher($"select HardWareID, DeviceID, DriverVersion, DriverProviderName from win32_pnpsigneddriver where hardwareId like '{hwId.Replace("\\", "\\\\").Replace("'", "\\'")}%'");
                 foreach (ManagementBaseObject obj in searcher.Get())
                 {
-                    ret = new DriverInformation(obj["HardwareID"].ToString().ToUpper(), obj["DeviceID"].ToString(),
-                                                                    (obj["DriverVersion"]).ToString(), (obj["DriverProviderName"]).ToString());
+                    ret = new DriverInformation((obj["HardwareID"] ?? "").ToString().ToUpper(), (obj["DeviceID"] ?? "").ToString(),
+                                                                    (obj["DriverVersion"] ?? "0").ToString(), (obj["DriverProviderName"] ?? "").ToString());
 
                     // 제조사 버전일때 리턴
                     if (ret.Provider.ToUpper() != "MICROSOFT" && ret.Version != "0")
                         return ret;
                 }
-
-                if (searcher != null) searcher.Dispose();
             }
             catch (Exception e)
             {
                 Serilog.Log.Error($"Error : GetCurrentDriverInformation {hwId}, Msg : {e.Message}");
+            }
+            finally
+            {
+                if (searcher != null) searcher.Dispose();
             }
 
             return ret;

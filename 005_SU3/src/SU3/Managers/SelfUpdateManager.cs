@@ -93,6 +93,11 @@ namespace SU3.Managers
                         return false;
                     }
                 }
+                else
+                {
+                    // No downloaded file: nothing was checked or extracted.
+                    return false;
+                }
             }
             catch (Exception ex)
             {
@@ -133,7 +138,9 @@ namespace SU3.Managers
             }
             catch (Exception ex)
             {
-
+                // The caller learns that the task was not registered.
+                Log.Error("SelfUpdateManager>MakeTaskScheduler : " + ex.Message);
+                throw;
             }
         }
 

@@ -149,12 +149,13 @@ namespace SU3.Managers
                                 {
                                     XDocument xDoc = GetXDocumentFromUrl(xmlInfo.fURL);
                                     XElement xHead = xDoc.Descendants("Head").FirstOrDefault();
-                                    if (needFilter)
-                                    {
-                                        Filtering.Instance.checkROL(SystemInformation.Instance.Region,
+                                    // A Head for another region, OS or language leaves the source out.
+                                    if (needFilter && !Filtering.Instance.checkROL(SystemInformation.Instance.Region,
                                                                 SystemInformation.Instance.OS,
                                                                 SystemInformation.Instance.Language,
-                                                                xHead);
+                                                                xHead))
+                                    {
+                                        break;
                                     }
 
                                     lock (sync)
@@ -202,12 +203,13 @@ namespace SU3.Managers
                                 {
                                     XDocument xDoc = GetXDocumentFromUrl(x.fURL);
                                     XElement xHead = xDoc.Descendants("Head").FirstOrDefault();
-                                    if (needFilter)
-                                    {
-                                        Filtering.Instance.checkROL(SystemInformation.Instance.Region,
+                                    // A Head for another region, OS or language leaves the source out.
+                                    if (needFilter && !Filtering.Instance.checkROL(SystemInformation.Instance.Region,
                                                                 SystemInformation.Instance.OS,
                                                                 SystemInformation.Instance.Language,
-                                                                xHead);
+                                                                xHead))
+                                    {
+                                        break;
                                     }
 
                                     lock (sync)

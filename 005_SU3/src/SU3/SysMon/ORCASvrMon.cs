@@ -77,8 +77,9 @@ namespace SU3.SysMon
                 System.Threading.Thread.Sleep(10);
             }
 
-            // If StopWatchConfig ran last, _watcher is null here and this line throws.
-            _watcher.EnableRaisingEvents = false;
+            // StopWatchConfig may have released the watcher already.
+            if (_watcher != null)
+                _watcher.EnableRaisingEvents = false;
         }
 
         /// <summary>

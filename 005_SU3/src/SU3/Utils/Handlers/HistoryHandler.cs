@@ -87,8 +87,8 @@ namespace SU3.Utils.Handlers
             }
         }
         /// <summary>
-        /// Overwrites the whole action log file with the serialized list. The result stays true
-        /// even if the write fails; the failure is only logged.
+        /// Overwrites the whole action log file with the serialized list. A failed write is logged
+        /// and gives false.
         /// </summary>
         public bool WriteActionLogOnFile(List<ItemWorkHistory> actionLog)
         {
@@ -111,6 +111,7 @@ namespace SU3.Utils.Handlers
             }
             catch (Exception e)
             {
+                result = false;
                 string currentMethod = MethodBase.GetCurrentMethod().ReflectedType.Name;
                 string currentMethod2 = MethodBase.GetCurrentMethod().Name;
                 Log.Error(currentMethod + ">" + currentMethod2 + " : " + e.Message);
@@ -138,55 +139,61 @@ namespace SU3.Utils.Handlers
                 return false;
             }
 
-            FileInfo tmpHistoryFileInfo = new FileInfo(ConfigManager.Instance.LocalTempHistoryFile);
-            FileInfo tmpHistoryFileInfoBackup = new FileInfo(ConfigManager.Instance.LocalTempHistoryFileBackup);
-
-
-            // On a first write there is nothing to back up, but the folder may need creating.
-            if (!tmpHistoryFileInfo.Exists)
-            {
-                if (!tmpHistoryFileInfo.Directory.Exists)
-                {
-                    tmpHistoryFileInfo.Directory.Create();
-                }
-            }
-            else
-            {
-                // File.Move throws if the destination exists, so any old backup is deleted first.
-                if (File.Exists(tmpHistoryFileInfoBackup.FullName))
-                {
-                    File.Delete(tmpHistoryFileInfoBackup.FullName);
-                }
-                File.Move(tmpHistoryFileInfo.FullName, tmpHistoryFileInfoBackup.FullName);
-            }
-
             try
             {
-                using (StreamWriter sw = new StreamWriter(tmpHistoryFileInfo.FullName))
+                FileInfo tmpHistoryFileInfo = new FileInfo(ConfigManager.Instance.LocalTempHistoryFile);
+                FileInfo tmpHistoryFileInfoBackup = new FileInfo(ConfigManager.Instance.LocalTempHistoryFileBackup);
+
+
+                // On a first write there is nothing to back up, but the folder may need creating.
+                if (!tmpHistoryFileInfo.Exists)
                 {
-                    sw.Write(JsonConverter<List<ItemWorkHistory>>.Instance.Serialize(history));
+                    if (!tmpHistoryFileInfo.Directory.Exists)
+                    {
+                        tmpHistoryFileInfo.Directory.Create();
+                    }
+                }
+                else
+                {
+                    // File.Move throws if the destination exists, so any old backup is deleted first.
+                    if (File.Exists(tmpHistoryFileInfoBackup.FullName))
+                    {
+                        File.Delete(tmpHistoryFileInfoBackup.FullName);
+                    }
+                    File.Move(tmpHistoryFileInfo.FullName, tmpHistoryFileInfoBackup.FullName);
+                }
+
+                try
+                {
+                    using (StreamWriter sw = new StreamWriter(tmpHistoryFileInfo.FullName))
+                    {
+                        sw.Write(JsonConverter<List<ItemWorkHistory>>.Instance.Serialize(history));
+                    }
+                }
+                catch (Exception e)
+                {
+                    //Rollback
+                    if (File.Exists(tmpHistoryFileInfo.FullName))
+                    {
+                        File.Delete(tmpHistoryFileInfo.FullName);
+                    }
+                    if (File.Exists(tmpHistoryFileInfoBackup.FullName))
+                    {
+                        File.Move(tmpHistoryFileInfoBackup.FullName, tmpHistoryFileInfo.FullName);
+                    }
+
+                    result = false;
+                    string currentMethod = MethodBase.GetCurrentMethod().ReflectedType.Name;
+                    string currentMethod2 = MethodBase.GetCurrentMethod().Name;
+                    Log.Error(currentMethod + ">" + currentMethod2 + " : " + e.Message);
+                    Log.Verbose(e.StackTrace);
                 }
             }
-            catch (Exception e)
+            finally
             {
-                //Rollback
-                if (File.Exists(tmpHistoryFileInfo.FullName))
-                {
-                    File.Delete(tmpHistoryFileInfo.FullName);
-                }
-                if (File.Exists(tmpHistoryFileInfoBackup.FullName))
-                {
-                    File.Move(tmpHistoryFileInfoBackup.FullName, tmpHistoryFileInfo.FullName);
-                }
-
-                result = false;
-                string currentMethod = MethodBase.GetCurrentMethod().ReflectedType.Name;
-                string currentMethod2 = MethodBase.GetCurrentMethod().Name;
-                Log.Error(currentMethod + ">" + currentMethod2 + " : " + e.Message);
-                Log.Verbose(e.StackTrace);
+                // Released also when the backup or the rollback throws, so other writers go on.
+                FileMutex.ReleaseMutex();
             }
-
-            FileMutex.ReleaseMutex();
             return result;
         }
 
