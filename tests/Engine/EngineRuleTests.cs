@@ -229,6 +229,13 @@ namespace QuavilorUpdate3.Tests.Engine
         }
 
         [Fact]
+        public void DownloadHashCoversEmptyFiles()
+        {
+            Assert.Equal("E3B0C44298FC1C149AFBF4C8996FB92427AE41E4649B934CA495991B7852B855", SU3FileUtils.GetSha256Buffered(new MemoryStream()));
+            Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", SU3FileUtils.GetSha256Buffered(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("abc"))));
+        }
+
+        [Fact]
         public void ABootIsSeenOnceNotOnEachRead()
         {
             string saved = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;

@@ -150,13 +150,16 @@ namespace QuavilorUpdate3.Tests.Installer
         [Fact]
         public void FailedItemsComeBackAsAListWithTheirError()
         {
-            using (var engine = new StagedEngine(StagedEngine.Installable("AAAAAAAAAAA01", installFile: "/nonexistent/tool")))
+            // One installer cannot start, the other ends with a failure code.
+            using (var engine = new StagedEngine(StagedEngine.Installable("AAAAAAAAAAA01", installFile: "/nonexistent/tool") + StagedEngine.Installable("BBBBBBBBBBB01", installFile: "/bin/false")))
             {
                 engine.Send(IPCMessage.RequestInstallItem, Json(Drivers(engine).Select(d => d.Guid).ToList()));
                 var done = engine.Receive(IPCMessage.RequestInstallItem, IPCStatus.Error);
 
-                DriverDisplayName failed = Assert.Single(JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(done.Content));
-                Assert.Equal(ErrorMessageType.Process_Error, failed.ErrorType);
+                List<DriverDisplayName> all = JsonConverter<List<DriverDisplayName>>.Instance.Deserialize(done.Content);
+                Assert.Equal(2, all.Count);
+                Assert.All(all, f => Assert.Equal(ErrorMessageType.Process_Error, f.ErrorType));
+                DriverDisplayName failed = all[0];
                 Assert.True(SpinWait.SpinUntil(() => !File.ReadAllText(engine.MetadataFile("InstallInfo.db")).Contains(failed.Guid.ToString()), 10000), "the failed job stays in the job store");
             }
         }

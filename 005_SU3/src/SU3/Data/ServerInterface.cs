@@ -79,6 +79,7 @@ namespace SU3.Data
         private static ServerInterface _instance = null;
 
         private static object _sync = new object();
+        private static object _networkSync = new object();
 
         public static ServerInterface Instance
         {
@@ -124,7 +125,9 @@ namespace SU3.Data
 
             _networkConnected = false;
             
-            lock (_sync)
+            // A lock of its own: the checks take up to three 35-second requests, and the
+            // singleton's lock would keep every Instance reader waiting that long.
+            lock (_networkSync)
             {
                 while (_networkConnected == false && nRetryCount++ < MAX_RETRY)
                 {
@@ -133,7 +136,7 @@ namespace SU3.Data
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateServiceAddress"] ?? "http://update-service.example/"), "monitor.html"));
                         request.Timeout = (int)TimeSpan.FromSeconds(35).TotalMilliseconds;
 
-                        HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                         if (response.StatusCode != HttpStatusCode.OK)
                         {
                             Log.Warning(string.Format("CheckNetworkStatus returned : {0}", response.StatusCode));

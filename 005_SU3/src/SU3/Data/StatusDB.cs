@@ -67,6 +67,9 @@ namespace SU3.Data
                 var methodName = MethodBase.GetCurrentMethod().Name;
                 Serilog.Log.Error(className + ">" + methodName + " : " + e.Message);
                 Serilog.Log.Verbose(e.StackTrace);
+                // A file that does not parse starts an empty store too.
+                _db = new InstInfoDB();
+                _db.Data = new List<InstInfo>();
             }
         }
         public static InstallStatusDB Instance

@@ -76,7 +76,7 @@ namespace SU3.Download
             {
                 // Increments the pending count that the package stage decrements. Packaging starts
                 // when it returns to zero, so the count must rise before the item is queued.
-                _totalItemCount++;
+                Interlocked.Increment(ref _totalItemCount);
                 _downloadQueue.Append(item);
                 _sigDownload.Set();
             }
@@ -181,7 +181,7 @@ namespace SU3.Download
             _pkgMgr.WorkEnd += new WorkerEndEventHandler(delegate (InstallItemInfo item, ErrorMessageType result)
             {
                 DownloadItem downloadItem = item as DownloadItem;
-                _totalItemCount--;
+                Interlocked.Decrement(ref _totalItemCount);
                 if (result >= ErrorMessageType.Error)
                 {//PackageError
                     item.Status = InstallStatus.Error;

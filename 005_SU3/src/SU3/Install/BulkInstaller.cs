@@ -76,20 +76,29 @@ namespace SU3.Install
         {
             var item = default(T);
 
-            // Count is read outside the lock, so a concurrent Fetch can empty the list before the
-            // lock is taken.
-            if (Count == 0)
-            {
-                return item;
-            }
-
+            // Count is read inside the lock, so a concurrent Fetch cannot empty the list between
+            // the check and the read.
             lock (_sync)
             {
+                if (Count == 0)
+                {
+                    return item;
+                }
+
                 item = this[0];
                 RemoveAt(0);
             }
 
             return item;
+        }
+
+        /// <summary>Removes under the same lock as Append and Fetch.</summary>
+        public new int RemoveAll(Predicate<T> match)
+        {
+            lock (_sync)
+            {
+                return base.RemoveAll(match);
+            }
         }
 
         object _sync = new object();
@@ -313,7 +322,7 @@ namespace SU3.Install
                     item.Status = InstallStatus.InProgress;
                 }
                 downQ.Append(item);
-                bulkWork.Add(item);
+                lock (bulkWork) bulkWork.Add(item);
                 InstallStatusDB.Instance.AddItem(item.Guid.ToString(), item.CIS, item.REV, item.Stage, item.Status);
             }
             // One Set wakes the download loop for the whole batch, since it keeps fetching until
@@ -443,6 +452,7 @@ namespace SU3.Install
 
 
             //Start Bulk Installation
+            _running = true;
             ThreadPool.QueueUserWorkItem((_) => StartNextDownloadAsync());
             ThreadPool.QueueUserWorkItem((_) => StartNextInstallAsync());
             ThreadPool.QueueUserWorkItem((_) => StartNextVerifyAsync());
@@ -458,7 +468,7 @@ namespace SU3.Install
             // Sends a fresh copy of the full list, so the interface gets every item's state and
             // not only the one that changed.
             List<InstallItem> list = new List<InstallItem>();
-            foreach (var iItem in bulkWork) { list.Add((InstallItem)iItem); }
+            lock (bulkWork) foreach (var iItem in bulkWork) { list.Add((InstallItem)iItem); }
             this.BulkItemStatusChanged?.Invoke(list);
         }
 
@@ -475,7 +485,7 @@ namespace SU3.Install
                 var item = instQ.Fetch();
                 if (item != null)
                 {
-                    bulkWork.RemoveAll(i => i.Guid == item.Guid);
+                    lock (bulkWork) bulkWork.RemoveAll(i => i.Guid == item.Guid);
                     InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());
                 }
             }
@@ -484,7 +494,7 @@ namespace SU3.Install
                 var item = downQ.Fetch();
                 if (item != null)
                 {
-                    bulkWork.RemoveAll(i => i.Guid == item.Guid);
+                    lock (bulkWork) bulkWork.RemoveAll(i => i.Guid == item.Guid);
                     InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());
                 }
             }
@@ -504,13 +514,16 @@ namespace SU3.Install
             }
             else
             {
+                // Under the loops' fetch lock, so the download loop does not take from the queue
+                // while it is searched.
+                lock (_jobsLock)
                 if (downQ.Any(i => i.Guid == item.Guid))
                 {
                     downQ.RemoveAll(i => i.Guid == item.Guid);
                 }
             }
             instQ.RemoveAll(i => i.Guid == item.Guid);
-            bulkWork.RemoveAll(i => i.Guid == item.Guid);
+            lock (bulkWork) bulkWork.RemoveAll(i => i.Guid == item.Guid);
             InstallStatusDB.Instance.RemoveItem(item.Guid.ToString());
         }
 
@@ -550,6 +563,9 @@ namespace SU3.Install
                     await down.RunAsync(item);
 
                     _workingDownload = false;
+                    // The history loop looks again now that this loop is idle: an item this loop
+                    // ended may have been the batch's last.
+                    waitHistory.Set();
                 }
 
                 Thread.Sleep(10);
@@ -577,6 +593,9 @@ namespace SU3.Install
                     await install.RunAsync(item);
 
                     _workingInstall = false;
+                    // The history loop looks again now that this loop is idle: an item this loop
+                    // ended may have been the batch's last.
+                    waitHistory.Set();
                 }
 
                 Thread.Sleep(10);
@@ -603,6 +622,9 @@ namespace SU3.Install
                     await verify.RunAsync(item);
 
                     _workingVerify = false;
+                    // The history loop looks again now that this loop is idle: an item this loop
+                    // ended may have been the batch's last.
+                    waitHistory.Set();
                 }
 
                 Thread.Sleep(10);

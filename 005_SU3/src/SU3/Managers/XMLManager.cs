@@ -263,17 +263,19 @@ namespace SU3.Managers
             request.Timeout = 30000;
             request.AllowAutoRedirect = true;
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-          
-            var stream = response.GetResponseStream();
-            // read in to an XDocument
-            var reader = new StreamReader(response.GetResponseStream());
-            // The whole body is read as text before parsing, with StreamReader choosing the
-            // encoding.
-            var doc = XDocument.Parse(reader.ReadToEnd());
-            response.Close();         
+            // Disposed also when the body cannot be read or parsed.
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            {
+                var stream = response.GetResponseStream();
+                // read in to an XDocument
+                var reader = new StreamReader(response.GetResponseStream());
+                // The whole body is read as text before parsing, with StreamReader choosing the
+                // encoding.
+                var doc = XDocument.Parse(reader.ReadToEnd());
+                response.Close();
 
-            return doc;            
+                return doc;
+            }
         }
 
         /// <summary>

@@ -130,11 +130,11 @@ namespace SU3.SysMon
                     SysInfoDB.Instance.InfList.AddOrUpdate(fInfo.Name, fInfo.LastWriteTime, (k, v) => v);
                     isDiff = true;
                 }
-                else if (SysInfoDB.Instance.InfList[fInfo.Name].Subtract(fInfo.LastWriteTime).TotalSeconds > 5)
+                else if (Math.Abs(SysInfoDB.Instance.InfList[fInfo.Name].Subtract(fInfo.LastWriteTime).TotalSeconds) > 5)
                 {
-                    // The (k, v) => v lambda keeps the old value, so an existing entry is not
-                    // updated even though isDiff is set.
-                    SysInfoDB.Instance.InfList.AddOrUpdate(fInfo.Name, fInfo.LastWriteTime, (k, v) => v);
+                    // A file written more than five seconds from the stored time, later or
+                    // earlier, is a change; the stored time becomes the file's.
+                    SysInfoDB.Instance.InfList.AddOrUpdate(fInfo.Name, fInfo.LastWriteTime, (k, v) => fInfo.LastWriteTime);
                     isDiff = true;
                 }
             }

@@ -24,10 +24,11 @@ namespace SU3.Utils
             var genHwId = GeneralizeHWID(hwId);
             var infoList = new List<DriverInformation>();
             DriverInformation result = null;
+            IntPtr devInfoHandle = NativeMethod.INVALID_HANDLE_VALUE;
 
             try
             {
-                var devInfoHandle = NativeMethod.SetupDiGetClassDevsWrapper(IntPtr.Zero, null, IntPtr.Zero, 14u);
+                devInfoHandle = NativeMethod.SetupDiGetClassDevsWrapper(IntPtr.Zero, null, IntPtr.Zero, 14u);
                 if (devInfoHandle == NativeMethod.INVALID_HANDLE_VALUE)
                 {
                     return null;
@@ -55,8 +56,8 @@ namespace SU3.Utils
                                     if (hkey != NativeMethod.INVALID_HANDLE_VALUE)
                                     {
                                         var driverKey = Microsoft.Win32.RegistryKey.FromHandle(new Microsoft.Win32.SafeHandles.SafeRegistryHandle(hkey, true));
-                                        var driverVersion = driverKey.GetValue("DriverVersion").ToString();
-                                        var provider = driverKey.GetValue("ProviderName").ToString();
+                                        var driverVersion = (driverKey.GetValue("DriverVersion") ?? "0.0.0.0").ToString();
+                                        var provider = (driverKey.GetValue("ProviderName") ?? "").ToString();
 
                                         // workaround: to sort MS driver to most bottom
                                         if (provider.ToUpper() != "MICROSOFT")
@@ -101,8 +102,6 @@ namespace SU3.Utils
                 {
                     result = infoList[0];
                 }
-
-                NativeMethod.SetupDiDestroyDeviceInfoListWrapper(devInfoHandle);
             }
             catch (Exception e)
             {
@@ -111,6 +110,12 @@ namespace SU3.Utils
 
                 Serilog.Log.Error(className + ">" + methodName + " : " + e.Message);
                 Serilog.Log.Verbose(e.StackTrace);
+            }
+            finally
+            {
+                // Destroyed also when the enumeration throws.
+                if (devInfoHandle != NativeMethod.INVALID_HANDLE_VALUE)
+                    NativeMethod.SetupDiDestroyDeviceInfoListWrapper(devInfoHandle);
             }
             return result;
         }

@@ -200,7 +200,7 @@ namespace SU3.Utils
             WebDownloadResult result;
             do
             {
-                result = await Task.FromResult(DownloadFileTaskAsync());
+                result = await Task.Run(() => DownloadFileTaskAsync());
                 if (result.Result == true)
                 {
                     break;
@@ -271,9 +271,10 @@ namespace SU3.Utils
                     File.Delete(_targetPath);
                 }
             }
+            HttpWebResponse resp = null;
             try
             {
-                HttpWebResponse resp = (HttpWebResponse)httpReq.GetResponse();
+                resp = (HttpWebResponse)httpReq.GetResponse();
                 dinf.ErrorCode = ErrorMessageType.Success;
                 if (resp.StatusCode != HttpStatusCode.OK && resp.StatusCode != HttpStatusCode.PartialContent)
                 {
@@ -283,13 +284,11 @@ namespace SU3.Utils
                     Log.Verbose("Leave FileDownloader::DownloadFileAsync");
                     return dinf;
                 }
-                if (_contentLength == 0)
-                {
-                    // The length is set only once per download. On a resumed 206 response,
-                    // ContentLength counts only the remaining bytes, so the total is taken as
-                    // _contentLength plus the existing length.
-                    _contentLength = resp.ContentLength;
-                }
+                // The length is set on each attempt. On a resumed 206 response, ContentLength
+                // counts only the remaining bytes, so the total is taken as _contentLength plus
+                // the existing length. An unknown length (-1) counts as 0, which keeps the ratio
+                // at 0.
+                _contentLength = Math.Max(resp.ContentLength, 0);
                 Log.Information("Download start : {0}", _targetPath);
                 using (FileStream fs = new FileStream(_targetPath, FileMode.OpenOrCreate, FileAccess.Write))
                 {
@@ -336,9 +335,10 @@ namespace SU3.Utils
                     while (nReaded > 0);
                     if (dinf.Cancelled == false)
                     {
-                        // Either condition counts as complete. A read that ends short is reported
-                        // as partially completed and can be retried.
-                        if (dpi.Ratio >= 100 || dpi.Processed == _contentLength)
+                        // Either condition counts as complete, or the end of a body whose length
+                        // was not given. A read that ends short is reported as partially
+                        // completed and can be retried.
+                        if (dpi.Ratio >= 100 || dpi.Processed == _contentLength || resp.ContentLength == -1)
                         {
                             dpi.Ratio = 100;
                             dinf.Finished = true;
@@ -372,6 +372,11 @@ namespace SU3.Utils
 
                 Log.Warning(className + ">" + methodName + " : " + e.Message);
                 Log.Debug(e.StackTrace);
+            }
+            finally
+            {
+                // Releases the connection on every path, also when a read fails midway.
+                resp?.Close();
             }
 
             Log.Verbose("Enter FileDownloader::DownloadFileAsync");

@@ -118,6 +118,9 @@ namespace SU3.Utils
 
                     totalRead += read;
                     }
+                // An empty stream has no block to finish in the loop; its hash is finished here.
+                if (totalRead == 0)
+                    sha256.TransformFinalBlock(buffer, 0, 0);
                 // Produces 64 hex characters from the 32 hash bytes.
                 strOut = BitConverter.ToString(sha256.Hash).Replace("-", string.Empty).ToUpper();
 
@@ -362,10 +365,10 @@ namespace SU3.Utils
 
                     if (File.Exists(setupExe))
                     {
-                        // Creates the EngineUpdate marker file before launching the installer. The
-                        // handle File.Create returns is never closed, and the "selfupdate" folder
-                        // must already exist or this throws.
-                        File.Create(Path.Combine(Environment.GetEnvironmentVariable("PROGRAMDATA"), @"Quavilor\QuavilorUpdate3", "selfupdate", "EngineUpdate"));
+                        // Creates the EngineUpdate marker file before launching the installer and
+                        // closes it at once; the "selfupdate" folder must already exist or this
+                        // throws.
+                        File.Create(Path.Combine(Environment.GetEnvironmentVariable("PROGRAMDATA"), @"Quavilor\QuavilorUpdate3", "selfupdate", "EngineUpdate")).Dispose();
                         ProcessStartInfo processStartInfo = new ProcessStartInfo
                         {
                             Verb = "open",

@@ -91,11 +91,17 @@ namespace SU3.Utils
                 }
                 else if (isx64arc) //x64
                 {
-                    // Redirection is turned off only for the 64-bit check. If TestVerifyValue
-                    // throws, it stays off, because nothing restores it on that path.
+                    // Redirection is turned off only for the 64-bit check, and turned on again
+                    // also when TestVerifyValue throws.
                     Wow64Interop.EnableWow64FSRedirection(false);
-                    retVal = TestVerifyValue(vf, ref currentVersion, true);
-                    Wow64Interop.EnableWow64FSRedirection(true);
+                    try
+                    {
+                        retVal = TestVerifyValue(vf, ref currentVersion, true);
+                    }
+                    finally
+                    {
+                        Wow64Interop.EnableWow64FSRedirection(true);
+                    }
                 }
 
                 return retVal;

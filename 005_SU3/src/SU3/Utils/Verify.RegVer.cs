@@ -39,6 +39,7 @@ namespace SU3.Utils
             // denied, and that throws here.
             if (rootKey.GetValue(param) == null)
             {
+                rootKey.Close();
                 return VerifyResult.NOT_INSTALLED;
             }
 

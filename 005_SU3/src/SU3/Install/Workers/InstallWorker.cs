@@ -157,8 +157,8 @@ namespace SU3.Install.Workers
 
         /// <summary>
         /// Media mode: runs the install commands directly from processItem.installPath, with no
-        /// integrity check or unzip. Any exception is logged, and in that case no WorkEnd is
-        /// raised.
+        /// integrity check or unzip. Any exception is logged and ends the item as a process
+        /// error.
         /// </summary>
         private void ProcessMediaMode(InstallItemInfo installItem)
         {
@@ -230,6 +230,8 @@ namespace SU3.Install.Workers
             catch (Exception ex)
             {
                 Log.Error("ProcessMediaMode Error : " + ex.Message + ", " + ex.StackTrace);
+                installItem.Status = InstallStatus.Error;
+                WorkEnd?.Invoke(installItem, ErrorMessageType.Process_Error);
             }
         }
 

@@ -67,7 +67,7 @@ namespace SU3.Install.Workers
                 ptHandler.GetResult(wrItem);
             Log.Information("{0} Verify Result : {1}", item.Guid, item.VR);
 
-            iteminfo.Status = InstallStatus.Reboot;
+            item.Status = InstallStatus.Reboot;
             WorkEnd?.Invoke(item, ErrorMessageType.Success);
         }
     }

@@ -225,6 +225,7 @@ namespace SU3.Utils.Handlers
                     continue;
                 }
 
+                string CurDir = Environment.CurrentDirectory;
                 try
                 {
                     // The sequence is saved before the command runs, so an interrupted command is
@@ -235,7 +236,6 @@ namespace SU3.Utils.Handlers
                     switch (cmdInfo.cmdType)
                     {
                         case InstCmdType.GENERAL_EXECUTION:
-                            string CurDir = Environment.CurrentDirectory;
                             // Relative executable names resolve against the current directory.
                             // This changes the whole process's directory until it is restored
                             // below.
@@ -251,19 +251,25 @@ namespace SU3.Utils.Handlers
 
                             p.Start();
                             // Output is redirected and read asynchronously so the child cannot
-                            // block on a full pipe while WaitForExit waits. The exit code is not
-                            // checked.
+                            // block on a full pipe while WaitForExit waits.
                             p.BeginOutputReadLine();
                             p.WaitForExit();
+                            int exitCode = p.ExitCode;
 
                             item.Status = InstallStatus.InProgress;
                             item.ProcessStep = cmdInfo.cmdSeq;
 
                             p.Close();
 
-                            // If Start throws, the catch returns before this line, so the changed
-                            // current directory is not restored.
+                            // If Start throws, the catch restores the current directory.
                             Environment.CurrentDirectory = CurDir;
+                            // A non-zero exit code is the installer's own failure.
+                            if (exitCode != 0)
+                            {
+                                item.Status = InstallStatus.Error;
+                                Serilog.Log.Warning("Error : Install - exit code {0}", exitCode);
+                                return ErrorMessageType.Process_Error;
+                            }
                             result = ErrorMessageType.Success;
 
 
@@ -304,6 +310,7 @@ namespace SU3.Utils.Handlers
                 }
                 catch (Exception e)
                 {
+                    Environment.CurrentDirectory = CurDir;
                     item.Status = InstallStatus.Error;
                     string currentMethod = MethodBase.GetCurrentMethod().ReflectedType.Name;
                     string currentMethod2 = MethodBase.GetCurrentMethod().Name;
