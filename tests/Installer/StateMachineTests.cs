@@ -96,5 +96,20 @@ namespace QuavilorUpdate3.Tests.Installer
             send(CSignal.NeedReboot);
             Assert.Equal(new[] { "loading", "check", "standby", "request", "answered", "standby", "progress", "standby", "reboot" }, seen);
         }
+
+        /// <summary>The client's watch on the engine's heartbeat, stopped while it waits for a beat.</summary>
+        [Fact]
+        public void AStoppedHeartBeatWatchRaisesNothing()
+        {
+            bool raised = false;
+            Action missed = () => raised = true;
+            SU3.IPCWork.SU3HeartBeat.Instance.NoHeartBeat += missed;
+            SU3.IPCWork.SU3HeartBeat.Instance.StartRecvHeartBeat(null);
+            System.Threading.Thread.Sleep(1000);
+            SU3.IPCWork.SU3HeartBeat.Instance.StopHeartBeat();
+            System.Threading.Thread.Sleep(5500);
+            SU3.IPCWork.SU3HeartBeat.Instance.NoHeartBeat -= missed;
+            Assert.False(raised);
+        }
     }
 }

@@ -72,11 +72,12 @@ namespace SU3.IPCWork
             stop = false;
             thread = new Thread(async () =>
             {
-                while (true)
+                while (stop == false)
                 {
                     // Each wait allows 5000 ms; the first missed heartbeat fires NoHeartBeat once
-                    // and ends the loop.
-                    if (!await ipc.ReceiveHeartBeatFromEngineAsync(5000))
+                    // and ends the loop. The loop leaves its thread at the first await, so Abort
+                    // misses it: a stop ends it, and a wait that ends after a stop fires nothing.
+                    if (!await ipc.ReceiveHeartBeatFromEngineAsync(5000) && stop == false)
                     {
                         if (_synch != null)
                         {
