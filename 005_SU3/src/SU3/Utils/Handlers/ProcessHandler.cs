@@ -263,8 +263,9 @@ namespace SU3.Utils.Handlers
 
                             // If Start throws, the catch restores the current directory.
                             Environment.CurrentDirectory = CurDir;
-                            // A non-zero exit code is the installer's own failure.
-                            if (exitCode != 0)
+                            // A non-zero exit code is the installer's own failure; 3010 and 1641
+                            // are Windows installers' success with a restart to come.
+                            if (exitCode != 0 && exitCode != 3010 && exitCode != 1641)
                             {
                                 item.Status = InstallStatus.Error;
                                 Serilog.Log.Warning("Error : Install - exit code {0}", exitCode);
