@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using MediaInstaller.StateMachine;
 using qf4net;
+using SU3.IPCWork;
 using Xunit;
 
 namespace QuavilorUpdate3.Tests.Installer
@@ -103,12 +105,13 @@ namespace QuavilorUpdate3.Tests.Installer
         {
             bool raised = false;
             Action missed = () => raised = true;
-            SU3.IPCWork.SU3HeartBeat.Instance.NoHeartBeat += missed;
-            SU3.IPCWork.SU3HeartBeat.Instance.StartRecvHeartBeat(null);
-            System.Threading.Thread.Sleep(1000);
-            SU3.IPCWork.SU3HeartBeat.Instance.StopHeartBeat();
-            System.Threading.Thread.Sleep(5500);
-            SU3.IPCWork.SU3HeartBeat.Instance.NoHeartBeat -= missed;
+            SU3HeartBeat heartBeat = SU3HeartBeat.Instance;
+            heartBeat.NoHeartBeat += missed;
+            heartBeat.StartRecvHeartBeat(null);
+            Thread.Sleep(1000);
+            heartBeat.StopHeartBeat();
+            Thread.Sleep(5500);
+            heartBeat.NoHeartBeat -= missed;
             Assert.False(raised);
         }
     }

@@ -82,7 +82,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.INFO, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.INFO, stringBuilder.ToString() + message));
         }
 
         public void Warning(String message)
@@ -91,7 +91,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.WARNING, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.WARNING, stringBuilder.ToString() + message));
         }
 
         public void Bug(String message)
@@ -100,7 +100,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.BUG, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.BUG, stringBuilder.ToString() + message));
         }
 
         public void Debug(String message)
@@ -109,7 +109,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.DEBUG, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.DEBUG, stringBuilder.ToString() + message));
         }
 
         public void Trace(String message)
@@ -118,7 +118,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.TRACE, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.TRACE, stringBuilder.ToString() + message));
         }
 
         public void Error(String message)
@@ -127,7 +127,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.ERROR, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.ERROR, stringBuilder.ToString() + message));
         }
 
         public void Fault(String message)
@@ -136,7 +136,7 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, LogType.FAULT, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), LogType.FAULT, stringBuilder.ToString() + message));
         }
 
         public void Append(LogType type, String message)
@@ -145,7 +145,15 @@ namespace Quavilor.Support.IO.Log
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(frame.GetMethod().Module.Name + ":");
             stringBuilder.Append(frame.GetMethod().Name + ":");
-            EnqueueRecord(new LogRecord((UInt64)Interlocked.Increment(ref _sequenceNumber) - 1, type, stringBuilder.ToString() + message));
+            EnqueueRecord(new LogRecord(NextSequenceNumber(), type, stringBuilder.ToString() + message));
+        }
+
+        /// <summary>
+        /// Numbers records from 0 in call order, also when several threads log at once.
+        /// </summary>
+        private UInt64 NextSequenceNumber()
+        {
+            return (UInt64)Interlocked.Increment(ref _sequenceNumber) - 1;
         }
 
         /// <summary>

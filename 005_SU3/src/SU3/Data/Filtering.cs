@@ -82,8 +82,9 @@ namespace SU3.Data
 
         /// <summary>
         /// Returns true only when a Region, an OS and a Lang child each match. An empty value or
-        /// the wildcard token ("DNC", and for OS also the items' "DONCR") also counts as a match. Lang also matches on the part before the
-        /// first dash, so "en-US" is accepted by a node holding "EN".
+        /// the wildcard token ("DNC", and for OS also the items' "DONCR") also counts as a match.
+        /// Lang also matches on the part before the first dash, so "en-US" is accepted by a node
+        /// holding "EN".
         /// </summary>
         public bool checkROL(string region, string os, string lang, XElement node)
         {
