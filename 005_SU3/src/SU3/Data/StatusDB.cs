@@ -35,8 +35,7 @@ namespace SU3.Data
         private static InstallStatusDB _inst = null;
         private InstallStatusDB()
         {
-            // Errors while loading are only logged. If deserialisation throws, _db stays null and
-            // later calls on the instance fail.
+            // Errors while loading are only logged, and the store then starts empty.
             try
             {
                 string json = "";
@@ -67,7 +66,7 @@ namespace SU3.Data
                 var methodName = MethodBase.GetCurrentMethod().Name;
                 Serilog.Log.Error(className + ">" + methodName + " : " + e.Message);
                 Serilog.Log.Verbose(e.StackTrace);
-                // A file that does not parse starts an empty store too.
+                // A file that cannot be read or parsed starts an empty store too.
                 _db = new InstInfoDB();
                 _db.Data = new List<InstInfo>();
             }
