@@ -200,6 +200,23 @@ namespace QuavilorUpdate3.Tests.Installer
             return null;
         }
 
+        /// <summary>The ids of the next replies, in the order the client takes them.</summary>
+        public int[] TakeIds(int count, int timeoutMs)
+        {
+            var ids = new List<int>();
+            var watch = Stopwatch.StartNew();
+            while (ids.Count < count && watch.ElapsedMilliseconds < timeoutMs)
+            {
+                Message message = LocalIpcMessageQueue<Message>.ClientQueue.Dequeue();
+                if (message != null)
+                    ids.Add((int)message.id);
+                else
+                    Thread.Sleep(20);
+            }
+
+            return ids.ToArray();
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;

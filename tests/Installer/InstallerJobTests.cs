@@ -177,6 +177,12 @@ namespace QuavilorUpdate3.Tests.Installer
 
                 engine.Restart();
                 Assert.Equal(EngineStatus.NEED_RESUME, StartAsApp(engine).Status);
+                // The start's status request and the main page's list request, both answered
+                // before the client looks: it takes the replies in the order they were sent.
+                engine.Send(IPCMessage.CheckStatus);
+                engine.Send(IPCMessage.RequestDriverList);
+                Thread.Sleep(500);
+                Assert.Equal(new[] { (int)IPCMessage.EngineRunning, (int)IPCMessage.RequestDriverList }, engine.Host.TakeIds(2, 30000));
                 engine.Send(IPCMessage.RequestResumeInstallItem);
                 var done = engine.Receive(IPCMessage.RequestResumeInstallItem, IPCStatus.End);
 

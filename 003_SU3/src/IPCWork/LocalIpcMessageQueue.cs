@@ -5,22 +5,21 @@ using System.Threading;
 namespace SU3.IPCWork
 {
     /// <summary>
-    /// Unordered store: ConcurrentBag gives no FIFO order, so messages may be dequeued in any
-    /// order, not in the order they were enqueued.
+    /// First in, first out: messages are dequeued in the order they were enqueued.
     /// </summary>
     public class LocalIpcMessageQueue<T>
     {
         public static readonly LocalIpcMessageQueue<Message> ClientQueue = new LocalIpcMessageQueue<Message>();
         public static readonly LocalIpcMessageQueue<Message> EngineQueue = new LocalIpcMessageQueue<Message>();
 
-        ConcurrentBag<T> _queue = new ConcurrentBag<T>();
+        ConcurrentQueue<T> _queue = new ConcurrentQueue<T>();
 
         public event Action Enqueued;
         public void Enqueue(T msg)
         {
             // Subscribers are notified on a thread-pool thread after the add, so a handler may
             // find the item already taken by another caller.
-            _queue.Add(msg);
+            _queue.Enqueue(msg);
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 Enqueued?.Invoke();
@@ -31,7 +30,7 @@ namespace SU3.IPCWork
         public T Dequeue()
         {
             // Returns default(T), null for Message, when the queue is empty.
-            _queue.TryTake(out var temp);
+            _queue.TryDequeue(out var temp);
             return temp;
         }
     }

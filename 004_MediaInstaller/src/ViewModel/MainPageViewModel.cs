@@ -541,7 +541,7 @@ namespace MediaInstaller.ViewModel
 
         /// <summary>
         /// Asks the engine to continue interrupted work. It is called when NeedToResume is set and
-        /// a list or Ready-status reply arrives.
+        /// a list or Ready-status reply arrives, or when NeedToResume is set after the list came.
         /// </summary>
         private async void OnResumeInstall(object param)
         {
@@ -2139,8 +2139,13 @@ namespace MediaInstaller.ViewModel
         private async void OnResumeEvent()
         {
             // Set so that the next driver list or Ready-status reply sends RequestResumeInstallItem.
+            // A list that came before this status is already filled, so the resume goes out now.
             // The language request below carries no content, unlike the other language requests.
             NeedToResume = true;
+            if (DriversVM.DriverDetailPageVMList.Any(i => i.SWCate == SWCate.Driver))
+            {
+                OnResumeInstall(null);
+            }
             if (EngineAvailable == false)
             {
                 EngineAvailable = true;
