@@ -39,7 +39,7 @@ namespace MediaLauncher
         {
             StreamReader sr = new StreamReader(langStream);
             StringBuilder sb = new StringBuilder();
-            String remain = null;
+            string remain = null;
             Regex regex = new Regex(regexString);
 
             _muiString.Clear();
@@ -88,7 +88,7 @@ namespace MediaLauncher
                 if (ret.Success)
                 {
                     string key = ret.Groups[1].Value;
-                    string value = (sb.ToString().Substring(sb.ToString().IndexOf('=') + 1)).Trim();
+                    string value = sb.ToString().Substring(sb.ToString().IndexOf('=') + 1).Trim();
 
                     // Add throws on a duplicate key, which aborts the whole load.
                     _muiString.Add(key, value);

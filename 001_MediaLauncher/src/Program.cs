@@ -87,8 +87,7 @@ namespace MediaLauncher
             get
             {
                 UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().EscapedCodeBase);
-                string path = Uri.UnescapeDataString(uri.Path);
-                return path;
+                return Uri.UnescapeDataString(uri.Path);
             }
         }
 
@@ -98,12 +97,12 @@ namespace MediaLauncher
         /// </summary>
         private static void SendEventToService()
         {
-            IntPtr eventHadler = OpenEvent(SYNCHRONIZE | EVENT_MODIFY_STATE, false, "Global\\SU3ServiceForceStart");
+            IntPtr eventHandle = OpenEvent(SYNCHRONIZE | EVENT_MODIFY_STATE, false, "Global\\SU3ServiceForceStart");
 
-            if (eventHadler != IntPtr.Zero)
+            if (eventHandle != IntPtr.Zero)
             {
-                SetEvent(eventHadler);
-                CloseHandle(eventHadler);
+                SetEvent(eventHandle);
+                CloseHandle(eventHandle);
             }
             else
             {
@@ -319,11 +318,11 @@ namespace MediaLauncher
         /// </summary>
         private static void RunClient()
         {
-            string Fullpath = _binFileInfo.Directory.FullName;
-            DirectoryInfo MediaInstaller = new DirectoryInfo(Path.Combine(Fullpath, "MediaInstaller"));
-            DirectoryInfo Images = new DirectoryInfo(Path.Combine(Fullpath, "Images"));
+            string launcherDir = _binFileInfo.Directory.FullName;
+            DirectoryInfo mediaInstallerDir = new DirectoryInfo(Path.Combine(launcherDir, "MediaInstaller"));
+            DirectoryInfo imagesDir = new DirectoryInfo(Path.Combine(launcherDir, "Images"));
             // Checked before anything is created, so a broken medium leaves nothing behind.
-            bool result = new FileInfo(Path.Combine(MediaInstaller.FullName, "MediaInstaller.exe")).Exists;
+            bool result = new FileInfo(Path.Combine(mediaInstallerDir.FullName, "MediaInstaller.exe")).Exists;
 
             if (!result)
             {
@@ -348,7 +347,7 @@ namespace MediaLauncher
 
                 // The installer folder's contents land in the destination root, where
                 // MediaInstaller.exe is started from at the end.
-                CopyFilesRecursively(MediaInstaller, destinationDir);
+                CopyFilesRecursively(mediaInstallerDir, destinationDir);
             }
             catch (Exception ex)
             {
@@ -366,18 +365,18 @@ namespace MediaLauncher
 
             try
             {
-                DirectoryInfo destinationDir_CN = new DirectoryInfo(Path.Combine(destinationDir.FullName, "images"));
-                if (!destinationDir_CN.Exists)
+                DirectoryInfo imagesDestinationDir = new DirectoryInfo(Path.Combine(destinationDir.FullName, "images"));
+                if (!imagesDestinationDir.Exists)
                 {
-                    Directory.CreateDirectory(destinationDir_CN.FullName);
+                    Directory.CreateDirectory(imagesDestinationDir.FullName);
                 }
                 // Falls back to an IMG folder; if neither exists, the copy throws and the run
                 // stops.
-                if (!Images.Exists)
+                if (!imagesDir.Exists)
                 {
-                    Images = new DirectoryInfo(Path.Combine(Fullpath, "IMG"));
+                    imagesDir = new DirectoryInfo(Path.Combine(launcherDir, "IMG"));
                 }
-                CopyFilesRecursively(Images, destinationDir_CN);
+                CopyFilesRecursively(imagesDir, imagesDestinationDir);
             }
             catch (Exception ex)
             {
@@ -396,7 +395,7 @@ namespace MediaLauncher
             // Only the first match is used.
             FileInfo[] imgFiles = _binFileInfo.Directory.GetFiles("IMG*.XML");
 
-            if (imgFiles.Count() > 0)
+            if (imgFiles.Length > 0)
             {
                 try
                 {
@@ -435,7 +434,7 @@ namespace MediaLauncher
 
             FileInfo[] cfgFiles = _binFileInfo.Directory.GetFiles("SU3Media.cfg");
 
-            if (cfgFiles.Count() > 0)
+            if (cfgFiles.Length > 0)
             {
                 try
                 {
@@ -516,7 +515,7 @@ namespace MediaLauncher
             }
             catch (Exception e)
             {
-                System.Console.WriteLine(e.Message);
+                Console.WriteLine(e.Message);
                 return false;
             }
 
@@ -536,44 +535,44 @@ namespace MediaLauncher
                 XDocument xDocument = XDocument.Load(path);
 
                 // Names carry no namespace, so only un-namespaced elements match.
-                foreach (XElement namesNode in xDocument.Descendants("InstallPath"))
+                foreach (XElement pathNode in xDocument.Descendants("InstallPath"))
                 {
-                    if (!string.IsNullOrEmpty(namesNode.Value) && !string.IsNullOrEmpty(AssemblyDirectory))
+                    if (!string.IsNullOrEmpty(pathNode.Value) && !string.IsNullOrEmpty(AssemblyDirectory))
                     {
                         DirectoryInfo currentPath = new DirectoryInfo(AssemblyDirectory);
-                        DirectoryInfo targetPath = new DirectoryInfo(namesNode.Value);
+                        DirectoryInfo targetPath = new DirectoryInfo(pathNode.Value);
 
                         DirectoryInfo newPath = new DirectoryInfo(Path.Combine(currentPath.FullName,
                         pkg ? targetPath.Name : targetPath.Parent.Name));
 
-                        namesNode.Value = newPath.FullName;
+                        pathNode.Value = newPath.FullName;
                     }
                 }
 
-                foreach (XElement namesNode in xDocument.Descendants("InstallOrgFileSize"))
+                foreach (XElement sizeNode in xDocument.Descendants("InstallOrgFileSize"))
                 {
-                    if (namesNode == null)
+                    if (sizeNode == null)
                     {
                         break;
                     }
 
                     // Empty sizes become "0"; other values are left as they are.
-                    if (string.IsNullOrEmpty(namesNode.Value))
+                    if (string.IsNullOrEmpty(sizeNode.Value))
                     {
-                        namesNode.Value = "0";
+                        sizeNode.Value = "0";
                     }
                 }
 
-                foreach (XElement namesNode in xDocument.Descendants("InstallFileSize"))
+                foreach (XElement sizeNode in xDocument.Descendants("InstallFileSize"))
                 {
-                    if (namesNode == null)
+                    if (sizeNode == null)
                     {
                         break;
                     }
 
-                    if (string.IsNullOrEmpty(namesNode.Value))
+                    if (string.IsNullOrEmpty(sizeNode.Value))
                     {
-                        namesNode.Value = "0";
+                        sizeNode.Value = "0";
                     }
                 }
 
