@@ -169,9 +169,9 @@ namespace Quavilor.Support.IO
                                           path,
                                           !overwrite))
             {
-                WinError eWinErrot = (WinError)Marshal.GetLastWin32Error();
+                WinError eWinError = (WinError)Marshal.GetLastWin32Error();
 
-                switch (eWinErrot)
+                switch (eWinError)
                 {
                     case WinError.ERROR_FILE_NOT_FOUND:
                         throw new FileNotFoundException("File not found",
@@ -189,7 +189,7 @@ namespace Quavilor.Support.IO
 
                     default:
                         throw new IOException(
-                            "Failed to copy file with error code " + eWinErrot);
+                            "Failed to copy file with error code " + eWinError);
 
                 }
 
@@ -584,7 +584,7 @@ namespace Quavilor.Support.IO
             _directoryName = GetDirectoryPath(_fullName);
             _directory = new EnhancedDirectoryInfo(_directoryName);
 
-            Kernel32Wrapper.Win32FindaData findData;
+            Kernel32Wrapper.Win32FindData findData;
 
             // Validation has kept * and ? out of the path after the volume prefix, so the search
             // names a single entry.

@@ -40,13 +40,13 @@ namespace Quavilor.Support.WIMImageManagement
 
             // WimCreateFile reports here whether the file was created or opened; the value is not
             // read afterwards.
-            uint diposition = 0;
+            uint disposition = 0;
             _wimHandle = WimgapiWrapper.WimCreateFile(imageFilePath,
                                                       Convert.ToUInt32(fileAccess),
                                                       Convert.ToUInt32(fileCreationDisposition),
                                                       Convert.ToUInt32(flags),
                                                       Convert.ToUInt32(compressionType),
-                                                      ref diposition);
+                                                      ref disposition);
 
             // Both INVALID_HANDLE_VALUE and a null handle count as failure.
             if (_wimHandle == InvalidHandleValue || _wimHandle == NullHandleValue)
@@ -243,7 +243,7 @@ namespace Quavilor.Support.WIMImageManagement
         /// <returns>0 to continue, uint.MaxValue to abort</returns>
         private uint MessageCallback(uint messageId, IntPtr wParam, IntPtr lParam, IntPtr UserData)
         {
-            uint messageResult = Convert.ToUInt32(0);
+            uint messageResult = 0;
             WimMessages message = (WimMessages)messageId;
 
             switch (message)
@@ -265,8 +265,7 @@ namespace Quavilor.Support.WIMImageManagement
                         // lParam points to a BOOL that decides whether the file is processed.
                         // Writing a zero into its first byte clears it, so WIMGAPI skips the file.
                         var fileIgnore = new byte[1];
-                        var NotificationFlag = fileIgnore.Length;
-                        Marshal.Copy(fileIgnore, 0, lParam, NotificationFlag);
+                        Marshal.Copy(fileIgnore, 0, lParam, fileIgnore.Length);
                     }
 
                     if (WIMProcess != null)
@@ -281,10 +280,10 @@ namespace Quavilor.Support.WIMImageManagement
                 case WimMessages.WIM_MSG_COMPRESS:
                     // Compression messages are reported through the same WIMProcess event as
                     // processed files.
-                    string nfile = Marshal.PtrToStringUni(wParam).ToLower();
+                    string fileName = Marshal.PtrToStringUni(wParam).ToLower();
 
                     if (WIMProcess != null)
-                        WIMProcess.Invoke(this, new WIMProcessEventArgs(nfile));
+                        WIMProcess.Invoke(this, new WIMProcessEventArgs(fileName));
                     break;
 
                 case WimMessages.WIM_MSG_ERROR:

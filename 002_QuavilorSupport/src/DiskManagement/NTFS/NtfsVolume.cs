@@ -18,11 +18,11 @@ namespace Quavilor.Support.DiskManagement.NTFS
     /// </summary>
     public unsafe class NtfsVolume
     {
-        #region Private Fileds
+        #region Private Fields
 
         #region Structures
 
-        #region File Record Segment Header Structures. Infomration from here - http://www.ouah.org/wflndata.htm
+        #region File Record Segment Header Structures. Information from here - http://www.ouah.org/wflndata.htm
 
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
         {
             SafeFileHandle safeFileHandle = null;
             List<ExtentInfo> extents = new List<ExtentInfo>();
-            List<ExtentInfo> varextents = null;
+            List<ExtentInfo> fileExtents = null;
             lastClusterUsed = 0;
 
             var journalInfo = new JournalInfo(this._deviceID);
@@ -498,55 +498,55 @@ namespace Quavilor.Support.DiskManagement.NTFS
                 // still collected.
                 try
                 {
-                    varextents = GetExtentsByFile(fileName);
+                    fileExtents = GetExtentsByFile(fileName);
                 }
                 catch(Exception)
                 {
-                    varextents = null;
+                    fileExtents = null;
                 }
-                if (varextents != null && varextents.Count != 0)
+                if (fileExtents != null && fileExtents.Count != 0)
                 {
-                    extents.AddRange(varextents);
+                    extents.AddRange(fileExtents);
                 }
             }
             // Unlike the per-file loop above, the system file lookups below are not wrapped in
             // try/catch. A failure on any of them aborts the whole incremental bitmap.
-            varextents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_REF_STR);    // $MFT
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_REF_STR);    // $MFT
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
-            varextents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_BITMAP_REF_STR);    // $MFT::$Bitmap
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_BITMAP_REF_STR);    // $MFT::$Bitmap
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
-            varextents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_MIRROR_REF_STR);    // $MFTMirroar
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_MIRROR_REF_STR);    // $MFTMirr
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
             // $Bitmap, $LogFile, $Volume and $BadClus are located by their fixed MFT record
             // numbers and parsed directly from disk, not opened by name.
-            varextents = GetExtentsByFileRecordNumber(MFT_BITMAP_RECORD_NUMBER);    // $Bitmap
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFileRecordNumber(MFT_BITMAP_RECORD_NUMBER);    // $Bitmap
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
-            varextents = GetExtentsByFileRecordNumber(MFT_LOGFILE_RECORD_NUMBER);    // $LogFile
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFileRecordNumber(MFT_LOGFILE_RECORD_NUMBER);    // $LogFile
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
-            varextents = GetExtentsByFileRecordNumber(MFT_VOLUME_RECORD_NUMBER);    // $Volume
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFileRecordNumber(MFT_VOLUME_RECORD_NUMBER);    // $Volume
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
-            varextents = GetExtentsByFileRecordNumber(MFT_BADCLUSTERS_RECORD_NUMBER);    // $BadClus
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFileRecordNumber(MFT_BADCLUSTERS_RECORD_NUMBER);    // $BadClus
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
 
             IntPtr volumeDataBufferPointer = IntPtr.Zero;
@@ -596,16 +596,16 @@ namespace Quavilor.Support.DiskManagement.NTFS
             bootRegion.TotalClusters = 2;
             extents.Add(bootRegion);
 
-            varextents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_EXT_USNJRNL_J); // $Extend
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_EXT_USNJRNL_J); // $Extend
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
 
-            varextents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_EXT_USNJRNL_MAX); // $Extend
-            if (varextents != null && varextents.Count != 0)
+            fileExtents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + MFT_EXT_USNJRNL_MAX); // $Extend
+            if (fileExtents != null && fileExtents.Count != 0)
             {
-                extents.AddRange(varextents);
+                extents.AddRange(fileExtents);
             }
 
             // Many of these streams may not exist on a given volume, for example the TxfLog or
@@ -614,15 +614,15 @@ namespace Quavilor.Support.DiskManagement.NTFS
             {
                 try
                 {
-                    varextents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + fileName);
+                    fileExtents = GetExtentsByFile(this._deviceID.TrimEnd(new char[] { '\\' }) + fileName);
                 }
                 catch
                 {
-                    varextents = null;
+                    fileExtents = null;
                 }
-                if (varextents != null && varextents.Count != 0)
+                if (fileExtents != null && fileExtents.Count != 0)
                 {
-                    extents.AddRange(varextents);
+                    extents.AddRange(fileExtents);
                 }
             }
 
@@ -663,7 +663,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
         {
             List<UInt64> clusters = new List<ulong>();
             SafeFileHandle safeFileHandle = null;
-            IntPtr ptrRetreivalPointers = IntPtr.Zero; ;
+            IntPtr ptrRetrievalPointers = IntPtr.Zero;
             GCHandle gchStartVcn = new GCHandle();
 
             try
@@ -674,11 +674,11 @@ namespace Quavilor.Support.DiskManagement.NTFS
                 IntPtr ptrStartVcn = gchStartVcn.AddrOfPinnedObject();
 
                 // Allocate a buffer big enough so we don't need to go back
-                ptrRetreivalPointers = Marshal.AllocHGlobal((int)MAX_BUFFER_SIZE);
-                IntPtr ptrTempRetreivalPointers = ptrRetreivalPointers;
+                ptrRetrievalPointers = Marshal.AllocHGlobal((int)MAX_BUFFER_SIZE);
+                IntPtr ptrTempRetrievalPointers = ptrRetrievalPointers;
                 uint bytesReturned = 0;
 
-                if (!Kernel32Wrapper.DeviceIoControl(safeFileHandle, Kernel32Wrapper.FSCTL_GET_RETRIEVAL_POINTERS, ptrStartVcn, (uint)Marshal.SizeOf(startVcn), ptrTempRetreivalPointers, MAX_BUFFER_SIZE, ref bytesReturned, IntPtr.Zero))
+                if (!Kernel32Wrapper.DeviceIoControl(safeFileHandle, Kernel32Wrapper.FSCTL_GET_RETRIEVAL_POINTERS, ptrStartVcn, (uint)Marshal.SizeOf(startVcn), ptrTempRetrievalPointers, MAX_BUFFER_SIZE, ref bytesReturned, IntPtr.Zero))
                 {
 
                     // ERROR_HANDLE_EOF is what the call reports when the stream has no clusters,
@@ -694,16 +694,16 @@ namespace Quavilor.Support.DiskManagement.NTFS
                     }
                 }
 
-                Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER retrievalPointers = (Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER)Marshal.PtrToStructure(ptrTempRetreivalPointers, typeof(Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER));
+                Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER retrievalPointers = (Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER)Marshal.PtrToStructure(ptrTempRetrievalPointers, typeof(Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER));
                 int runCount = (int)retrievalPointers.ExtentCount;
                 ulong prevNextVcn = 0;
                 // The extents array follows the RETRIEVAL_POINTERS_BUFFER header. The pointer is
                 // moved past the header size as the marshaller computes it.
-                ptrTempRetreivalPointers = (IntPtr)((long)ptrTempRetreivalPointers + Marshal.SizeOf(retrievalPointers));
+                ptrTempRetrievalPointers = (IntPtr)((long)ptrTempRetrievalPointers + Marshal.SizeOf(retrievalPointers));
 
                 for (uint index = 0; index < runCount; index++)
                 {
-                    Kernel32Wrapper.EXTENT_INFO extentInfo = (Kernel32Wrapper.EXTENT_INFO)Marshal.PtrToStructure(ptrTempRetreivalPointers, typeof(Kernel32Wrapper.EXTENT_INFO));
+                    Kernel32Wrapper.EXTENT_INFO extentInfo = (Kernel32Wrapper.EXTENT_INFO)Marshal.PtrToStructure(ptrTempRetrievalPointers, typeof(Kernel32Wrapper.EXTENT_INFO));
                     // NextVcn and Lcn are each rebuilt from two 32-bit halves. INTEGER_NBITS_SHIFT
                     // is 32, so HighPart 1 and LowPart 5 give 4294967301.
                     ulong nextVcn = extentInfo.NextVcn.LowPart + ((ulong)extentInfo.NextVcn.HighPart << INTEGER_NBITS_SHIFT);
@@ -724,7 +724,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
                     }
 
                     prevNextVcn = nextVcn;
-                    ptrTempRetreivalPointers = (IntPtr)((long)ptrTempRetreivalPointers + Marshal.SizeOf(extentInfo));
+                    ptrTempRetrievalPointers = (IntPtr)((long)ptrTempRetrievalPointers + Marshal.SizeOf(extentInfo));
                 }
                 return clusters;
             }
@@ -739,10 +739,10 @@ namespace Quavilor.Support.DiskManagement.NTFS
                     gchStartVcn.Free();
                 }
 
-                if (ptrRetreivalPointers != IntPtr.Zero)
+                if (ptrRetrievalPointers != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(ptrRetreivalPointers);
-                    ptrRetreivalPointers = IntPtr.Zero;
+                    Marshal.FreeHGlobal(ptrRetrievalPointers);
+                    ptrRetrievalPointers = IntPtr.Zero;
                 }
             }
         }
@@ -755,7 +755,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
         {
             List<ExtentInfo> extents = new List<ExtentInfo>();
             SafeFileHandle safeFileHandle = null;
-            IntPtr ptrRetreivalPointers = IntPtr.Zero; ;
+            IntPtr ptrRetrievalPointers = IntPtr.Zero;
             GCHandle gchStartVcn = new GCHandle();
 
             try
@@ -766,11 +766,11 @@ namespace Quavilor.Support.DiskManagement.NTFS
                 IntPtr ptrStartVcn = gchStartVcn.AddrOfPinnedObject();
 
                 uint bufferSize = MAX_BUFFER_SIZE;
-                ptrRetreivalPointers = Marshal.AllocHGlobal((int)bufferSize);
-                IntPtr ptrTempRetreivalPointers = ptrRetreivalPointers;
+                ptrRetrievalPointers = Marshal.AllocHGlobal((int)bufferSize);
+                IntPtr ptrTempRetrievalPointers = ptrRetrievalPointers;
                 uint bytesReturned = 0U;
 
-                if (!Kernel32Wrapper.DeviceIoControl(safeFileHandle, Kernel32Wrapper.FSCTL_GET_RETRIEVAL_POINTERS, ptrStartVcn, (uint)Marshal.SizeOf(startVcn), ptrTempRetreivalPointers, bufferSize, ref bytesReturned, IntPtr.Zero))
+                if (!Kernel32Wrapper.DeviceIoControl(safeFileHandle, Kernel32Wrapper.FSCTL_GET_RETRIEVAL_POINTERS, ptrStartVcn, (uint)Marshal.SizeOf(startVcn), ptrTempRetrievalPointers, bufferSize, ref bytesReturned, IntPtr.Zero))
                 {
                     // ERROR_HANDLE_EOF means the stream has no cluster runs. The result is then an
                     // empty list, and callers treat empty lists and null alike.
@@ -784,14 +784,14 @@ namespace Quavilor.Support.DiskManagement.NTFS
                     }
                 }
 
-                Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER retrievalPointers = (Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER)Marshal.PtrToStructure(ptrTempRetreivalPointers, typeof(Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER));
+                Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER retrievalPointers = (Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER)Marshal.PtrToStructure(ptrTempRetrievalPointers, typeof(Kernel32Wrapper.RETRIEVAL_POINTERS_BUFFER));
                 int runCount = (int)retrievalPointers.ExtentCount;
-                ptrTempRetreivalPointers = (IntPtr)((long)ptrTempRetreivalPointers + Marshal.SizeOf(retrievalPointers));
+                ptrTempRetrievalPointers = (IntPtr)((long)ptrTempRetrievalPointers + Marshal.SizeOf(retrievalPointers));
                 ulong prevNextVcn = 0;
 
                 for (uint index = 0; index < runCount; index++)
                 {
-                    Kernel32Wrapper.EXTENT_INFO extentInfo = (Kernel32Wrapper.EXTENT_INFO)Marshal.PtrToStructure(ptrTempRetreivalPointers, typeof(Kernel32Wrapper.EXTENT_INFO));
+                    Kernel32Wrapper.EXTENT_INFO extentInfo = (Kernel32Wrapper.EXTENT_INFO)Marshal.PtrToStructure(ptrTempRetrievalPointers, typeof(Kernel32Wrapper.EXTENT_INFO));
                     // Only the low 32 bits of NextVcn and Lcn are used here. Cluster numbers above
                     // 0xFFFFFFFF are therefore not represented in these extents.
                     ulong nextVcn = extentInfo.NextVcn.LowPart;
@@ -804,7 +804,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
                     if (lcn >= 0xFFFFFFFF)
                     {
                         prevNextVcn = nextVcn;
-                        ptrTempRetreivalPointers = (IntPtr)((long)ptrTempRetreivalPointers + Marshal.SizeOf(extentInfo));
+                        ptrTempRetrievalPointers = (IntPtr)((long)ptrTempRetrievalPointers + Marshal.SizeOf(extentInfo));
                     }
                     else
                     {
@@ -817,7 +817,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
                         extent.TotalClusters = nextVcn - prevNextVcn;
                         extents.Add(extent);
                         prevNextVcn = nextVcn;
-                        ptrTempRetreivalPointers = (IntPtr)((long)ptrTempRetreivalPointers + Marshal.SizeOf(extentInfo));
+                        ptrTempRetrievalPointers = (IntPtr)((long)ptrTempRetrievalPointers + Marshal.SizeOf(extentInfo));
                     }
                 }
                 return extents;
@@ -832,10 +832,10 @@ namespace Quavilor.Support.DiskManagement.NTFS
                 {
                     gchStartVcn.Free();
                 }
-                if (ptrRetreivalPointers != IntPtr.Zero)
+                if (ptrRetrievalPointers != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(ptrRetreivalPointers);
-                    ptrRetreivalPointers = IntPtr.Zero;
+                    Marshal.FreeHGlobal(ptrRetrievalPointers);
+                    ptrRetrievalPointers = IntPtr.Zero;
                 }
             }
         }
@@ -852,7 +852,7 @@ namespace Quavilor.Support.DiskManagement.NTFS
         public String GetPathFromFileReference(SafeFileHandle drive, ulong fileReference)
         {
             String path = null;
-            long prtOutBuf = 0;
+            long allocationSize = 0;
 
             // Call to open the FILE.
             NativeWrapper.Win32APIWrapper.NtDllWrapper.UNICODE_STRING objFileName = new NativeWrapper.Win32APIWrapper.NtDllWrapper.UNICODE_STRING();
@@ -865,11 +865,11 @@ namespace Quavilor.Support.DiskManagement.NTFS
             // itself, with Length 8, not a text path.
             Marshal.WriteInt64(fileNameLengthPointer, (long)fileReference);
 
-            objFileName.Length = (ushort)8;
-            objFileName.MaximumLength = (ushort)8;
+            objFileName.Length = 8;
+            objFileName.MaximumLength = 8;
             objFileName.Buffer = fileNameLengthPointer;
 
-            objAttributes.Length = Convert.ToInt32(Marshal.SizeOf(objAttributes));
+            objAttributes.Length = Marshal.SizeOf(objAttributes);
             // objFileName is a stack local, so its address stays valid only for the duration of
             // this method, which covers the NtCreateFile call.
             objAttributes.ObjectName = new IntPtr(&objFileName);
@@ -885,13 +885,13 @@ namespace Quavilor.Support.DiskManagement.NTFS
                                                                                                     FileAccess.Read,
                                                                                                     ref objAttributes,
                                                                                                     ref objIoStatusBlock,
-                                                                                                    ref prtOutBuf,
-                                                                                                    Convert.ToUInt32(0),
+                                                                                                    ref allocationSize,
+                                                                                                    0,
                                                                                                     FileShare.Read,
                                                                                                     1 /* FILE_OPEN */,
                                                                                                     0x00002000 /* FILE_OPEN_BY_FILE_ID */,
                                                                                                     IntPtr.Zero,
-                                                                                                    Convert.ToUInt32(0)
+                                                                                                    0
                                                                                                 );
 
             objIoStatusBlock = new NativeWrapper.Win32APIWrapper.NtDllWrapper.IO_STATUS_BLOCK();

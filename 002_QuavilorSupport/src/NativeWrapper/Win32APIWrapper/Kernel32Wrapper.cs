@@ -99,7 +99,7 @@ namespace Quavilor.Support.NativeWrapper.Win32APIWrapper
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct Win32FindaData
+        public struct Win32FindData
         {
             public uint dwFileAttributes;
             public System.Runtime.InteropServices.ComTypes.FILETIME ftCreationTime;
@@ -148,7 +148,7 @@ namespace Quavilor.Support.NativeWrapper.Win32APIWrapper
         public static extern bool SetFileAttributes(string fileName, FileAttributes attributes);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern IntPtr FindFirstFile(string fileName, out Win32FindaData findFileData);
+        public static extern IntPtr FindFirstFile(string fileName, out Win32FindData findFileData);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool FindClose(IntPtr findFile);

@@ -17,14 +17,14 @@ namespace Quavilor.Support.Windows.Tools
         /// Returns true only when the disk reports the offline attribute bit; failing to open the
         /// device, query it or read the reply gives false and never throws.
         /// </summary>
-        public static bool IsDiskOffline(this DiskInfo tDisk)
+        public static bool IsDiskOffline(this DiskInfo disk)
         {
             var result = false;
             SafeFileHandle deviceHandle = null;
 
             // Both reads and writes are shared so the query can open a disk that other processes
             // already hold open.
-            using (deviceHandle = InterOp.CreateFile(tDisk.DeviceID,
+            using (deviceHandle = InterOp.CreateFile(disk.DeviceID,
                                                      0xC0000000u, //GENERIC_READ | GENERIC_WRITE
                                                     Convert.ToUInt32(FileShare.ReadWrite),
                                                     IntPtr.Zero,
