@@ -6,7 +6,7 @@ namespace SU3
     /// </summary>
     public enum IPCMessage
     {
-        HeatBeat = 0,
+        HeartBeat = 0,
         InitializeClientInfo = 1,
         CheckStatus = 2,
         Unknown = 3,

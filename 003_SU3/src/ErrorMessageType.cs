@@ -37,7 +37,7 @@ namespace SU3
 
         Verify_Error = 401,
 
-        System_error = 501,
+        System_Error = 501,
         System_LowBattery = 502,
     };
 }

@@ -30,8 +30,8 @@ namespace SU3.IPCWork
         public T Dequeue()
         {
             // Returns default(T), null for Message, when the queue is empty.
-            _queue.TryDequeue(out var temp);
-            return temp;
+            _queue.TryDequeue(out var item);
+            return item;
         }
     }
 }

@@ -30,10 +30,9 @@ namespace SU3.IPCWork
             {
                 while (true)
                 {
-                    Message message = null;
                     // Blocks this dedicated thread on the receive, so the async lambda never
                     // actually yields.
-                    message = ipc.ReceiveProgressFromEngineAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                    Message message = ipc.ReceiveProgressFromEngineAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     if (message != null)
                     {
                         // Raised on the receiving thread, so handlers that touch UI must marshal
