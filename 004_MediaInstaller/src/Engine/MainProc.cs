@@ -44,7 +44,7 @@ namespace MediaInstaller.Engine
 
         public void RunAsync()
         {
-            DirectoryInfo assmeblyDirInfo = new DirectoryInfo(App.AssemblyDirectory);
+            DirectoryInfo assemblyDirInfo = new DirectoryInfo(App.AssemblyDirectory);
 
             _isRunning = true;
             ThreadPool.QueueUserWorkItem(Work);
@@ -80,9 +80,9 @@ namespace MediaInstaller.Engine
             }
             catch (Exception ex)
             {
-                var clas = System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name;
-                var meth = System.Reflection.MethodBase.GetCurrentMethod().Name;
-                Log.Error(clas + ">" + meth + " : " + ex.Message);
+                var className = System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name;
+                var methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
+                Log.Error(className + ">" + methodName + " : " + ex.Message);
                 Log.Verbose(ex.StackTrace);
             }
         }

@@ -12,9 +12,7 @@ namespace MediaInstaller.FakeData
         {
             get
             {
-                FakeDataSource result = _instance ?? new FakeDataSource();
-                _instance = result;
-                return result;
+                return _instance ?? (_instance = new FakeDataSource());
             }
         }
         static FakeDataSource _instance = null;

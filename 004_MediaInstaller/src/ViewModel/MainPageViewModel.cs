@@ -315,14 +315,14 @@ namespace MediaInstaller.ViewModel
         {
             get
             {
-                if (_dalvozaDownloadItemCommand == null)
+                if (_openDownloadItemCommand == null)
                 {
-                    _dalvozaDownloadItemCommand = new DelegateCommand(p => OnOpenDownloadItem(p));
+                    _openDownloadItemCommand = new DelegateCommand(p => OnOpenDownloadItem(p));
                 }
-                return _dalvozaDownloadItemCommand;
+                return _openDownloadItemCommand;
             }
         }
-        private ICommand _dalvozaDownloadItemCommand;
+        private ICommand _openDownloadItemCommand;
 
         public ICommand InstallAllDriverItemCommand
         {
@@ -638,8 +638,8 @@ namespace MediaInstaller.ViewModel
                     // Add WorkingList
                     if (DriversVM.WorkingItemList.Any(i => i.GUID == g))
                     {
-                        // A reused entry is reset to Default stage and status so that it counts as
-                        // in progress again.
+                        // A reused entry is reset to stage Start and status Ready so that it counts
+                        // as in progress again.
                         DriversVM.WorkingItemList.Where(i => i.GUID == g).First().WorkingType = Model.WorkingType.Install;
                         DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStage = InstallStage.Start;
                         DriversVM.WorkingItemList.Where(i => i.GUID == g).First().CurrentInstallStatus = InstallStatus.Ready;
@@ -743,15 +743,15 @@ namespace MediaInstaller.ViewModel
 
                 // Id is the clicked item's GUID. SW holds the one matching driver with its CIS and
                 // REV.
-                DownloadSWReqParam param2 = new DownloadSWReqParam();
-                param2.Id = item.GUID;
-                param2.SW = new List<DriverDisplayName>();
+                DownloadSWReqParam downloadParam = new DownloadSWReqParam();
+                downloadParam.Id = item.GUID;
+                downloadParam.SW = new List<DriverDisplayName>();
                 DriverDisplayName drv = new DriverDisplayName { Guid = model.GUID, CIS = model.Cis, REV = model.Rev };
-                param2.SW.Add(drv);
+                downloadParam.SW.Add(drv);
 
                 // Sent with InProgress status. Download progress comes back under the same
                 // status and is handled in that branch of OnSU3EngineMessageQueued.
-                Message message = new Message { id = IPCMessage.RequestSingleDownload, content = JsonConverter<DownloadSWReqParam>.Instance.Serialize(param2), status = IPCStatus.InProgress };
+                Message message = new Message { id = IPCMessage.RequestSingleDownload, content = JsonConverter<DownloadSWReqParam>.Instance.Serialize(downloadParam), status = IPCStatus.InProgress };
                 _sendQueue.Enqueue(message);
                 requestList.Enqueue(message);
                 await stateMachine.Dispatch(new QEvent((int)CSignal.StartProgress));
@@ -867,17 +867,17 @@ namespace MediaInstaller.ViewModel
         }
 
         /// <summary>
-        /// Local state is marked first, then RequestCancelAll is sent. The reply removes completed
-        /// and skipped items from WorkingItemList.
+        /// Local state is marked first, then CancelAll is sent. The reply removes ended and cancelled
+        /// items from WorkingItemList.
         /// </summary>
         private async void OnCancelAllWorkingItems(object param)
         {
             foreach (var item in DriversVM.InstallingItemList.ToList().FindAll(i => i.CurrentInstallStage != InstallStage.End))
             {
-                // Items still at Default stage and Default status are left as they are, and so are
-                // items already at the Completed stage. In the installing and downloading lists,
-                // an item whose status is already Completed keeps it; in the working list below,
-                // it becomes Skipped.
+                // Items still at stage Start with status Ready are left as they are, and so are
+                // items already at stage End. In the installing and downloading lists, an item
+                // whose status is already Done keeps it; in the working list below, it becomes
+                // Cancel.
                 if (item.CurrentInstallStage != InstallStage.Start || item.CurrentInstallStatus != InstallStatus.Ready)
                 {
                     item.CurrentInstallStage = InstallStage.End;
@@ -913,7 +913,7 @@ namespace MediaInstaller.ViewModel
 
         /// <summary>
         /// Expects the GUID in both InstallingItemList and WorkingItemList. Both entries are marked
-        /// skipped before the cancel is sent.
+        /// cancelled before the cancel is sent.
         /// </summary>
         private async void OnCancelInstall(object param)
         {
@@ -924,9 +924,9 @@ namespace MediaInstaller.ViewModel
                 model.CurrentInstallStage = InstallStage.End;
                 model.CurrentInstallStatus = InstallStatus.Cancel;
 
-                Model.DriverItemModel model2 = DriversVM.WorkingItemList.Where(i => i.GUID == cancelingItem.GUID).First();
-                model2.CurrentInstallStage = InstallStage.End;
-                model2.CurrentInstallStatus = InstallStatus.Cancel;
+                Model.DriverItemModel workingItem = DriversVM.WorkingItemList.Where(i => i.GUID == cancelingItem.GUID).First();
+                workingItem.CurrentInstallStage = InstallStage.End;
+                workingItem.CurrentInstallStatus = InstallStatus.Cancel;
 
                 DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
 
@@ -939,7 +939,7 @@ namespace MediaInstaller.ViewModel
 
         /// <summary>
         /// Expects the GUID in both DownloadingItemList and WorkingItemList. Both entries are
-        /// marked skipped before the cancel is sent.
+        /// marked cancelled before the cancel is sent.
         /// </summary>
         private async void OnCancelDownload(object param)
         {
@@ -950,9 +950,9 @@ namespace MediaInstaller.ViewModel
                 model.CurrentInstallStage = InstallStage.End;
                 model.CurrentInstallStatus = InstallStatus.Cancel;
 
-                Model.DriverItemModel model2 = DriversVM.WorkingItemList.Where(i => i.GUID == cancelingItem.GUID).First();
-                model2.CurrentInstallStage = InstallStage.End;
-                model2.CurrentInstallStatus = InstallStatus.Cancel;
+                Model.DriverItemModel workingItem = DriversVM.WorkingItemList.Where(i => i.GUID == cancelingItem.GUID).First();
+                workingItem.CurrentInstallStage = InstallStage.End;
+                workingItem.CurrentInstallStatus = InstallStatus.Cancel;
 
                 DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                 Message message = new Message { id = IPCMessage.CancelDownload, content = JsonConverter<Guid>.Instance.Serialize(cancelingItem.GUID) };
@@ -1501,11 +1501,11 @@ namespace MediaInstaller.ViewModel
                                     DialogEnabled = false;
                                 }
 
-                                SU3.EngineStatus hbRes = JsonConverter<SU3.EngineStatus>.Instance.Deserialize(msg.content);
-                                Log.Verbose("EngineRunning Content: " + hbRes.ToString());
+                                SU3.EngineStatus engineStatus = JsonConverter<SU3.EngineStatus>.Instance.Deserialize(msg.content);
+                                Log.Verbose("EngineRunning Content: " + engineStatus.ToString());
                                 // Each engine status maps to one state machine event, and unknown
                                 // statuses are ignored.
-                                switch (hbRes)
+                                switch (engineStatus)
                                 {
                                     case EngineStatus.IDLE:
                                         {
@@ -1607,7 +1607,7 @@ namespace MediaInstaller.ViewModel
 
                                 // Recomputed even when the list failed to parse. Install-all is
                                 // possible when any driver is not Latest and is idle (stage
-                                // Default) or finished (stage Completed).
+                                // Start) or finished (stage End).
                                 DriversVM.CanInstallAll = DriversVM.DriverDetailPageVMList.Any(i => (i.CurrentInstallStage == InstallStage.End || i.CurrentInstallStage == InstallStage.Start)
                                     && i.InstallResultType != InstallResultType.INSTALLED
                                     && i.SWCate == SWCate.Driver);
@@ -1629,7 +1629,7 @@ namespace MediaInstaller.ViewModel
                                 {
                                     try
                                     {
-                                        Version v1 = new Version(detailInfo.Version);
+                                        new Version(detailInfo.Version);
                                     }
                                     catch (Exception)
                                     {
@@ -1748,7 +1748,7 @@ namespace MediaInstaller.ViewModel
                                     {
                                         // When the content does not yield a driver list, it is
                                         // read as a download result, and that item is reported as
-                                        // Completed at 100 percent.
+                                        // Done at 100 percent.
                                         DownloadSWRespParam result = JsonConverter<DownloadSWRespParam>.Instance.Deserialize(msg.content);
                                         if (result != null)
                                         {
@@ -1772,7 +1772,7 @@ namespace MediaInstaller.ViewModel
                                     // Progress broadcasts carry either a list of InstallItemInfo
                                     // for installs or one DownloadSWProgress for a download. Only
                                     // GUIDs not yet in WorkingItemList are added here; existing
-                                    // entries are updated through UpdateInstallalingItem.
+                                    // entries are updated through UpdateInstallingItem.
                                     if (itemList != null)
                                     {
                                         foreach (InstallItemInfo updateInfo in itemList)
@@ -1784,16 +1784,16 @@ namespace MediaInstaller.ViewModel
                                                 DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                                             }
                                         }
-                                        DriversVM.UpdateInstallalingItem(itemList, IPCStatus.InProgress);
+                                        DriversVM.UpdateInstallingItem(itemList, IPCStatus.InProgress);
                                     }
                                     else
                                     {
                                         SU3.DownloadSWProgress res = JsonConverter<SU3.DownloadSWProgress>.Instance.Deserialize(msg.content);
                                         if (res != null)
                                         {
-                                            // Stages are mapped as follows: DownloadDone becomes
-                                            // Installing, Downloading becomes Download, and every
-                                            // other download stage becomes Completed.
+                                            // Stages are mapped as follows: Clean becomes Process,
+                                            // Download stays Download, and every other download
+                                            // stage becomes End.
                                             SU3.InstallItemInfo item = new InstallItemInfo
                                             {
                                                 Guid = res.ReqId,
@@ -1816,7 +1816,7 @@ namespace MediaInstaller.ViewModel
                                     List<InstallItemInfo> itemList = JsonConverter<List<InstallItemInfo>>.Instance.Deserialize(msg.content);
                                     if (itemList != null)
                                     {
-                                        DriversVM.UpdateInstallalingItem(itemList, msg.status);
+                                        DriversVM.UpdateInstallingItem(itemList, msg.status);
                                     }
                                     await stateMachine.Dispatch(new QEvent((int)(msg.status == IPCStatus.Reboot ? CSignal.NeedReboot : CSignal.StopProgress)));
                                 }
@@ -1874,7 +1874,7 @@ namespace MediaInstaller.ViewModel
                                         }
 
                                         // Installing items that are also in the working set are
-                                        // marked NeedToRestore with the error. Every installing
+                                        // marked Retry with the error. Every installing
                                         // item, marked or not, is passed back to
                                         // AddDriverItemToList. The ToList copies give each loop a
                                         // snapshot to iterate.
@@ -1889,16 +1889,16 @@ namespace MediaInstaller.ViewModel
                                             DriversVM.AddDriverItemToList(dim);
                                         }
 
-                                        // Every working item ends at the Completed stage, so
+                                        // Every working item ends at stage End, so
                                         // CurrentInProgressCount reaches zero. Items already
-                                        // Skipped keep that status rather than NeedToRestore.
-                                        foreach (Model.DriverItemModel st in DriversVM.WorkingItemList.ToList())
+                                        // cancelled keep that status rather than Retry.
+                                        foreach (Model.DriverItemModel workingItem in DriversVM.WorkingItemList.ToList())
                                         {
-                                            st.ErrorType = errorMessageType;
-                                            st.CurrentInstallStage = InstallStage.End;
-                                            if (st.CurrentInstallStatus != InstallStatus.Cancel)
+                                            workingItem.ErrorType = errorMessageType;
+                                            workingItem.CurrentInstallStage = InstallStage.End;
+                                            if (workingItem.CurrentInstallStatus != InstallStatus.Cancel)
                                             {
-                                                st.CurrentInstallStatus = InstallStatus.Retry;
+                                                workingItem.CurrentInstallStatus = InstallStatus.Retry;
                                             }
                                             DriversVM.CurrentInProgressCount = DriversVM.WorkingItemList.Where(i => i.CurrentInstallStage != InstallStage.End).Count();
                                         }
@@ -2029,8 +2029,8 @@ namespace MediaInstaller.ViewModel
 
                                 // Walking backwards stops RemoveAt from shifting entries not yet
                                 // visited. With three items, removing index 2 and then 1 leaves
-                                // index 0 valid. Completed and skipped items leave the working
-                                // list.
+                                // index 0 valid. Ended and cancelled items leave
+                                // the working list.
                                 for (int i = DriversVM.WorkingItemList.Count - 1; i >= 0; i--)
                                 {
                                     if (DriversVM.WorkingItemList[i].CurrentInstallStage == InstallStage.End ||

@@ -154,9 +154,9 @@ namespace MediaInstaller.Engine.Scenario
         public async void InitializeEngine()
         {
             // Now you can debug when console open
-            Console.WriteLine("Enter EngineScenario::IntializeEngine");
+            Console.WriteLine("Enter EngineScenario::InitializeEngine");
 
-            Log.Verbose("Enter EngineScenario::IntializeEngine");
+            Log.Verbose("Enter EngineScenario::InitializeEngine");
 
             Log.Information("Start Initialize : {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
             ConfigManager.Instance.Reload();
@@ -173,7 +173,7 @@ namespace MediaInstaller.Engine.Scenario
                     }
                 }
             }
-            catch (Exception ee)
+            catch (Exception)
             {
             }
             // On failure, RefreshItemStatus is skipped, and the logged status shows which
@@ -181,15 +181,15 @@ namespace MediaInstaller.Engine.Scenario
             if (false == await DataSourceManager.Instance.Init())
             {
                 Log.Information("Engine Status : {0}", Status.ToString());
-                Log.Verbose("Leave EngineScenario::IntializeEngine");
+                Log.Verbose("Leave EngineScenario::InitializeEngine");
                 return;
             }
             await DataSourceManager.Instance.RefreshItemStatus();
 
             Log.Information("End Initialize: {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
-            Log.Verbose("Leave EngineScenario::IntializeEngine");
+            Log.Verbose("Leave EngineScenario::InitializeEngine");
 
-            Console.WriteLine("Leave EngineScenario::IntializeEngine");
+            Console.WriteLine("Leave EngineScenario::InitializeEngine");
         }
 
         /// <summary>
@@ -199,11 +199,11 @@ namespace MediaInstaller.Engine.Scenario
         bool bWorkerReady = false;
         public void StartAsync()
         {
-            Log.Verbose("Enter EngineScenario::IntializeEngine");
+            Log.Verbose("Enter EngineScenario::InitializeEngine");
             if (bWorkerReady)
             {
                 Log.Debug("Engine worker is already ready.");
-                Log.Verbose("Leave EngineScenario::IntializeEngine");
+                Log.Verbose("Leave EngineScenario::InitializeEngine");
 
                 return;
             }
@@ -213,7 +213,7 @@ namespace MediaInstaller.Engine.Scenario
             InitializeEngine();
 
             bWorkerReady = true;
-            Log.Verbose("Leave EngineScenario::IntializeEngine");
+            Log.Verbose("Leave EngineScenario::InitializeEngine");
         }
     }
 }

@@ -41,7 +41,7 @@ namespace MediaInstaller.Engine.Scenario
         #endregion MEMBER
 
         private bool bulkWorking = false;
-        private BulkInstallation bi;
+        private BulkInstallation _bulkInstallation;
 
         #region METHOD
 
@@ -62,9 +62,9 @@ namespace MediaInstaller.Engine.Scenario
             catch (Exception e)
             {
                 retVal = false;
-                string TypeName = MethodBase.GetCurrentMethod().ReflectedType.Name;
-                string threadfunName = MethodBase.GetCurrentMethod().Name;
-                Serilog.Log.Warning(TypeName + ">" + threadfunName + " : " + e.Message);
+                string className = MethodBase.GetCurrentMethod().ReflectedType.Name;
+                string methodName = MethodBase.GetCurrentMethod().Name;
+                Serilog.Log.Warning(className + ">" + methodName + " : " + e.Message);
                 Serilog.Log.Verbose(e.StackTrace);
             }
             Serilog.Log.Verbose("Leave EngineScenarioWorker::ResponseToClientAsync");
@@ -120,7 +120,7 @@ namespace MediaInstaller.Engine.Scenario
                             OnCheckEngineStatus();
                             break;
                         case IPCMessage.InitializeEngine:
-                            Serilog.Log.Information("Receive from client: IntializeEngine");
+                            Serilog.Log.Information("Receive from client: InitializeEngine");
                             OnInitializeEngine(msg);
                             break;
                         case IPCMessage.SetSerialNumber:
@@ -242,9 +242,9 @@ namespace MediaInstaller.Engine.Scenario
                 }
                 catch (Exception e)
                 {
-                    string TypeName = MethodBase.GetCurrentMethod().ReflectedType.Name;
-                    string threadfunName = MethodBase.GetCurrentMethod().Name;
-                    Serilog.Log.Error(TypeName + ">" + threadfunName + " : " + e.Message);
+                    string className = MethodBase.GetCurrentMethod().ReflectedType.Name;
+                    string methodName = MethodBase.GetCurrentMethod().Name;
+                    Serilog.Log.Error(className + ">" + methodName + " : " + e.Message);
                     Serilog.Log.Verbose(e.StackTrace);
                 }
             }
@@ -451,9 +451,9 @@ namespace MediaInstaller.Engine.Scenario
             }
             catch (Exception ie)
             {
-                string TypeName = MethodBase.GetCurrentMethod().ReflectedType.Name;
-                string threadfunName = MethodBase.GetCurrentMethod().Name;
-                Serilog.Log.Error(TypeName + ">" + threadfunName + " : " + ie.Message);
+                string className = MethodBase.GetCurrentMethod().ReflectedType.Name;
+                string methodName = MethodBase.GetCurrentMethod().Name;
+                Serilog.Log.Error(className + ">" + methodName + " : " + ie.Message);
                 Serilog.Log.Verbose(ie.StackTrace);
             }
 
@@ -655,10 +655,10 @@ namespace MediaInstaller.Engine.Scenario
         private void OnCancelInstall(Message msg)
         {
             Serilog.Log.Verbose("Enter EngineScenarioWorker::OnCancelDownload");
-            var iitem = new InstallItem { Guid = JsonConverter<Guid>.Instance.Deserialize(msg.content) };
+            var cancelItem = new InstallItem { Guid = JsonConverter<Guid>.Instance.Deserialize(msg.content) };
 
-            if (bi != null)
-                bi.CancelInstallation(iitem);
+            if (_bulkInstallation != null)
+                _bulkInstallation.CancelInstallation(cancelItem);
 
             Serilog.Log.Verbose("Leave EngineScenarioWorker::OnCancelDownload");
 
@@ -751,9 +751,9 @@ namespace MediaInstaller.Engine.Scenario
 
             // One BulkInstallation is reused while it exists. Its handlers capture this msg, so
             // items added by later requests report through the first request's message. The
-            // completion handler unsubscribes both handlers and clears bi, so the next request
-            // builds a fresh one.
-            if (bi == null)
+            // completion handler unsubscribes both handlers and clears _bulkInstallation, so the next
+            // request builds a fresh one.
+            if (_bulkInstallation == null)
             {
                 // The delegates are declared as null first so each lambda can refer to itself when
                 // it unsubscribes.
@@ -765,20 +765,20 @@ namespace MediaInstaller.Engine.Scenario
                 };
                 onCompleted = async (completeQ) =>
                 {
-                    bi.BulkInstallationCompleted -= onCompleted;
-                    bi.BulkItemStatusChanged -= onStatusChanged;
+                    _bulkInstallation.BulkInstallationCompleted -= onCompleted;
+                    _bulkInstallation.BulkItemStatusChanged -= onStatusChanged;
 
                     this.OnCompleteInstallItem(msg, completeQ);
                     // The heartbeat started for a resume is stopped only here.
                     SU3HeartBeat.Instance.StopHeartBeat();
-                    this.bi = null;
+                    this._bulkInstallation = null;
                     _isRunningResume = false;
                 };
 
-                bi = new BulkInstallation();
-                bi.BulkInstallationCompleted += onCompleted;
-                bi.BulkItemStatusChanged += onStatusChanged;
-                bi.PrepareInstallation();
+                _bulkInstallation = new BulkInstallation();
+                _bulkInstallation.BulkInstallationCompleted += onCompleted;
+                _bulkInstallation.BulkItemStatusChanged += onStatusChanged;
+                _bulkInstallation.PrepareInstallation();
             }
             // Startup Task 설정
             try
@@ -793,7 +793,7 @@ namespace MediaInstaller.Engine.Scenario
             SU3HeartBeat.Instance.StartSendHeartBeat();
 
             // Passing true marks these items as resumed rather than new.
-            bi.AddInstallItems(iList, true);  // resume option is TRUE
+            _bulkInstallation.AddInstallItems(iList, true);  // resume option is TRUE
             // An initial progress report follows the queuing, so the client sees the resumed items
             // before any status change.
             OnReportProgress(msg, iList);
@@ -812,7 +812,7 @@ namespace MediaInstaller.Engine.Scenario
                     InstallItemInfo iItem = item;
                     iItem.Stage = InstallStage.End;
                     iItem.Status = InstallStatus.Error;
-                    iItem.Percentage = 502;  //LowBattery  
+                    iItem.Percentage = (int)ErrorMessageType.System_LowBattery;
                 }
                 OnReportProgress(msg, iList);
 
@@ -824,7 +824,7 @@ namespace MediaInstaller.Engine.Scenario
             }
             else
             {
-                if (bi == null)
+                if (_bulkInstallation == null)
                 {
                     Action<SU3Queue<InstallItem>> onCompleted = null;
                     Action<List<InstallItem>> onStatusChanged = null;
@@ -834,23 +834,23 @@ namespace MediaInstaller.Engine.Scenario
                     };
                     onCompleted = async (completeQ) =>
                     {
-                        bi.BulkInstallationCompleted -= onCompleted;
-                        bi.BulkItemStatusChanged -= onStatusChanged;
+                        _bulkInstallation.BulkInstallationCompleted -= onCompleted;
+                        _bulkInstallation.BulkItemStatusChanged -= onStatusChanged;
                         this.OnCompleteInstallItem(msg, completeQ);
-                        // The install path clears bulkWorking and bi only when its batch
-                        // completes.
+                        // The install path clears bulkWorking and _bulkInstallation only when its
+                        // batch completes.
                         this.bulkWorking = false;
-                        this.bi = null;
+                        this._bulkInstallation = null;
                     };
 
-                    bi = new BulkInstallation();
-                    bi.BulkInstallationCompleted += onCompleted;
-                    bi.BulkItemStatusChanged += onStatusChanged;
-                    bi.PrepareInstallation();
+                    _bulkInstallation = new BulkInstallation();
+                    _bulkInstallation.BulkInstallationCompleted += onCompleted;
+                    _bulkInstallation.BulkItemStatusChanged += onStatusChanged;
+                    _bulkInstallation.PrepareInstallation();
                 }
                 // Items join the running batch if there is one. The reboot task below is
                 // registered on the low-battery path too.
-                bi.AddInstallItems(iList);
+                _bulkInstallation.AddInstallItems(iList);
             }
 
             // Startup Task 설정
@@ -863,9 +863,9 @@ namespace MediaInstaller.Engine.Scenario
         private void OnCancelAll(Message msg)
         {
             Serilog.Log.Verbose("Enter EngineScenarioWorker::OnCancelAll");
-            if (bi != null)
+            if (_bulkInstallation != null)
             {
-                bi.CancelAllBulkInstallation();
+                _bulkInstallation.CancelAllBulkInstallation();
             }
             ResponseToClientAsync(msg);
         }

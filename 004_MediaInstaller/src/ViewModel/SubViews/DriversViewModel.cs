@@ -99,7 +99,7 @@ namespace MediaInstaller.ViewModel.SubViews
         /// Applies each update to the Install snapshot and to WorkingItemList. Entries still in
         /// Preinstall are left unchanged. An empty updateList only recounts.
         /// </summary>
-        public void UpdateInstallalingItem(List<InstallItemInfo> updateList, IPCStatus status= IPCStatus.InProgress)
+        public void UpdateInstallingItem(List<InstallItemInfo> updateList, IPCStatus status= IPCStatus.InProgress)
         {
             // Update
             if (InstallingItemList.Count <= 0)
