@@ -1926,7 +1926,7 @@ namespace SU3.Data
                     Version = getDisplayVersion(i),
                     Size = i.InstallFileSize,
                     Keyword = i.Keyword,
-                    Export = (policyInfoList.FindAll(l => l.Key == PolicyType.NoExport).Exists(l => i.CISCode.ToUpper().StartsWith(l.Value.ToUpper())) ? 0 : 1) == 1 ? true : false,
+                    Export = !policyInfoList.FindAll(l => l.Key == PolicyType.NoExport).Exists(l => i.CISCode.ToUpper().StartsWith(l.Value.ToUpper())),
                     MultiLangTitle = string.IsNullOrEmpty(i.MultiLangTitle) ? i.DisplayName : i.MultiLangTitle,
                     MultiLangDesc = i.MultiLangDesc,
                     Thumbnail = i.Thumbnail,

@@ -307,7 +307,7 @@ namespace SU3.Data
         public object FileLock => _fileLock;
         #region Property
 
-        #region SU3 Revsion
+        #region SU3 Revision
         public string HDMRev { get => _config.HDMRev; set => _config.HDMRev = value; }
         public string AddSWRev { get => _config.AddSWRev; set => _config.AddSWRev = value; }
         public string PatchRev { get => _config.PatchRev; set => _config.PatchRev = value; }
@@ -319,7 +319,7 @@ namespace SU3.Data
         public string Lang { get => _config.Lang; set => _config.Lang = value; }
         public string ModelName { get => _config.ModelName; set => _config.ModelName = value; }
         public string BIOSVersion { get => _config.BIOSVersion; set => _config.BIOSVersion = value; }
-        #endregion SU3 Revsion
+        #endregion SU3 Revision
 
         public DateTime LastUpdateDT { get => _config.LastUpdateDT; set => _config.LastUpdateDT = value; }
         public DateTime LastNotifyDT { get => _config.LastNotifyDT; set => _config.LastNotifyDT = value; }
@@ -532,7 +532,7 @@ namespace SU3.Data
                     break;
             }
         }
-        #endregion SU3 Revsion
+        #endregion SU3 Revision
 
         #region Configuration File
         /// <summary>

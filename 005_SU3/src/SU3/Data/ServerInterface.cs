@@ -499,7 +499,7 @@ namespace SU3.Data
         public bool sendHistory(string jsnHistory)
         {
             Log.Verbose("Enter ServerInterface::sendHistoryAsync");
-            bool bret = false;
+            bool result = false;
             try
             {
                 ActionInfoResp resp = null;
@@ -523,7 +523,7 @@ namespace SU3.Data
 
                 resp = sc.CallSvrIf(f);
 
-                bret = resp == null ? false : (resp.Result == "1" ? true : false);
+                result = resp != null && resp.Result == "1";
             }
             catch (Exception e)
             {
@@ -536,7 +536,7 @@ namespace SU3.Data
             }
 
             Log.Verbose("Leave ServerInterface::sendHistoryAsync");
-            return bret;
+            return result;
         }
 
         public async Task<string> GetCRCCode(string fileName, string fileType)
@@ -1004,7 +1004,7 @@ namespace SU3.Data
                         AND = "",
                         TargetCISCode = "",
 
-                        AutoInstall = string.IsNullOrEmpty(resp.AutoInstall) || resp.AutoInstall.ToUpper() == "N" ? false : true,
+                        AutoInstall = !(string.IsNullOrEmpty(resp.AutoInstall) || resp.AutoInstall.ToUpper() == "N"),
                     };
 
                     var procValue = new Dictionary<string, string>();

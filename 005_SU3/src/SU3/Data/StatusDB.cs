@@ -31,7 +31,7 @@ namespace SU3.Data
         private InstInfoDB _db;
         private static object _lock = new object();
 
-        #region singletone
+        #region singleton
         private static InstallStatusDB _inst = null;
         private InstallStatusDB()
         {

@@ -425,7 +425,7 @@ namespace SU3.Download
         /// Copies a folder tree. An existing destination file throws, which aborts the remaining
         /// copy.
         /// </summary>
-        private void DirectoryCopy(string srcDir, string dstDir, bool copysubDirs = true)
+        private void DirectoryCopy(string srcDir, string dstDir, bool copySubDirs = true)
         {
             DirectoryInfo sourceDirInfo = new DirectoryInfo(srcDir);
             // The subfolders are read before the existence check, so a missing source throws here,
@@ -446,18 +446,18 @@ namespace SU3.Download
             foreach (FileInfo srcFile in srcFiles)
             {
                 // Create the path to the new copy of the file.
-                string temppath = Path.Combine(dstDir, srcFile.Name);
+                string targetPath = Path.Combine(dstDir, srcFile.Name);
 
                 // Copy the file. 
-                srcFile.CopyTo(temppath, false);
+                srcFile.CopyTo(targetPath, false);
             }
-            // Including Sub direcories, copy them in recursive way.
-            if (copysubDirs)
+            // Including subdirectories, copy them in recursive way.
+            if (copySubDirs)
             {
                 foreach (DirectoryInfo subDir in subDirs)
                 {
-                    string temppath = Path.Combine(dstDir, subDir.Name);
-                    DirectoryCopy(subDir.FullName, temppath, copysubDirs);
+                    string targetPath = Path.Combine(dstDir, subDir.Name);
+                    DirectoryCopy(subDir.FullName, targetPath, copySubDirs);
                 }
             }
         }

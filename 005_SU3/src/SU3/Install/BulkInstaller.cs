@@ -336,7 +336,7 @@ namespace SU3.Install
         /// <param name="items">
         /// InstallItem's IEnumerable Queue
         /// </param>
-        public void ResumeRamainInstallationBackground(IEnumerable<InstallItem> items)
+        public void ResumeRemainingInstallationBackground(IEnumerable<InstallItem> items)
         {
             // Replaces the tracked list, so status reports cover only the resumed items.
             bulkWork = items.ToList();
@@ -682,8 +682,8 @@ namespace SU3.Install
         private bool IsRemainingJobs()
         {
             lock (_jobsLock)
-            return (downQ.Count > 0 || instQ.Count > 0 || verifyQ.Count > 0 || historyQ.Count > 0 ||
-                    _workingDownload || _workingInstall || _workingVerify || _workingHistory) ? true : false;
+            return downQ.Count > 0 || instQ.Count > 0 || verifyQ.Count > 0 || historyQ.Count > 0 ||
+                   _workingDownload || _workingInstall || _workingVerify || _workingHistory;
         }
         #endregion
 

@@ -337,7 +337,7 @@ namespace SU3.Managers
                         Screenshot3 = n.Element("Screenshot3") == null ? "" : n.Element("Screenshot3").Value,
                         Architecture = GetArchitecture(n.Element("OS").ToString()),
                         TargetCISCode = n.Element("TargetCISCode") == null ? string.Empty : n.Element("TargetCISCode").Value,
-                        AutoInstall = (n.Element("AutoInstall") == null || n.Element("AutoInstall").Value == "N") ? false : true,
+                        AutoInstall = !(n.Element("AutoInstall") == null || n.Element("AutoInstall").Value == "N"),
                         PatchSequence = getInstCommand(n.Element("PatchSequence")),
                         _procCondition = getProcCondition(n.Element("ProcCondition")),
                         ModelRev = dataSourceRev,

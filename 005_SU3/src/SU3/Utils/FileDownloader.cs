@@ -296,7 +296,7 @@ namespace SU3.Utils
                     BinaryReader rd = new BinaryReader(rs);
                     
                      
-                    int nReaded = 0;
+                    int bytesRead = 0;
                     int nRatio = 0;
                     if (resp.StatusCode == HttpStatusCode.PartialContent)
                     {
@@ -318,10 +318,10 @@ namespace SU3.Utils
                         }
 
                         nRatio = dpi.Ratio;
-                        nReaded = rd.Read(_buffer, 0, _buffer.Length);
-                        fs.Write(_buffer, 0, nReaded);
+                        bytesRead = rd.Read(_buffer, 0, _buffer.Length);
+                        fs.Write(_buffer, 0, bytesRead);
 
-                        dpi.Processed += nReaded;
+                        dpi.Processed += bytesRead;
                         // Processed starts at the resumed length. For example, after 30 more
                         // bytes, 70 * 100 / 100 = 70. A zero length keeps the ratio at 0.
                         dpi.Ratio = (_contentLength == 0) ? 0 : (int)(dpi.Processed * 100.0 / (_contentLength + info.Length));
@@ -332,7 +332,7 @@ namespace SU3.Utils
                             ProgressChanged?.Invoke(this, dpi);
                         }
                     }
-                    while (nReaded > 0);
+                    while (bytesRead > 0);
                     if (dinf.Cancelled == false)
                     {
                         // Either condition counts as complete, or the end of a body whose length

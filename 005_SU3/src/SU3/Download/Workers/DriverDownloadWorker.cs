@@ -44,7 +44,7 @@ namespace SU3.Download.Workers
         public override async Task RunAsync(InstallItemInfo itemInfo)
         {
             DownloadItem item = itemInfo as DownloadItem;
-            ItemInfo ii = null;
+            ItemInfo info = null;
 
             // The target folder comes from the data directory, not the user's download path, so
             // UseMediaDir moves it too.
@@ -61,8 +61,8 @@ namespace SU3.Download.Workers
             {
                 // With no target list set, the item is looked up by Guid; with a list set, it is
                 // matched by CIS and revision instead.
-                ii = SU3.Data.DataSourceManager.Instance.getItemInfo(item.Guid);
-                if (ii == null)
+                info = SU3.Data.DataSourceManager.Instance.getItemInfo(item.Guid);
+                if (info == null)
                 {
                     WorkEnd?.Invoke(item, ErrorMessageType.Process_NoInstallFile);
                     return;
@@ -77,20 +77,20 @@ namespace SU3.Download.Workers
                     WorkEnd?.Invoke(item, ErrorMessageType.Process_NoInstallFile);
                     return;
                 }
-                ii = _targetDB.First(e => e.CIS == item.CIS && e.REV == item.Rev);
+                info = _targetDB.First(e => e.CIS == item.CIS && e.REV == item.Rev);
             }
 
             // CreateDirectory does nothing if the folder already exists, so repeated runs are
             // fine.
             Directory.CreateDirectory(path);
 
-            item.SvrFileInfo = new FileInfo(ii.InstallPath);
+            item.SvrFileInfo = new FileInfo(info.InstallPath);
             // The local name is the item's Guid plus the server file's extension, for example a
             // Guid and ".zip" giving "<guid>.zip", so a second download of the same item
             // overwrites the first.
-            item.LocalCompressFileInfo = new FileInfo(Path.Combine(path, ii.Guid.ToString() + item.SvrFileInfo.Extension));
-            item.FURL = ii.FURL;
-            item.Thumbnail = ii.Thumbnail;
+            item.LocalCompressFileInfo = new FileInfo(Path.Combine(path, info.Guid.ToString() + item.SvrFileInfo.Extension));
+            item.FURL = info.FURL;
+            item.Thumbnail = info.Thumbnail;
 
             downloader.Content = item;
 
