@@ -31,11 +31,11 @@ namespace QuavilorUpdate3.Tests.Installer
             Assert.Equal(1, clientInfoSent);
             Send(sm, new TimerExpiredSignal());
             Assert.Equal(2, clientInfoSent);
-            Send(sm, PrepareSignals.RecieveInitClientInfoResponse);
+            Send(sm, PrepareSignals.ReceiveInitClientInfoResponse);
             Assert.Equal((1, 1), (languageSent, timerResets));
             Send(sm, new TimerExpiredSignal());
             Assert.Equal(2, languageSent);
-            Send(sm, new QEvent((int)PrepareSignals.RecieveLanguageRevision));
+            Send(sm, new QEvent((int)PrepareSignals.ReceiveLanguageRevision));
             Assert.Equal(new[] { true }, results);
             Assert.True(sm.Dispatch(new TimerExpiredSignal()).IsFaulted, "a stopped handshake takes no more events");
         }

@@ -25,7 +25,7 @@ namespace MediaInstaller.Model
         private string _multiLangTitle;
         private string _multiLangDesc;
         private string _thumbnail;
-        private Guid _gUID;
+        private Guid _guid;
         private long _size;
         private string _installStatusText;
         private int _percentage;
@@ -168,11 +168,11 @@ namespace MediaInstaller.Model
         {
             get
             {
-                return _gUID;
+                return _guid;
             }
             set
             {
-                _gUID = value;
+                _guid = value;
                 RaisePropertyChanged(() => GUID);
             }
         }

@@ -21,7 +21,7 @@ namespace MediaInstaller.StateMachine
         /// one wait goes to Terminate.
         /// </summary>
         private static readonly int MaxRetry = 20;
-        private static readonly int TimerIntializeClient = 10;
+        private static readonly int TimerInitializeClient = 10;
         private static readonly int TimerRequestLanguage = 1;
 
         private int _retry = 0;
@@ -39,10 +39,10 @@ namespace MediaInstaller.StateMachine
 
         protected override void InitializeStateMachine()
         {
-            TransitionTo(new QState(SendIntializeClient));
+            TransitionTo(new QState(SendInitializeClient));
         }
 
-        protected QState SendIntializeClient(IQEvent evt)
+        protected QState SendInitializeClient(IQEvent evt)
         {
             switch (evt.QSignal)
             {
@@ -66,7 +66,7 @@ namespace MediaInstaller.StateMachine
                     return null;
                 case (int)QSignals.Exit:
                     return null;
-                case (int)PrepareSignals.RecieveInitClientInfoResponse:
+                case (int)PrepareSignals.ReceiveInitClientInfoResponse:
                     // The retry counter is shared by both waits, so it is reset before moving on.
                     // ResetTimer lets the timer's owner restart timing for the next request.
                     _retry = 0;
@@ -95,7 +95,7 @@ namespace MediaInstaller.StateMachine
                     return null;
                 case (int)QSignals.Exit:
                     return null;
-                case (int)PrepareSignals.RecieveLanguageRevision:
+                case (int)PrepareSignals.ReceiveLanguageRevision:
                     _retry = 0;
                     this.ResetTimer?.Invoke();
                     // _result is set to true only here. Every other route to Terminate reports

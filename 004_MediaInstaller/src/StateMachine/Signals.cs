@@ -31,8 +31,8 @@ namespace MediaInstaller.StateMachine
     /// <summary>The start-up handshake's signals.</summary>
     public enum PrepareSignals
     {
-        RecieveInitClientInfoResponse = QSignals.UserSig,
-        RecieveLanguageRevision,
+        ReceiveInitClientInfoResponse = QSignals.UserSig,
+        ReceiveLanguageRevision,
         [Message(typeof(TimerExpiredSignal))]
         TimerExpired
     }

@@ -1310,7 +1310,7 @@ namespace MediaInstaller.ViewModel
 
                                 try
                                 {
-                                    await sm.Dispatch(new QEvent((int)PrepareSignals.RecieveInitClientInfoResponse));
+                                    await sm.Dispatch(new QEvent((int)PrepareSignals.ReceiveInitClientInfoResponse));
                                 }
                                 catch (Exception e)
                                 {
@@ -1340,7 +1340,7 @@ namespace MediaInstaller.ViewModel
                                 }
 
                                 try {
-                                    await sm.Dispatch(new QEvent((int)PrepareSignals.RecieveLanguageRevision));
+                                    await sm.Dispatch(new QEvent((int)PrepareSignals.ReceiveLanguageRevision));
                                 }
                                 catch (Exception e)
                                 {
