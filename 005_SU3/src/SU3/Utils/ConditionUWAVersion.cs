@@ -31,7 +31,7 @@ namespace SU3.Utils
                 var newver = string.Empty;
                 var result = ConditionResult.CONDITION_NOT_AVAILABLE;
 
-                newver = SU3CondEnvUtil.GetUWAVersionByFamilName(packagefamilyname);
+                newver = SU3CondEnvUtil.GetUWAVersionByFamilyName(packagefamilyname);
                 // A missing or empty installed version is passed as null, so the comparer treats
                 // the app as not installed and relations such as "less than" can still pass.
                 if (string.IsNullOrEmpty(newver))

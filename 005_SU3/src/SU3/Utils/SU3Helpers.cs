@@ -107,7 +107,7 @@ namespace SU3.Utils
         /// The installed version of the Store app with this package family name
         /// (Name_PublisherId), or null when it is not installed.
         /// </summary>
-        public static string GetUWAVersionByFamilName(string familyName)
+        public static string GetUWAVersionByFamilyName(string familyName)
         {
             return FindPackages().Where(p => string.Equals(p[0] + "_" + p[4], familyName, StringComparison.OrdinalIgnoreCase))
                                  .Select(p => p[1]).FirstOrDefault();

@@ -19,7 +19,7 @@ namespace SU3.Utils
         private VerifyResult TestResult(string root, string versionStr, ref string currentVersion)
         {
             int compareResult = 0;
-            string def = SU3CondEnvUtil.GetUWAVersionByFamilName(root);
+            string def = SU3CondEnvUtil.GetUWAVersionByFamilyName(root);
 
             currentVersion = def;
 

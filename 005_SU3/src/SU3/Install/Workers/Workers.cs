@@ -146,7 +146,7 @@ namespace SU3.Install.Workers
         public override async Task RunAsync(InstallItemInfo itemInfo)
         {
             var info = itemInfo as InstallItem;
-            var hm = new HistoryHandler();
+            var historyHandler = new HistoryHandler();
 
             info.Stage = InstallStage.History;
             // Failed and AlreadyCurrent states are kept so the history record shows the real
@@ -155,28 +155,28 @@ namespace SU3.Install.Workers
 
             Progress?.Invoke(info, 0);
 
-            var witem = DataSourceManager.Instance.getHistoryItem(info.Guid);
+            var historyItem = DataSourceManager.Instance.getHistoryItem(info.Guid);
 
             // Having no history data is not an error, and the item completes normally.
-            if (witem == null)
+            if (historyItem == null)
             {
                 WorkEnd?.Invoke(info, ErrorMessageType.Success);
                 return;
             }
 
-            hm.SetResultCode(info, witem);
+            historyHandler.SetResultCode(info, historyItem);
 
-            witem.SWMTYPE = info.CR == ConditionResult.NewlyInstall ? "INSTALL" : "UPDATE";
-            witem.AUTOINSTALL = info.AutoUpdate ? "Y" : "N";
+            historyItem.SWMTYPE = info.CR == ConditionResult.NewlyInstall ? "INSTALL" : "UPDATE";
+            historyItem.AUTOINSTALL = info.AutoUpdate ? "Y" : "N";
 
             // Both files are read whole, extended by one entry and written back.
-            var iHistories = hm.ReadHistoryFromFileAsync();
-            iHistories.Add(witem);
-            hm.WriteHistoryOnFile(iHistories);
+            var iHistories = historyHandler.ReadHistoryFromFileAsync();
+            iHistories.Add(historyItem);
+            historyHandler.WriteHistoryOnFile(iHistories);
 
-            var iActionLogs = hm.ReadActionLogFromFileAsync();
-            iActionLogs.Add(witem);
-            hm.WriteActionLogOnFile(iActionLogs);
+            var iActionLogs = historyHandler.ReadActionLogFromFileAsync();
+            iActionLogs.Add(historyItem);
+            historyHandler.WriteActionLogOnFile(iActionLogs);
 
             info.Status = (info.Status == InstallStatus.Error || info.Status == InstallStatus.Done) ? info.Status : InstallStatus.InProgress;
             WorkEnd?.Invoke(info, ErrorMessageType.Success);
