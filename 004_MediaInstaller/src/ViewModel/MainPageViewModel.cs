@@ -867,8 +867,8 @@ namespace MediaInstaller.ViewModel
         }
 
         /// <summary>
-        /// Local state is marked first, then CancelAll is sent. The reply removes ended and cancelled
-        /// items from WorkingItemList.
+        /// Local state is marked first, then CancelAll is sent. The reply removes ended and
+        /// cancelled items from WorkingItemList.
         /// </summary>
         private async void OnCancelAllWorkingItems(object param)
         {

@@ -751,8 +751,8 @@ namespace MediaInstaller.Engine.Scenario
 
             // One BulkInstallation is reused while it exists. Its handlers capture this msg, so
             // items added by later requests report through the first request's message. The
-            // completion handler unsubscribes both handlers and clears _bulkInstallation, so the next
-            // request builds a fresh one.
+            // completion handler unsubscribes both handlers and clears _bulkInstallation, so the
+            // next request builds a fresh one.
             if (_bulkInstallation == null)
             {
                 // The delegates are declared as null first so each lambda can refer to itself when
